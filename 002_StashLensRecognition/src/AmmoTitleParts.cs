@@ -11,7 +11,7 @@ namespace StashLens.Recognition;
 /// prepares a part as a padded, upscaled, inverted grayscale image.</summary>
 public static class AmmoTitleParts
 {
-    public static (Rectangle Series, Rectangle Caliber)? Locate(PixelImage tile, string code)
+    public static (Rectangle Letters, Rectangle Digits)? Locate(PixelImage tile, string code)
     {
         var match = Regex.Match(code, "^([A-Za-z]+)[ .-]?([0-9]+)$");
         if (!match.Success) return null;

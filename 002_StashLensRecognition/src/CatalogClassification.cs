@@ -26,7 +26,7 @@ public static class FullTooltipRecognition
      {
       // A read is decisive when its confident words (two or more, each at least two characters)
       // fit exactly one catalogue word set, and that set is this item's.
-      var shortName=ItemRecognition.Normalize(item.ShortName);var canonical=index.WordSets;var decisive=g.Where(r=>{var strong=r.Words.Where(w=>w.Confidence>=.85).Select(w=>ItemRecognition.Normalize(w.Text)).Where(t=>t.Length>=2).ToHashSet(StringComparer.Ordinal);return strong.Count>=2&&canonical.Count(c=>strong.IsSubsetOf(c.Tokens))==1&&strong.IsSubsetOf(ItemNameIndex.Tokens(item.Name));}).ToArray();if(HasConflict(item,reads,items))continue;
+      var shortName=ItemRecognition.Normalize(item.ShortName);var canonical=index.WordSets;var decisive=g.Where(r=>{var strong=r.Words.Where(w=>w.Confidence>=.85).Select(w=>ItemRecognition.Normalize(w.Text)).Where(t=>t.Length>=2).ToHashSet(StringComparer.Ordinal);return strong.Count>=2&&canonical.Count(c=>strong.IsSubsetOf(c.Words))==1&&strong.IsSubsetOf(ItemNameIndex.Tokens(item.Name));}).ToArray();if(HasConflict(item,reads,items))continue;
       // The short name counts only when the index resolves it back to this same item. Only the
       // most confident short-name word from each input is kept.
       var shortWords=g.SelectMany(r=>r.Words.Where(w=>ItemRecognition.Normalize(w.Text)==shortName&&w.Confidence>=.85).Select(w=>w with{InputIdentity=r.Line.InputIdentity,Scope="item-title"})).GroupBy(w=>w.InputIdentity).Select(w=>w.MaxBy(w=>w.Confidence)).ToArray();if(shortName.Length>=2&&index.Names.TryGetValue(shortName,out var canon)&&canon.Item.Id==item.Id)

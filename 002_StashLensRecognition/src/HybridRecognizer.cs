@@ -630,7 +630,7 @@ public sealed class HybridRecognizer
                 match.Score, false,
                 "Independently identified support round; penetration recommendation does not apply",
                 readings, nominal.Candidates, false, match);
-        if (entry.PenetrationDisputed && preference == AmmoPreferenceMode.None) return null;
+        if (entry.PenetrationDisputed && preference == AmmoPreferenceMode.Default) return null;
         var decision = preference == AmmoPreferenceMode.Whitelist
             ? AmmoDecision.Keep
             : preference == AmmoPreferenceMode.Blacklist
@@ -806,10 +806,10 @@ public sealed class HybridRecognizer
         // no retry. A retry is therefore requested only for a SELL-bound identified body or a
         // near-exact body.
         if (match.Identified && (preference == AmmoPreferenceMode.Whitelist
-                || (preference == AmmoPreferenceMode.None
+                || (preference == AmmoPreferenceMode.Default
                     && (entry.PenetrationDisputed || entry.Penetration >= threshold))))
             return null;
-        if (preference == AmmoPreferenceMode.None && entry.PenetrationDisputed) return null;
+        if (preference == AmmoPreferenceMode.Default && entry.PenetrationDisputed) return null;
         // Split evidence is set for near-exact bodies. The caller then requires distinct inputs at
         // the .90 floor.
         return (key, confidenceMinimum, !match.Identified);
@@ -850,7 +850,7 @@ public sealed class HybridRecognizer
         // A retry is sought only when the outcome would be SELL: blacklisted, or below the
         // threshold with no preference.
         if (preference == AmmoPreferenceMode.Whitelist
-            || (preference == AmmoPreferenceMode.None && entry.Penetration >= threshold))
+            || (preference == AmmoPreferenceMode.Default && entry.Penetration >= threshold))
             return false;
         // Exactly one confident native reading must exist. With none there is no anchor, and with
         // two the SELL gate was not the obstacle.
@@ -1117,7 +1117,7 @@ public sealed class HybridRecognizer
         if (entry is null || (!entry.PenetrationDisputed && entry.Penetration != best.Item.Penetration)) return null;
         var preference = AmmoPreferenceRules.Resolve(entry.Code, entry.Calibre, preferences);
         if (NonBallisticItems.IsExcluded(entry)) return null;
-        if (entry.PenetrationDisputed && preference == AmmoPreferenceMode.None) return null;
+        if (entry.PenetrationDisputed && preference == AmmoPreferenceMode.Default) return null;
         var decision = preference == AmmoPreferenceMode.Whitelist
             ? AmmoDecision.Keep
             : preference == AmmoPreferenceMode.Blacklist
@@ -1350,7 +1350,7 @@ public sealed class HybridRecognizer
         // decides the outcome.
         var decisionPenetration = entry.PenetrationDisputed || !entry.PenetrationApplicable
             ? null : (int?)entry.Penetration;
-        if (preference is AmmoPreferenceMode.None && entry.PenetrationDisputed)
+        if (preference is AmmoPreferenceMode.Default && entry.PenetrationDisputed)
             return Unknown(bounds,
                 "Penetration value disputed; current-source verification required before KEEP/SELL",
                 false, readings, candidates, plausible);

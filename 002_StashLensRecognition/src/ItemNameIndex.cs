@@ -8,7 +8,7 @@ public sealed class ItemNameIndex
     internal Dictionary<string, (ItemQuote Item, bool Full)> Names { get; }
     internal Dictionary<string, ItemQuote> FullNames { get; }
     internal (string Id, HashSet<string> Words)[] WordSets { get; }
-    internal (ItemQuote Item, string Normalized, string Digits, string[] Words)[] RecoveryNames { get; }
+    internal (ItemQuote Item, string Name, string Digits, string[] Tokens)[] RecoveryNames { get; }
 
     /// <summary>
     /// Splits on whitespace and drops tokens that normalize to empty.

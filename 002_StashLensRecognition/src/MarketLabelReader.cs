@@ -41,7 +41,7 @@ public sealed record MarketOffer(
                 ? "LOCKED"
                 : Availability != MarketAvailability.PurchaseVisible
                     ? "CHECK AVAILABILITY"
-                    : Band == MarketBand.Unknown ? "CHECK IDENTITY" : Best ? "BEST VISIBLE" : Band == MarketBand.High ? "HIGHER PEN" : Band == MarketBand.Middle ? "MID PEN" : "LOWER PEN")}";
+                    : Band == MarketBand.Check ? "CHECK IDENTITY" : Best ? "BEST VISIBLE" : Band == MarketBand.High ? "HIGHER PEN" : Band == MarketBand.Middle ? "MID PEN" : "LOWER PEN")}";
 }
 
 public sealed record MarketScan(

@@ -188,7 +188,7 @@ public static class MarketRecognition
             MarketAvailability availability;
             // One LOCKED read in the band outweighs any number of PURCHASE reads.
             if (offerRows.Any(s => s.text == "LOCKED"))
-                availability = MarketAvailability.LockedVisible;
+                availability = MarketAvailability.Locked;
             else
             {
                 var confidentPurchases = offerRows.Where(s => s.text == "PURCHASE" && s.confident).Select(s => s.input)
@@ -197,7 +197,7 @@ public static class MarketRecognition
                 // leaves availability Unknown.
                 availability = confidentPurchases >= 2
                     ? MarketAvailability.PurchaseVisible
-                    : MarketAvailability.Unknown;
+                    : MarketAvailability.Unconfirmed;
             }
             int priceRight = rowsInBlock.Length > 0 ? (int)Math.Round(rowsInBlock.Max(l => l.Max(w => w.Bounds.Right)) + step * .5) : imageSize.Width;
             int priceLeft = Math.Max(0, (int)Math.Round(columns.Min(b => b.Left) - step * 1.1));
@@ -239,7 +239,7 @@ public static class MarketRecognition
                 // a band. For example, 20, 30, 30, 45 give Worst, Middle, Middle, Best. A calibre
                 // with one distinct value gets Best because that test comes first.
                 int rank = Array.IndexOf(values, value.o.Item!.Penetration);
-                var band = rank == values.Length - 1 ? MarketBand.Best : rank == 0 ? MarketBand.Worst : MarketBand.Middle;
+                var band = rank == values.Length - 1 ? MarketBand.High : rank == 0 ? MarketBand.Low : MarketBand.Middle;
                 offers[value.i] = value.o with { Band = band, Best = rank == values.Length - 1 };
             }
         }

@@ -5,6 +5,9 @@ namespace StashLens.Recognition
     /// </summary>
     public enum OverlayMode
     {
+        /// <summary>
+        /// Off is the zero value and so the default.
+        /// </summary>
         Off,
         Red,
         RedGreen,

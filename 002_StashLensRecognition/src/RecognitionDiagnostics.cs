@@ -1,5 +1,4 @@
 using System.Text.Json;
-using StashLens.Infrastructure;
 using StashLens.Models;
 
 namespace StashLens.Recognition;

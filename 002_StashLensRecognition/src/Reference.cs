@@ -19,7 +19,7 @@ public sealed record SlotResult(Rectangle Bounds, AmmoDecision Decision, string?
     [JsonIgnore]
     public string? DisplayCode =>
         Code ??
-        (Decision == AmmoDecision.Tie && Calibre is not null
+        (Decision == AmmoDecision.Unknown && Calibre is not null
             ? string.Join(" / ", Candidates.Select(static candidate => candidate.Code))
             : null);
 }

@@ -135,6 +135,39 @@ internal sealed partial class TraderPriceDigits
         return new PixelImage(width, height, rgb).Resize(width * scale, height * scale);
     }
 
+    /// <summary>
+    /// Reads the digits of one line. A pixel is ink when every channel reaches the threshold's
+    /// share of the sign's ink colour; each threshold gives one reading, and all readings that
+    /// succeed must agree.
+    /// </summary>
+    private int? ReadNumber(PixelImage image, Rectangle area, (int Red, int Green, int Blue) ink, int[] thresholds, bool quantity)
+    {
+        if (area.Width < 1 || area.Width > 64 || area.Left < 0 || area.Top < 0 || area.Right > image.Width || area.Bottom > image.Height)
+            return null;
+        int? agreed = null;
+        Span<ulong> mask = stackalloc ulong[GlyphHeight];
+        foreach (var threshold in thresholds)
+        {
+            ulong columns = 0;
+            for (var y = 0; y < GlyphHeight; y++)
+            {
+                mask[y] = 0;
+                for (var x = 0; x < area.Width; x++)
+                {
+                    var offset = ((area.Y + y) * image.Width + area.X + x) * 3;
+                    if (image.Rgb[offset] * 255 >= ink.Red * threshold && image.Rgb[offset + 1] * 255 >= ink.Green * threshold
+                        && image.Rgb[offset + 2] * 255 >= ink.Blue * threshold)
+                        mask[y] |= 1UL << x;
+                }
+                columns |= mask[y];
+            }
+            if (ReadGlyphs(mask, columns, quantity) is not { } value) continue;
+            if (agreed is { } earlier && earlier != value) return null;
+            agreed = value;
+        }
+        return agreed;
+    }
+
     /// <summary>Splits ink columns into digit groups and scores each group against the digit templates.</summary>
     private int? ReadGlyphs(ReadOnlySpan<ulong> mask, ulong columns, bool quantity)
     {

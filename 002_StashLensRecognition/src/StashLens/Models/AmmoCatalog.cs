@@ -5,6 +5,14 @@ using StashLens.Recognition;
 namespace StashLens.Models;
 
 /// <summary>
+/// One catalogue row. PenetrationDisputed marks a value that a current source must confirm before
+/// a decision rests on it; RequiresCalibreVerification marks a code that maps to several calibres.
+/// </summary>
+public sealed record AmmoEntry(string Code, string Calibre, int Penetration, bool PenetrationDisputed = false,
+    bool CanonicalCalibreVerified = false, string? ItemId = null, string? IdentitySource = null,
+    bool RequiresCalibreVerification = false, bool PenetrationApplicable = true);
+
+/// <summary>
 /// Conservative ammo decision data. Public display names are not calibres.
 /// </summary>
 public sealed class AmmoCatalog

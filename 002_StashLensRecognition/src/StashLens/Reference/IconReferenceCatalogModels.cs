@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace StashLens.Reference;
+namespace StashLens.Recognition;
 
 public sealed record VerifiedAmmoItem(
     string ItemId,
