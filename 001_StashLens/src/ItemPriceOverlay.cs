@@ -116,7 +116,7 @@ internal sealed class ItemPriceOverlay : System.Windows.Window
         _timer.Stop();
         // Only finished states get a timeout; any other state stays up until the next call or
         // Dismiss.
-        if (IsVisible && ScanState is PriceScanState.Found or PriceScanState.NoPrice) _timer.Start();
+        if (IsVisible && ScanState is PriceScanState.Succeeded or PriceScanState.Failed) _timer.Start();
     }
 
     internal void Dismiss()

@@ -8,6 +8,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Media;
 using System.Text.RegularExpressions;
+using Capture = StashLens.Services.Capture;
 using System.Threading;
 using System.Windows;
 using System.Windows.Interop;

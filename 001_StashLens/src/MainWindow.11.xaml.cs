@@ -4,12 +4,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using StashLens.Games;
-using StashLens.Games.Tarkov;
-using StashLens.Items;
 using StashLens.Recognition;
-using StashLens.Items.InventoryArmor;
-using StashLens.Prices;
 namespace StashLens;
 public partial class MainWindow : Window
 {

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.IO;
+using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -87,19 +88,11 @@ public partial class MainWindow : Window
 
     // Layout has completed before loaded, so this sees the intended width and
     // the same non-blocking fit as every later reflow.
-    private void Window_Loaded(object sender, RoutedEventArgs e)
-    { QueueHeightFit(); }
-
     /// <summary>
     /// Width-only changes do not refit.
     /// </summary>
     private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
     { if (e.HeightChanged) QueueHeightFit(); }
-
-    private void Window_SourceInitialized(object sender, EventArgs e)
-    {
-        QueueHeightFit();
-    }
 
     private void Window_DpiChanged(object sender, DpiChangedEventArgs e)
     { QueueHeightFit(); }

@@ -15,6 +15,7 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Capture = StashLens.Services.Capture;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -49,13 +50,13 @@ public partial class MainWindow : Window
         var rows = new List<object>();
         foreach (var test in replays)
         {
-            Capture image = Capture.FromFile(Path.Combine(Environment.CurrentDirectory, "tests/fixtures/item-vision", test.Item1));
+            ScreenCapture image = Capture.FromFile(Path.Combine(Environment.CurrentDirectory, "tests/fixtures/item-vision", test.Item1));
             try
             {
                 var stopwatch = Stopwatch.StartNew();
                 // The screen rect covers the whole image, so the fixture coordinates are
                 // image-local.
-                var result = await Task.Run(() => reader.Read(image, new System.Drawing.Point(test.Item2, test.Item3), new ScreenRect(0, 0, image.Width, image.Height)));
+                var result = await Task.Run(() => reader.Read(image, new System.Drawing.Point(test.Item2, test.Item3), image.Bounds));
                 rows.Add(new
                 {
                     File = test.Item1,
@@ -173,7 +174,7 @@ public partial class MainWindow : Window
                         : finalFailure ? "Item not identified. Try Inspect or save scans for support."
                         : $"Waiting for the full-name tooltip · retry {_hoverPolicy.Attempt + 1}/3";
                     ShowItemFeedback(monitor, cursor, result.Match.Item, description,
-                        result.Match.Item is not null ? PriceScanState.Available : finalFailure ? PriceScanState.Failed : PriceScanState.Scanning);
+                        result.Match.Item is not null ? PriceScanState.Succeeded : finalFailure ? PriceScanState.Failed : PriceScanState.Scanning);
                 }
                 _lastDisplayedItem = result.Match.Item?.Id;
                 if (!inspectionPoll && result.Match.Item is not null) _lastConfirmedItemAt = DateTime.UtcNow;

@@ -196,7 +196,7 @@ public partial class MainWindow : Window
         _inspectionTimer.Tick -= InspectionTimer_Tick;
         _inspectionTimer.Tick += InspectionTimer_Tick;
         if (_settings.AutoItemLookup && _settings.AutoInspectionScan &&
-            _settings.ItemDetectionMode != ItemDetectionMode.HoverTooltipOnly &&
+            _settings.ItemDetectionMode != 1 &&
             !(Application.Current is App { IsStartupCheck: true }))
         {
             _inspectionTimer.Start();
@@ -547,7 +547,7 @@ public partial class MainWindow : Window
         _tray.ContextMenuStrip.Items.Add("Exit", null, (_, _) => Dispatcher.Invoke(Close));
         _tray.DoubleClick += (_, _) => Dispatcher.Invoke(ShowSettings);
         RefreshHotkeyHelp();
-        RefreshAmmoDataAsync(silent: true);
+        RefreshAmmoDataAsync();
         if (_settings.ShowPrices) RefreshPricesAsync();
     }
 

@@ -145,7 +145,7 @@ public partial class MainWindow : System.Windows.Window
                     customQuote,
                     PriceScanState.Succeeded);
                 var purple = PriceStatusEdges.ValueBrush(
-                    ItemValueBand.Record);
+                    ItemValueBand.VeryHigh);
                 // Compared by reference, so this relies on ValueBrush handing back the same brush
                 // instance for a band.
                 require(

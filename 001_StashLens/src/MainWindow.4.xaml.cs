@@ -190,7 +190,7 @@ public partial class MainWindow : Window
             // First throws if no catalogue item classifies as low value, so the check needs at
             // least one.
             ItemQuote low = _items.Items.First(i =>
-                ItemValueBands.Classify(i, null) == ItemValueBand.LowValue);
+                ItemValueBands.Classify(i, null) == ItemValueBand.Low);
             // The text is empty because a non-null quote replaces the message in every view.
             ShowItemFeedback(new Rectangle(0, 0, 1000, 750), new Point(300, 500), low, "",
                 PriceScanState.Succeeded);
@@ -369,7 +369,7 @@ public partial class MainWindow : Window
 
     private void RefreshTargetHelp()
     {
-        bool market = _settings.ScanTarget == ScanTarget.MarketOffers;
+        bool market = _settings.ScanTarget == ScanTarget.Market;
         if (market)
         {
             ScanIntroduction.Text = "Open the flea market or trader offers, then press " +
@@ -404,7 +404,7 @@ public partial class MainWindow : Window
         if (!_formReady) return;
         ScanTarget oldTarget = _settings.ScanTarget;
         _settings.ScanTarget = ScanTargetBox.SelectedIndex == 1
-            ? ScanTarget.MarketOffers : ScanTarget.Inventory;
+            ? ScanTarget.Market : ScanTarget.Inventory;
         // The scan mode is saved before any overlay or help changes. If the save fails, the
         // setting and the combo box are put back and nothing else is touched.
         try { _settings.Save(); }
@@ -414,7 +414,7 @@ public partial class MainWindow : Window
             // Clearing _formReady makes the programmatic selection change return at the guard
             // instead of saving again.
             _formReady = false;
-            ScanTargetBox.SelectedIndex = oldTarget == ScanTarget.MarketOffers ? 1 : 0;
+            ScanTargetBox.SelectedIndex = oldTarget == ScanTarget.Market ? 1 : 0;
             _formReady = true;
             System.Windows.MessageBox.Show(this, ex.Message, "Could not save scan mode");
             return;
@@ -425,7 +425,7 @@ public partial class MainWindow : Window
         HideOverlay();
         RefreshHotkeyHelp();
         UpdateScanAction();
-        CurrentState.Text = (_settings.ScanTarget == ScanTarget.MarketOffers
+        CurrentState.Text = (_settings.ScanTarget == ScanTarget.Market
             ? "Market offers" : "Inventory") + " ready · " + _settings.Hotkey +
             " starts a new scan";
     }
@@ -455,12 +455,12 @@ public partial class MainWindow : Window
         string name = o.Item?.FullName ?? o.VisibleName;
         return new AmmoHit(r, name, o.Reason, o.Band switch
             {
-                MarketBand.Best => AmmoDecision.Keep,
-                MarketBand.Limited => AmmoDecision.Review,
+                MarketBand.High => AmmoDecision.Keep,
+                MarketBand.Middle => AmmoDecision.Unknown,
                 _ => AmmoDecision.Sell
             },
             0, null, null, o.Caption,
-            o.Availability != MarketAvailability.Selectable);
+            o.Availability != MarketAvailability.PurchaseVisible);
     }).ToList();
 
     private void ShowMarketOverlay()
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
         if (_lastMarket is null) return;
         // Only one overlay exists at a time; the previous one is closed before it is replaced.
         _overlay?.Close();
-        _overlayMode = OverlayMode.MarketOffers;
+        _overlayMode = OverlayMode.RedGreenOrange;
         _overlay = new OverlayWindow(_lastBounds, MarketHits(_lastMarket));
         _overlay.Show();
         int i = _lastMarket.Offers.Count(o => o.Best);

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using StashLens.Control;
 using StashLens.Models;
 using StashLens.Recognition;
 using StashLens.Services;
@@ -60,7 +59,7 @@ public partial class MainWindow : Window
             UpdateScanAction();
             SetActivity("Market screenshot complete", 100);
             new ScreenshotPreviewWindow(capture, new ScanSummary(MarketHits(scan), scan.Offers.Count,
-                scan.Offers.Count(o => o.Band == MarketBand.Best), null, 0, null, null),
+                scan.Offers.Count(o => o.Band == MarketBand.High), null, 0, null, null),
                 "Market: green highest, orange between, red lowest penetration among visible purchasable offers, per calibre. Grey = locked/unconfirmed; CHECK = unresolved. " + description)
             { Owner = this }.ShowDialog();
         }
@@ -99,7 +98,7 @@ public partial class MainWindow : Window
         // Index 1 is the market target, as the next check confirms. UpdateLayout refreshes the
         // labels before they are read.
         ScanTargetBox.SelectedIndex = 1; UpdateLayout();
-        require(_settings.ScanTarget == ScanTarget.MarketOffers && AppSettings.Load().ScanTarget == ScanTarget.MarketOffers, "Market mode selection persists");
+        require(_settings.ScanTarget == ScanTarget.Market && AppSettings.Load().ScanTarget == ScanTarget.Market, "Market mode selection persists");
         require(ScanActionLabel.Text == "SCAN MARKET OFFERS" && ScanIntroduction.Text.Contains("F9") &&
                 GreenLegend.Text == "BEST" && RedLegend.Text == "LOWEST" && OrangeLegend.Text == "MIDDLE",
             "Market Home explains relative penetration without inventory SELL wording");
@@ -150,10 +149,10 @@ public partial class MainWindow : Window
             var scan = new MarketScan(offers, "Synthetic WPF native OCR test; bundled PvP stats dated 2026-11-14");
             File.WriteAllText(Path.Combine(directory, "market-synthetic-result.json"), JsonSerializer.Serialize(scan, new JsonSerializerOptions { WriteIndented = true }));
             require(offers.Count == 7 && offers.All(o => o.Item is not null), "Actual Windows native OCR resolves all seven complete synthetic market titles and calibres");
-            require(offers.Single(o => o.Best).Item?.Code == "M855" && offers.Single(o => o.Band == MarketBand.Worst).Item?.Code == "Warmage", "Actual native market scan ranks M855 green and Warmageddon red");
+            require(offers.Single(o => o.Best).Item?.Code == "M855" && offers.Single(o => o.Band == MarketBand.Low).Item?.Code == "Warmage", "Actual native market scan ranks M855 green and Warmageddon red");
             // Six ranked offers give one best, one worst and four middle, which is why exactly
             // four oranges are expected.
-            require(offers.Count(o => o.Band == MarketBand.Good) == 4 && offers.Single(o => o.Item?.Code == "M855A1").Availability == MarketAvailability.Locked, "Actual native market scan gives four intermediate oranges and excludes locked M855A1");
+            require(offers.Count(o => o.Band == MarketBand.Middle) == 4 && offers.Single(o => o.Item?.Code == "M855A1").Availability == MarketAvailability.Locked, "Actual native market scan gives four intermediate oranges and excludes locked M855A1");
             var summary = new ScanSummary(MarketHits(scan), offers.Count, 0);
             var preview = new ScreenshotPreviewWindow(capture, summary, "SYNTHETIC OCR TEST: highest green, intermediate orange, lowest red; locked grey. Not real-game accuracy.") { Owner = this };
             // The preview is closed even if rendering it to a file fails.
@@ -168,11 +167,11 @@ public partial class MainWindow : Window
             }
             finally { overlay.Close(); }
             _lastMarket = scan; _lastBounds = new Rectangle(0, 0, 1400, 720); ShowMarketOverlay();
-            require(_overlayMode == OverlayMode.Evaluation && _overlay is not null && ScanActionLabel.Text == "HIDE HIGHLIGHTS", "Market displays all rank colours together on the first completed scan");
+            require(_overlayMode == OverlayMode.RedGreenOrange && _overlay is not null && ScanActionLabel.Text == "HIDE HIGHLIGHTS", "Market displays all rank colours together on the first completed scan");
             await ToggleOverlayAsync();
             // A second toggle must clear the stored result as well as the overlay, so that nothing
             // old can be shown again.
-            require(_overlayMode == OverlayMode.None && _overlay is null && _lastMarket is null, "Market next hotkey action hides and discards its static result without another capture");
+            require(_overlayMode == OverlayMode.Off && _overlay is null && _lastMarket is null, "Market next hotkey action hides and discards its static result without another capture");
             using (var cts = new CancellationTokenSource())
             {
                 _running = cts;

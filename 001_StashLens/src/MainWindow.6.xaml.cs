@@ -1,9 +1,14 @@
 using System.Collections.Concurrent;
+using System.Drawing;
+using System.IO;
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Net.Http;
 using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using StashLens.Models;

@@ -148,7 +148,7 @@ public partial class MainWindow
             }
             generated.Save(Path.Combine(directory, "trader-sync-generated.png"), System.Drawing.Imaging.ImageFormat.Png);
             var generatedRead = await Task.Run(() => TraderScreenReader.Read(
-                generated, captureTime, CancellationToken.None, expandColumns: true));
+                generated, captureTime, CancellationToken.None, diagnosticPixels: true));
             File.WriteAllText(Path.Combine(directory, "trader-sync-generated.json"),
                 JsonSerializer.Serialize(generatedRead, new JsonSerializerOptions { WriteIndented = true }));
             require(generatedRead.Timers.Count == 3 && cases.All(c => generatedRead.Timers.Any(t =>
@@ -194,7 +194,7 @@ public partial class MainWindow
                     }
                 }
                 var small = await Task.Run(() => TraderScreenReader.Read(
-                    compactGenerated, captureTime, CancellationToken.None, expandColumns: false));
+                    compactGenerated, captureTime, CancellationToken.None, diagnosticPixels: false));
                 compactGenerated.Save(Path.Combine(directory, "trader-sync-small-generated.png"), System.Drawing.Imaging.ImageFormat.Png);
                 File.WriteAllText(Path.Combine(directory, "trader-sync-small-generated.json"),
                     JsonSerializer.Serialize(small, new JsonSerializerOptions { WriteIndented = true }));
@@ -230,7 +230,7 @@ public partial class MainWindow
                     }
                 }
                 var read = await Task.Run(() => TraderScreenReader.Read(
-                    generatedNine, captureTime, CancellationToken.None, expandColumns: false));
+                    generatedNine, captureTime, CancellationToken.None, diagnosticPixels: false));
                 generatedNine.Save(Path.Combine(directory, "trader-sync-nine-generated.png"), System.Drawing.Imaging.ImageFormat.Png);
                 File.WriteAllText(Path.Combine(directory, "trader-sync-nine-generated.json"),
                     JsonSerializer.Serialize(read, new JsonSerializerOptions { WriteIndented = true }));

@@ -13,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using StashLens.Geometry;
 using StashLens.Models;
 using StashLens.Recognition;
 using StashLens.Services;
@@ -31,7 +30,7 @@ public partial class MainWindow : System.Windows.Window
             : _running != null ? "CANCEL SCAN"
             : _overlayMode switch
               {
-                  OverlayMode.Accepted or OverlayMode.MarketKeep or OverlayMode.MarketSell
+                  OverlayMode.RedGreen or OverlayMode.RedGreenOrange or OverlayMode.Red
                       => "HIDE HIGHLIGHTS",
                   _ => "SCAN INVENTORY",
               };
@@ -105,7 +104,7 @@ public partial class MainWindow : System.Windows.Window
     }
 
     void BackHome_Click(object sender, RoutedEventArgs e) =>
-        ShowHomeMode(_settings.ItemHomeMode, returnToGameOnly: false);
+        ShowHomeMode(_settings.ItemHomeMode, false);
 
     void ChangeHotkey_Click(object sender, RoutedEventArgs e)
     {
@@ -361,8 +360,8 @@ public partial class MainWindow : System.Windows.Window
             _library?.TitleFont(), _library);
         return new RecognitionModel(catalog, scanner,
             ModelFingerprint(catalog, combined, bundledMasked, trusted),
-            BundledReferenceCount: bundledGrid.Count,
-            BundledMaskedReferenceCount: bundledMasked.Count,
+            GridReferences: bundledGrid.Count,
+            MaskedReferences: bundledMasked.Count,
             VisualItems: trusted);
     }
 
@@ -487,7 +486,7 @@ public partial class MainWindow : System.Windows.Window
 
     async void RefreshAmmoData_Click(object sender, RoutedEventArgs e)
     {
-        await RefreshAmmoDataAsync(automatic: false);
+        await RefreshAmmoDataAsync(forceIcons: true);
     }
 
     async void ImportIcons_Click(object sender, RoutedEventArgs e)

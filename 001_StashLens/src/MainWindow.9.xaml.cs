@@ -9,6 +9,7 @@ using System.Net.Http;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Capture = StashLens.Services.Capture;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -293,7 +294,7 @@ public partial class MainWindow : Window
             _prices = quotes;
             PriceState.Text = $"{quotes.Count} cached price quotes · ~₽/round · tarkov.dev · {DateTime.Now:g}";
             // Any visible overlay is redrawn so it shows the new prices.
-            if (_overlayMode != OverlayMode.None) ShowOverlayMode(_overlayMode);
+            if (_overlayMode != OverlayMode.Off) ShowOverlayMode(_overlayMode);
         }
         catch (Exception ex) when (ex is HttpRequestException or
             TaskCanceledException or IOException or JsonException or
@@ -312,7 +313,7 @@ public partial class MainWindow : Window
     {
         // Any running scan is cancelled before its results and overlay are cleared.
         _running?.Cancel();
-        _overlayMode = OverlayMode.None;
+        _overlayMode = OverlayMode.Off;
         _lastScan = null;
         _lastMarket = null;
         if (_overlay is not null)
@@ -330,7 +331,7 @@ public partial class MainWindow : Window
     {
         _lastScan = result;
         _lastBounds = bounds;
-        ShowOverlayMode(OverlayMode.All);
+        ShowOverlayMode(OverlayMode.RedGreenOrange);
     }
 
     private void ShowOverlayMode(OverlayMode mode)
@@ -339,11 +340,11 @@ public partial class MainWindow : Window
         // redraws the market overlay.
         if (_lastMarket is not null)
         {
-            if (mode == OverlayMode.None) HideOverlay();
+            if (mode == OverlayMode.Off) HideOverlay();
             else ShowMarketOverlay();
             return;
         }
-        if (mode == OverlayMode.None || _lastScan is null)
+        if (mode == OverlayMode.Off || _lastScan is null)
         {
             HideOverlay();
             return;
@@ -354,14 +355,14 @@ public partial class MainWindow : Window
         // ratings are never attached to them.
         var filteredHits = (_lastScan.Results ?? Array.Empty<SlotResult>())
             .Where(r => OverlayModes.Includes(mode, r.Decision, r.Empty) &&
-                (r.Decision != AmmoDecision.SellUnknown || r.PlausibleAmmo))
+                (r.Decision != AmmoDecision.Unknown || r.PlausibleAmmo))
             .Select(r => new AmmoHit(r.Bounds, r.DisplayCode ??
                 "Uncertain ammunition", r.Penetration.HasValue
                     ? $"{r.Calibre} · Pen {r.Penetration}" : r.Reason, r.Decision, (float)r.Confidence,
-                _settings.ShowPrices && r.Decision != AmmoDecision.SellUnknown
+                _settings.ShowPrices && r.Decision != AmmoDecision.Unknown
                     ? _prices.Label(r.Code, r.Calibre,
                         DateTimeOffset.UtcNow) : null,
-                _settings.ShowArmorRatings && r.Decision != AmmoDecision.SellUnknown
+                _settings.ShowArmorRatings && r.Decision != AmmoDecision.Unknown
                     ? _library?.Rating(r.Code, r.Calibre, r.Penetration,
                         _settings.TargetArmorClass) : null,
                 r.Reason.Contains("explicit ammo preference: SELL",
@@ -381,8 +382,8 @@ public partial class MainWindow : Window
         // Toggles are ignored while the overlay is changing or an update is in progress or being
         // offered.
         if (_changingOverlay || _updating || _updatePromptOpen) return;
-        if (_settings.ItemHomeMode == ItemHomeMode.None)
-            ShowHomeMode(ItemHomeMode.Inventory, true);
+        if (_settings.ItemHomeMode == 0)
+            ShowHomeMode(1, true);
         _pendingItemClick?.Cancel();
         // Item recognition is cancelled, then the gate is taken and released at once. This only
         // waits until the item pass has let go, so it never overlaps the scan.
@@ -399,7 +400,7 @@ public partial class MainWindow : Window
             HideOverlay();
             return;
         }
-        if (_overlayMode != OverlayMode.None)
+        if (_overlayMode != OverlayMode.Off)
         {
             var previous = _overlayMode;
             var previousScan = _lastScan;
@@ -412,7 +413,7 @@ public partial class MainWindow : Window
                 // no new scan or mode change happened during the yield.
                 await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Render);
                 if (!_closing && ReferenceEquals(previousScan, _lastScan) && previous == _overlayMode)
-                    ShowOverlayMode(OverlayMode.None);
+                    ShowOverlayMode(OverlayMode.Off);
             }
             finally
             {
@@ -436,7 +437,7 @@ public partial class MainWindow : Window
         var scanner = _scanner;
         var fingerprint = _recognitionFingerprint;
         var version = AppBranding.BuildVersion;
-        var progress = scanSettings.ScanTarget == ScanTarget.TraderMarket
+        var progress = scanSettings.ScanTarget == ScanTarget.Market
             ? TrackMarketScan(cts) : TrackScan(cts);
         var marketItems = _activeVisualItems.Where(i => !i.IsPack).ToArray();
         var marketData = _marketDataDescription;
@@ -447,7 +448,7 @@ public partial class MainWindow : Window
             await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Render);
             cts.Token.ThrowIfCancellationRequested();
             bool marketCapture = scanSettings.ScanTarget ==
-                ScanTarget.TraderMarket;
+                ScanTarget.Market;
             // Before an inventory capture the window is hidden and given 120 ms, so the frame is
             // taken without it. Market captures keep it visible.
             if (_restoreAfterCapture && !marketCapture)
@@ -464,7 +465,7 @@ public partial class MainWindow : Window
                 if (!marketCapture) RestoreWithoutActivation();
                 ScanButton.IsEnabled = true;
             }
-            if (scanSettings.ScanTarget == ScanTarget.TraderMarket)
+            if (scanSettings.ScanTarget == ScanTarget.Market)
             {
                 var market = await Task.Run(() => new MarketScanner().Scan(
                     capture.Image, marketItems, marketData,

@@ -138,7 +138,7 @@ public partial class MainWindow : Window
     }
     private async Task CheckPriceCaptureAsync(string directory, Action<bool, string> require)
     {
-        ShowHomeMode(PrimaryScanMode.Item, false);
+        ShowHomeMode(0, false);
         // Forcing layout makes IsVisible reflect the new mode before it is checked.
         UpdateLayout();
         require(ValueHomePage.IsVisible && !HomePage.IsVisible
@@ -153,14 +153,14 @@ public partial class MainWindow : Window
         var price = new PriceTextView(quote, "", 0, 14, ItemOverlayAnimation.Smooth);
         require(price.Background is System.Windows.Media.SolidColorBrush text && text.Color.A == 0,
             "Price text overlay has no opaque background by default");
-        foreach (var band in new[] { ItemValueBand.Low, ItemValueBand.Mid, ItemValueBand.High, ItemValueBand.Top })
+        foreach (var band in new[] { ItemValueBand.Low, ItemValueBand.Medium, ItemValueBand.High, ItemValueBand.VeryHigh })
         {
             // First throws if the catalogue has no item in this band, so every band must be
             // represented.
             var stripQuote = _items.Items.First(q => ItemValueBands.Classify(q) == band);
             var strip = new PriceTextView(stripQuote, "", 0, 14, ItemOverlayAnimation.Smooth);
             require(Descendants(strip).OfType<TextBlock>().Any(t => t.Text ==
-                (band == ItemValueBand.Top ? "TOP VALUE" : band == ItemValueBand.High ? "HIGH VALUE" : band == ItemValueBand.Mid ? "MID VALUE" : "LOW VALUE")),
+                (band == ItemValueBand.VeryHigh ? "TOP VALUE" : band == ItemValueBand.High ? "HIGH VALUE" : band == ItemValueBand.Medium ? "MID VALUE" : "LOW VALUE")),
                 "Price strip visibly labels the " + band.ToString() + " value band");
             var stripWindow = new Window { Content = strip, Width = 240, Height = 145, Background = System.Windows.Media.Brushes.Black };
             // The strip window is closed even if rendering throws.
@@ -292,6 +292,6 @@ public partial class MainWindow : Window
             require(iconOnly.Match.Item == null, "Icon-only mode abstains on the known .935 visual confusion rather than pricing the wrong injector");
         }
         // The window is left in Ammo mode after the check.
-        ShowHomeMode(PrimaryScanMode.Ammo, false);
+        ShowHomeMode(1, false);
     }
 }

@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using StashLens.Services;
 using StashLens.Models;
 using StashLens.Recognition;
@@ -53,7 +56,7 @@ public sealed class ScreenshotPreviewWindow : Window
         }
         // These are added after the tile grid so they sit above it, because canvas z-order follows
         // insertion order.
-        foreach (var uncertain in (summary.Results ?? []).Where(r => r.Decision == AmmoDecision.Uncertain && r.PlausibleAmmo && !r.Empty))
+        foreach (var uncertain in (summary.Results ?? []).Where(r => r.Decision == AmmoDecision.Unknown && r.PlausibleAmmo && !r.Empty))
         {
             var rect = new System.Windows.Shapes.Rectangle
             {

@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using StashLens.Services;

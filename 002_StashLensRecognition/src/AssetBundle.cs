@@ -5,6 +5,25 @@ namespace StashLens.Recognition;
 public static class AssetBundle
 {
     public const string FileName="library.zip";
+    /// <summary>
+    /// The folder holding AmmoLibrary and AmmoArtwork: the cache extracted from the shipped
+    /// library.zip when there is one, else the shipped folder. A cache that no longer matches the
+    /// package is extracted again.
+    /// </summary>
+    public static string Resolve(string shipped,string cache)
+    {
+        var package=Path.Combine(shipped,FileName);
+        if(!File.Exists(package))return shipped;
+        using var zip=ZipFile.OpenRead(package);
+        try{Validate(cache,zip);}
+        catch(Exception error)when(error is IOException or InvalidDataException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            if(Directory.Exists(cache))Directory.Delete(cache,true);
+            zip.ExtractToDirectory(cache);
+            Validate(cache,zip);
+        }
+        return cache;
+    }
     private static void Validate(string directory,ZipArchive zip)
     {
         foreach(var path in new[]{"AmmoLibrary/manifest.json","AmmoArtwork/manifest.json"})

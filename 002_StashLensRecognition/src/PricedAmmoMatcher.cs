@@ -16,7 +16,8 @@ internal sealed class PricedAmmoMatcher
     public PricedAmmoMatcher(IReadOnlyList<MaskedIconReference> references, IEnumerable<VerifiedAmmoItem> trustedItems)
     {
         _matcher = new MaskedIconMatcher(references);
-        _items = trustedItems.ToArray();
+        // Packs have no masked body; left in, they would spoil the calibre coverage of their code.
+        _items = trustedItems.Where(item => !item.IsPack).ToArray();
     }
 
     public IReadOnlyDictionary<Rectangle, SlotResult> RecognizeCells(

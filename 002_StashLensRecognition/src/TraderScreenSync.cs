@@ -13,7 +13,7 @@ public static class TraderScreenSync
     /// accepted when the game's own countdown advanced by enough wall time for the
     /// page to have changed; otherwise a repeated OCR must not reset the timer.
     /// </summary>
-    public static (IReadOnlyList<TraderSyncState> States, IReadOnlyList<TraderCountdown> Countdowns) MergePasses(
+    public static (IReadOnlyList<TraderSyncState> States, IReadOnlyList<TraderCountdown> Timers) MergePasses(
         IEnumerable<(DateTimeOffset CapturedAt, IReadOnlyList<TraderSyncState> States)> passes)
     {
         var accepted = new Dictionary<string, (TraderSyncState State, DateTimeOffset At)>();

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Drawing;
 using StashLens.Models;
 using StashLens.Recognition;
@@ -69,6 +70,24 @@ public sealed class AmmoScanner
         return ScanCells(image, tiles, settings, cancellation, progress);
     }
 
+    /// <summary>
+    /// Scans the cells the grid detector finds in a screenshot. When the OCR engine cannot start,
+    /// the detected cells still come back for preview, with the failure as the warning.
+    /// </summary>
+    public (ScanSummary Summary, string? Warning) ScanAutomatically(Bitmap image, AppSettings settings,
+        CancellationToken cancellation, IProgress<ScanProgress>? progress = null)
+    {
+        var tiles = new AutomaticGridDetector().Detect(image, cancellation);
+        try
+        {
+            return (ScanCells(image, tiles, settings, cancellation, progress), null);
+        }
+        catch (Exception error) when (error is DllNotFoundException or Tesseract.TesseractException)
+        {
+            return (new ScanSummary([], 0, 0, tiles), error.Message);
+        }
+    }
+
     public ScanSummary ScanCells(Bitmap image, IReadOnlyList<Rectangle> tiles, AppSettings settings,
         CancellationToken cancellation, IProgress<ScanProgress>? progress = null)
     {
@@ -127,7 +146,7 @@ public sealed class AmmoScanner
 
         // Uncertain counts only plausible ammo left Incomplete, so empty cells and non-ammo never
         // inflate it.
-        return new ScanSummary(hits, results.Count, results.Count(r => !r.Empty && r.PlausibleAmmo && r.Decision == AmmoDecision.Incomplete),
+        return new ScanSummary(hits, results.Count, results.Count(r => !r.Empty && r.PlausibleAmmo && r.Decision == AmmoDecision.Unknown),
             tiles, results.Count(r => r.Empty), samples, results, Keep: results.Count(r => r.Decision == AmmoDecision.Keep),
             Sell: results.Count(r => r.Decision == AmmoDecision.Sell),
             NonAmmo: results.Count(r => !r.Empty && !r.PlausibleAmmo));

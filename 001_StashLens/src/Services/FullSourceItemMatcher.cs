@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Concurrent;
 using System.Drawing;
 
@@ -135,7 +136,7 @@ internal sealed class FullSourceItemMatcher
                 return;
             }
 
-            using var local = new Mat(score, new(left, top, right - left, bottom - top));
+            using var local = new Mat(score, new Rect(left, top, right - left, bottom - top));
             Cv2.MinMaxLoc(local, out double raw, out _, out var at, out _);
             if (!double.IsFinite(raw))
             {

@@ -15,7 +15,7 @@ internal sealed record ItemVisionAttempt(
     string? RawText = null,
     IReadOnlyList<MarketWord>? Readings = null,
     double? Margin = null,
-    IReadOnlyList<ItemVision.Processing.ImageCandidate>? Alternatives = null,
+    IReadOnlyList<ItemVision.Processing.ImageCandidate>? Candidates = null,
     string? CropPngBase64 = null,
     string? CropSha256 = null);
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
 using StashLens.ItemVision;
@@ -71,6 +72,29 @@ internal sealed class ItemVisionReader : IDisposable
     internal bool IconsReady => _icons is not null;
     internal int LoadedTemplates => _icons?.Engine.LoadedIconCount ?? 0;
     internal int ReferenceFiles => _icons?.ReferenceFiles ?? 0;
+
+    /// <summary>
+    /// Makes sure the item-id PNG references are in ItemImageData.Icons, moving an older cache
+    /// into place, and returns that folder. Missing images throw; nothing is downloaded.
+    /// </summary>
+    internal static string EnsureReferencesAvailable() => ItemImageData.EnsureAsync(CancellationToken.None, new Progress<string>()).GetAwaiter().GetResult();
+
+    /// <summary>
+    /// Reads only the item tooltip near the cursor, keeping the exact OCR crops in the attempts.
+    /// Unchanged tooltip pixels are answered from the text cache (TextCacheHits).
+    /// </summary>
+    internal ItemVisionResult ReadItemCursor(ScreenCapture capture, Point cursor) => Read(capture.Image, capture.Bounds.Size, cursor, true, false, false, false, CancellationToken.None, tooltipOnly: true, diagnosticPixels: true);
+
+    /// <summary>
+    /// The window's scan: cursor is capture-local. Mode 0 reads names and images, 1 names only,
+    /// 2 images only; cache keeps the loaded image templates in memory; detailed keeps the OCR
+    /// crops. It takes no token, so the caller checks cancellation afterwards.
+    /// </summary>
+    internal ItemVisionResult Read(ScreenCapture capture, Point cursor, Rectangle monitor, bool rotated = true, bool inspection = false, int mode = 0, bool cache = true, IProgress<string>? progress = null, bool detailed = false)
+    {
+        if (_icons is { } state) state.Engine.Config.ProcessingConfig.UseCache = cache;
+        return Read(capture.Image, monitor.Size, cursor, mode != 2, mode != 1, inspection, rotated, CancellationToken.None, diagnosticPixels: detailed, progress: progress);
+    }
     internal ItemVisionResult Read(Bitmap image, Size monitor, Point cursor, bool names, bool icons, bool inspectionOnly, bool rotatedIcons, CancellationToken token, bool allowInspectionFallback = true, bool tooltipOnly = false, bool diagnosticPixels = false, IProgress<string>? progress = null, bool allowVisibleTooltipFallback = false)
     {
         token.ThrowIfCancellationRequested();
@@ -103,7 +127,7 @@ internal sealed class ItemVisionReader : IDisposable
                     // Crops whose PNG exceeds 262,144 bytes are not embedded in the attempt log.
                     if (stream.Length > 262_144) continue;
                     byte[] png = stream.ToArray();
-                    attempts.Add(new("tooltip pixels", "Exact original OCR crop for local replay; no additional screenshot", crop, ImageData: Convert.ToBase64String(png), ImageSha256: Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(png))));
+                    attempts.Add(new("tooltip pixels", "Exact original OCR crop for local replay; no additional screenshot", crop, CropPngBase64: Convert.ToBase64String(png), CropSha256: Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(png))));
                 }
             }
             if (tooltip.Item is not null)
@@ -351,7 +375,7 @@ internal sealed class ItemVisionReader : IDisposable
     /// This is edit distance divided by the longer length. For example, "abcde" against "abcdf" is
     /// 1 edit out of 5, giving 0.8. An empty input gives 0.
     /// </summary>
-    static double Similarity(string a, string b)
+    internal static double Similarity(string a, string b)
     {
         if (a.Length == 0 || b.Length == 0) return 0;
         int[] previous = Enumerable.Range(0, b.Length + 1).ToArray(), current = new int[b.Length + 1];

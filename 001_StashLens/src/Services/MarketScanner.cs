@@ -395,7 +395,7 @@ public sealed class MarketScanner
             bounds.Width + (int)Math.Round(4 * scale), (int)Math.Round(20 * scale));
         return ReadItemTextRegions(bitmap, new[] { title, wider }, items, false, token, session);
     }
-    internal static (ItemMatch, IReadOnlyList<MarketWord>) ReadItemTextRegions(Bitmap bitmap,
+    internal static (ItemMatch Match, IReadOnlyList<MarketWord> Words) ReadItemTextRegions(Bitmap bitmap,
         IEnumerable<Rectangle> regions, IReadOnlyList<ItemQuote> items, bool full, CancellationToken token, ItemTextSession? session = null)
     {
         // A session created here is disposed on return. The lock serializes callers that share one

@@ -29,6 +29,20 @@ internal static class Native
     [DllImport("user32.dll", SetLastError=true)] public static extern bool RegisterHotKey(nint hwnd, int id, uint modifiers, uint vk);
     [DllImport("user32.dll", SetLastError=true)] public static extern bool UnregisterHotKey(nint hwnd, int id);
     [DllImport("user32.dll")] public static extern nint GetForegroundWindow();
+    /// <summary>
+    /// Low-level mouse hook: WH_MOUSE_LL delivers every mouse event on the installing thread,
+    /// whose message loop must keep running.
+    /// </summary>
+    public const int WH_MOUSE_LL = 14, WM_LBUTTONDOWN = 0x0201, VK_SHIFT = 0x10, CURSOR_SHOWING = 1;
+    public delegate nint LowLevelMouseProc(int code, nint message, nint data);
+    [DllImport("user32.dll", SetLastError=true)] public static extern nint SetWindowsHookEx(int hook, LowLevelMouseProc proc, nint module, uint thread);
+    [DllImport("user32.dll", SetLastError=true)] public static extern bool UnhookWindowsHookEx(nint hook);
+    [DllImport("user32.dll")] public static extern nint CallNextHookEx(nint hook, int code, nint message, nint data);
+    [DllImport("kernel32.dll", CharSet=CharSet.Unicode)] public static extern nint GetModuleHandle(string? name);
+    [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int key);
+    [DllImport("user32.dll")] public static extern uint GetWindowThreadProcessId(nint hwnd, out uint process);
+    [StructLayout(LayoutKind.Sequential)] public struct CursorInfo { public int Size, Flags; public nint Cursor; public int X, Y; }
+    [DllImport("user32.dll")] public static extern bool GetCursorInfo(ref CursorInfo info);
     [DllImport("user32.dll")] public static extern uint GetDpiForWindow(nint hwnd);
     [DllImport("user32.dll", SetLastError=true)] public static extern bool SetWindowPos(nint hwnd,nint after,int x,int y,int cx,int cy,uint flags);
     [DllImport("user32.dll", EntryPoint="GetWindowLongPtrW", SetLastError=true)] private static extern nint GetWindowLongPtr64(nint hwnd,int idx);    [DllImport("user32.dll", EntryPoint="GetWindowLongW", SetLastError=true)] private static extern int GetWindowLong32(nint hwnd,int idx);

@@ -78,6 +78,10 @@ public static class Capture
         return new ScreenCapture(bitmap, bounds, screen.DeviceName);
     }
 
+    /// <summary>A copy of an image made in memory, analysed like a test image.</summary>
+    public static ScreenCapture FromImage(Bitmap image) =>
+        new(new Bitmap(image), new Rectangle(0, 0, image.Width, image.Height), @"[TEST IMAGE]");
+
     /// <summary>A test image has no real monitor; it is analysed as a synthetic full-res display.</summary>
     public static ScreenCapture FromFile(string file)
     {

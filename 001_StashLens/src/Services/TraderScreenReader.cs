@@ -1,7 +1,9 @@
+using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
 using StashLens.Recognition;
 using Tesseract;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
 
 namespace StashLens.Services;
 
