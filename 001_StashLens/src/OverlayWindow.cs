@@ -56,12 +56,7 @@ internal sealed class OverlayWindow : Window
 
     void Draw(AmmoHit hit)
     {
-        var color = hit.Muted ? Colors.Gray : hit.Decision switch
-        {
-            AmmoDecision.Keep => Colors.LimeGreen,
-            AmmoDecision.Sell => Colors.Tomato,
-            _ => Colors.Orange
-        };
+        var color = ScreenshotPreviewWindow.HitColor(hit);
         var outline = new System.Windows.Shapes.Rectangle
         {
             Width = Math.Max(1, hit.Bounds.Width - 4), Height = Math.Max(1, hit.Bounds.Height - 4),

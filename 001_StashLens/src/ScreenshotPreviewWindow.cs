@@ -72,13 +72,7 @@ public sealed class ScreenshotPreviewWindow : Window
         // only KEEP and SELL hits are drawn.
         foreach (var hit in summary.Hits.Where(h => marketDescription is not null || h.Decision is AmmoDecision.Keep or AmmoDecision.Sell))
         {
-            // Muted takes precedence over the decision colour.
-            var color = hit.Muted ? Colors.Gray : (hit.Decision switch
-            {
-                AmmoDecision.Keep => Colors.LimeGreen,
-                AmmoDecision.Sell => Colors.Tomato,
-                _ => Colors.Orange
-            });
+            var color = HitColor(hit);
             var outline = new System.Windows.Shapes.Rectangle
             {
                 Width = hit.Bounds.Width - 4, Height = hit.Bounds.Height - 4,
@@ -142,4 +136,12 @@ public sealed class ScreenshotPreviewWindow : Window
         root.Children.Add(new Viewbox { Child = canvas, Stretch = Stretch.Uniform, Margin = new Thickness(10) });
         Content = root;
     }
+
+    // Muted takes precedence over the decision colour.
+    internal static Color HitColor(AmmoHit hit) => hit.Muted ? Colors.Gray : (hit.Decision switch
+    {
+        AmmoDecision.Keep => Colors.LimeGreen,
+        AmmoDecision.Sell => Colors.Tomato,
+        _ => Colors.Orange
+    });
 }
