@@ -1,4 +1,3 @@
-using System.Net;
 using StashLens.Recognition;
 
 namespace StashLens.Tests;
@@ -7,6 +6,7 @@ public sealed class AmmoMetadataTests
 {
     const string RoundId = "56dff3afd2720bba668b4567";
     const string PackId = "5737292724597765e5728562";
+    const string OtherRoundId = "56dff3afd2720bba668b4568";
 
     static string Items => """
         {"data":{"items":{
@@ -17,16 +17,28 @@ public sealed class AmmoMetadataTests
             "types":["ammoBox"],"containsItems":[{"item":"ROUND","count":30}]}}}}
         """.Replace("ROUND", RoundId).Replace("PACK", PackId);
 
+    /// <summary>A second round under the same code and calibre with another penetration.</summary>
+    static string ConflictingItems => """
+        {"data":{"items":{
+          "ROUND":{"id":"ROUND","name":"ROUND Name","shortName":"ROUND ShortName","types":["ammo"],
+            "properties":{"propertiesType":"ItemPropertiesAmmo","caliber":"Caliber545x39","penetrationPower":40}},
+          "OTHER":{"id":"OTHER","name":"ROUND Name","shortName":"ROUND ShortName","types":["ammo"],
+            "properties":{"propertiesType":"ItemPropertiesAmmo","caliber":"Caliber545x39","penetrationPower":45}}}}}
+        """.Replace("ROUND", RoundId).Replace("OTHER", OtherRoundId);
+
     static string Names => """
         {"data":{"ROUND Name":"5.45x39mm BS gs","ROUND ShortName":"BS",
           "PACK Name":"5.45x39mm BS gs ammo pack (30 pcs)","PACK ShortName":"BS"}}
         """.Replace("ROUND", RoundId).Replace("PACK", PackId);
 
+    static HttpClient Serve(string items) => new(new ServeHandler(request =>
+        ServeHandler.Ok(request.RequestUri!.AbsoluteUri == ItemCatalog.ItemsUrl ? items : Names)));
+
     [Fact]
     public async Task RefreshParsesRoundsAndPacksCachesThemAndFallsBackToTheCache()
     {
         var cache = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "ammo.json");
-        using var online = new HttpClient(new StubHandler(request => request.RequestUri!.AbsoluteUri == ItemCatalog.ItemsUrl ? Items : Names));
+        using var online = Serve(Items);
         var fresh = await new AmmoMetadataService(online).GetCurrentAsync(cache, CancellationToken.None);
         var round = Assert.Single(fresh.Items);
         Assert.Equal(("BS", "5.45x39", 40, false), (round.Code, round.Calibre, round.Penetration, fresh.FromCache));
@@ -36,15 +48,15 @@ public sealed class AmmoMetadataTests
         Assert.True(saved.FromCache);
         Assert.Equal(fresh.VisualItems, saved.VisualItems);
 
-        using var offline = new HttpClient(new StubHandler(_ => throw new HttpRequestException("offline")));
+        using var offline = new HttpClient(new ServeHandler(_ => throw new HttpRequestException("offline")));
         var fallback = await new AmmoMetadataService(offline).GetCurrentAsync(cache, CancellationToken.None, refresh: true);
         Assert.Equal(saved.Items, fallback.Items);
         Assert.Contains(fallback.Diagnostics, d => d.Contains("refresh unavailable"));
-    }
 
-    sealed class StubHandler(Func<HttpRequestMessage, string> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(answer(request)) });
+        // A download the catalogue would refuse is reported and leaves the saved snapshot in place.
+        using var conflicting = Serve(ConflictingItems);
+        var refused = await new AmmoMetadataService(conflicting).GetCurrentAsync(cache, CancellationToken.None, refresh: true);
+        Assert.Contains(refused.Diagnostics, d => d.Contains("Conflicting"));
+        Assert.Equal(saved.Items, AmmoMetadataService.LoadCache(cache).Items);
     }
 }

@@ -32,9 +32,10 @@ public sealed class AppUpdateTests
         new(version, AppUpdates.WebsitePackageUrl(version), Convert.ToHexString(SHA256.HashData(package)).ToLowerInvariant(), package.Length);
 
     /// <summary>Answers the website feed with <paramref name="feed"/> and the package URL with <paramref name="package"/>.</summary>
-    static HttpClient Website(AppRelease feed, byte[] package) => new(new Handler(request =>
-        request.RequestUri!.AbsoluteUri == AppUpdates.WebsiteFeedUrl ? new StringContent(JsonSerializer.Serialize(feed))
-        : request.RequestUri.AbsoluteUri == feed.Url ? new ByteArrayContent(package) : null));
+    static HttpClient Website(AppRelease feed, byte[] package) => new(new ServeHandler(request =>
+        request.RequestUri!.AbsoluteUri == AppUpdates.WebsiteFeedUrl ? ServeHandler.Ok(JsonSerializer.Serialize(feed))
+        : request.RequestUri.AbsoluteUri == feed.Url ? new(HttpStatusCode.OK) { Content = new ByteArrayContent(package) }
+        : new(HttpStatusCode.NotFound)));
 
     static string DataFolder() => Path.Combine(Path.GetTempPath(), "stashlens-update-" + Guid.NewGuid().ToString("N"));
 
@@ -131,13 +132,5 @@ public sealed class AppUpdateTests
         Assert.Contains("changed", (await Assert.ThrowsAsync<InvalidDataException>(() => AppUpdates.PreflightAsync(data, installed, CancellationToken.None))).Message);
         Assert.False(AppUpdates.TryRunActive(data, Current));
         Assert.Throws<InvalidDataException>(() => AppUpdates.Executable(data, installed with { Directory = "../" + installed.Directory }));
-    }
-
-    sealed class Handler(Func<HttpRequestMessage, HttpContent?> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(answer(request) is { } content
-                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = content, RequestMessage = request }
-                : new HttpResponseMessage(HttpStatusCode.NotFound) { RequestMessage = request });
     }
 }

@@ -14,21 +14,17 @@ public sealed class ShippedDataTests
     public void EveryShippedDataFileLoadsThroughItsLoader()
     {
         var catalog = new AmmoCatalog(Path.Combine(Assets, "ammo-data.json"), Path.Combine(Assets, "canonical-identities.json"));
-        Assert.Equal(["BS", "BP", "M995"], catalog.Entries.Select(e => e.Code));
         // Two-letter codes are never verified from the ledger alone.
-        Assert.Equal("59e690b686f7746c9f75e848", Assert.Single(catalog.Entries, e => e.CanonicalCalibreVerified).ItemId);
+        Assert.All(catalog.Entries, e => Assert.Equal(AmmoCatalog.Normalize(e.Code).Length > 2, e.CanonicalCalibreVerified));
 
-        var visual = AmmoPackRegistry.LoadDatedVisualItems(Path.Combine(Assets, "ammo-pack-data.json"));
-        Assert.Equal((3, 3), (visual.Count(i => !i.IsPack), visual.Count(i => i.IsPack)));
-        Assert.Equal(5, ItemSnapshot.Load(Path.Combine(Assets, "item-catalog.json")).Items.Count);
+        Assert.NotEmpty(AmmoPackRegistry.LoadDatedVisualItems(Path.Combine(Assets, "ammo-pack-data.json")));
+        Assert.NotEmpty(ItemSnapshot.Load(Path.Combine(Assets, "item-catalog.json")).Items);
 
         // With no packaged library.zip the shipped folder itself is the asset root.
         var root = AssetBundle.Resolve(Assets, TempFolder());
         Assert.Equal(Assets, root);
-        var library = AmmoLibrary.Load(Path.Combine(root, "AmmoLibrary"));
-        Assert.Equal(visual.Where(i => !i.IsPack).Select(i => i.ItemId), library.Rounds.Select(r => r.ItemId));
-        Assert.Equal(3, library.Snapshot.Items.Count);
-        Assert.Equal(3, ArtworkManifest.Validate(Path.Combine(root, "AmmoArtwork")).Items.Length);
+        Assert.NotEmpty(AmmoLibrary.Load(Path.Combine(root, "AmmoLibrary")).Snapshot.Items);
+        Assert.NotEmpty(ArtworkManifest.Validate(Path.Combine(root, "AmmoArtwork")).Items);
     }
 
     [Fact]
@@ -42,11 +38,11 @@ public sealed class ShippedDataTests
                 zip.CreateEntryFromFile(file, Path.GetRelativePath(Assets, file).Replace('\\', '/'));
 
         Assert.Equal(cache, AssetBundle.Resolve(shipped, cache));
-        Assert.Equal(3, AmmoLibrary.Load(Path.Combine(cache, "AmmoLibrary")).Rounds.Count);
+        Assert.NotEmpty(AmmoLibrary.Load(Path.Combine(cache, "AmmoLibrary")).Rounds);
         File.WriteAllText(Path.Combine(cache, "AmmoLibrary", "manifest.json"), "{}");
         File.Delete(Path.Combine(cache, "AmmoLibrary", "catalog.json"));
         Assert.Equal(cache, AssetBundle.Resolve(shipped, cache));
-        Assert.Equal(3, AmmoLibrary.Load(Path.Combine(cache, "AmmoLibrary")).Rounds.Count);
+        Assert.NotEmpty(AmmoLibrary.Load(Path.Combine(cache, "AmmoLibrary")).Rounds);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using StashLens.Models;
 
 namespace StashLens.Recognition;
 
@@ -27,6 +28,8 @@ public sealed class AmmoMetadataService(HttpClient client)
             var items = await client.GetStringAsync(ItemCatalog.ItemsUrl, cancellation);
             var names = await client.GetStringAsync(ItemCatalog.NamesUrl, cancellation);
             var snapshot = Parse(items, names, DateTimeOffset.UtcNow);
+            // A snapshot the app's catalog would refuse must not replace the saved one.
+            AmmoCatalog.ValidateCurrentItems(snapshot.Items);
             Save(snapshot, cacheFile);
             return snapshot;
         }

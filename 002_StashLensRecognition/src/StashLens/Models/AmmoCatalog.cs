@@ -63,10 +63,7 @@ public sealed class AmmoCatalog
     {
         // Returns this same instance when there is nothing to merge.
         if (items.Count == 0) return this;
-        // Penetration must be 0 to 1000. Rows sharing a code and calibre must agree on
-        // penetration.
-        if (items.Any(i => !Regex.IsMatch(i.ItemId, "^[a-f0-9]{24}$") || string.IsNullOrWhiteSpace(i.Code) || string.IsNullOrWhiteSpace(i.Calibre) || string.IsNullOrWhiteSpace(i.FullName) || i.Penetration is < 0 or>1000) || items.GroupBy(i => (Normalize(i.Code), i.Calibre)).Any(g => g.Select(i => i.Penetration).Distinct().Count() > 1))
-            throw new InvalidDataException("Conflicting or invalid current ammunition registry");
+        ValidateCurrentItems(items);
         // Registry rows are grouped by normalized code and calibre. The flag named keep is set
         // only when the code is longer than two characters and maps to one calibre and one item
         // id. The item id is kept only if its group has exactly one.
@@ -76,6 +73,16 @@ public sealed class AmmoCatalog
         // entry whose code also has another calibre in the registry loses verification and is
         // flagged.
         return new AmmoCatalog(Entries.Where(e=>!keys.Contains((Normalize(e.Code),e.Calibre))).Select(e=>byName.TryGetValue(Normalize(e.Code),out var cur)&&cur.Any(i=>i.Calibre!=e.Calibre)?e with{CanonicalCalibreVerified=false,RequiresCalibreVerification=true}:e).Concat(current));
+    }
+
+    /// <summary>
+    /// Penetration must be 0 to 1000. Rows sharing a code and calibre must agree on
+    /// penetration.
+    /// </summary>
+    public static void ValidateCurrentItems(IReadOnlyList<VerifiedAmmoItem> items)
+    {
+        if (items.Any(i => !Regex.IsMatch(i.ItemId, "^[a-f0-9]{24}$") || string.IsNullOrWhiteSpace(i.Code) || string.IsNullOrWhiteSpace(i.Calibre) || string.IsNullOrWhiteSpace(i.FullName) || i.Penetration is < 0 or>1000) || items.GroupBy(i => (Normalize(i.Code), i.Calibre)).Any(g => g.Select(i => i.Penetration).Distinct().Count() > 1))
+            throw new InvalidDataException("Conflicting or invalid current ammunition registry");
     }
 
     public static string Normalize(string? s) => AmmoNames.NormalizeAlias(s);
