@@ -86,8 +86,6 @@ public partial class MainWindow : Window
         }
     }
 
-    // Layout has completed before loaded, so this sees the intended width and
-    // the same non-blocking fit as every later reflow.
     /// <summary>
     /// Width-only changes do not refit.
     /// </summary>

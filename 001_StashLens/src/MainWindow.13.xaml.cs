@@ -130,7 +130,7 @@ public partial class MainWindow : Window
             var inspectionProgress = new Progress<string>(text => ItemLookupState.Text = text);
             var reader = await ReaderAsync();
             var stopwatch = Stopwatch.StartNew();
-            var result = await Task.Run(() => reader.Read(capture, local, monitor, rotated, inspection, mode, _settings.CacheItemTemplates, inspectionProgress, detailed), cts.Token);
+            var result = await Task.Run(() => reader.Read(capture, local, monitor, rotated, inspection, mode, _settings.CacheItemTemplates, inspectionProgress, detailed, tooltipOnly), cts.Token);
             var recognitionMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
             // Task.Run's token only stops the read from starting, and Read gets no token, so a
             // cancel that arrives during recognition is caught here, before any feedback is shown.
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
                 // extended instead of redrawing it.
                 if (inspectionPoll && result.Match.Item?.Id == _lastDisplayedItem
                     && !feedbackStarted && (_itemCard?.IsVisible == true
-                        || (_settings.ItemOverlayMode == ItemOverlayModes.Panel && _itemPanel?.IsVisible == true)))
+                        || (_settings.ItemOverlayMode == 1 && _itemPanel?.IsVisible == true)))
                 {
                     _itemCard?.RefreshLifetime();
                 }

@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         {
             await _imageSetup; return;
         }
-        _imageSetup = SetupAsync();
+        _imageSetup = PrepareItemImagesAsync();
         await _imageSetup;
     }
 
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         ValueDataState.Text = details;
         // Startup does not preempt a visible lookup result or failure.
         if (ValueQuoteContent.Content is not PriceTextView view ||
-            view.ScanState == ScanState.Initial)
+            view.ScanState == PriceScanState.Idle)
         {
             ValueStateText.Text = summary;
         }

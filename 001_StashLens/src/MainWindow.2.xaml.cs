@@ -120,7 +120,7 @@ public partial class MainWindow : System.Windows.Window
                 ValueBandLegend.Text ==
                 PriceTextView.ValueLegend(expected),
                 "Item Values explains the saved colour thresholds");
-            // 70,000 is above the 65,000 top cutoff, so the quote falls in the Record band. A 1×1
+            // 70,000 is above the 65,000 top cutoff, so the quote falls in the VeryHigh band. A 1×1
             // size keeps any per-slot value at 70,000.
             var customQuote = _items!.Items.First() with
             {

@@ -445,7 +445,7 @@ public partial class MainWindow : Window
         });
 
     /// <summary>
-    /// Market bands reuse the inventory decisions and colours: Best is Keep, Limited is Review,
+    /// Market bands reuse the inventory decisions and colours: High is Keep, Middle is Unknown,
     /// anything else is Sell. The last argument marks offers that cannot be selected.
     /// </summary>
     private static List<AmmoHit> MarketHits(MarketScan scan) => scan.Offers.Select(o =>

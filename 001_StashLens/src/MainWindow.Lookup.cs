@@ -29,12 +29,6 @@ public partial class MainWindow
         => ScanItem(cursor, hoverPoll, inspectionRequest, automatic, tooltipOnly, request, clickFrame);
 
     /// <summary>
-    /// The image setup that PreparePriceImagesAsync starts and shares: loads the item images into
-    /// the reader.
-    /// </summary>
-    private Task SetupAsync() => PrepareItemImagesAsync();
-
-    /// <summary>
     /// Milliseconds since the app process started, so a saved lookup shows whether it ran while the
     /// app was still warming up.
     /// </summary>
@@ -78,12 +72,6 @@ public partial class MainWindow
     /// before the caller reads the UI.
     /// </summary>
     private void DoEvents() => Dispatcher.Invoke(() => { }, DispatcherPriority.Background);
-
-    /// <summary>
-    /// Replays the user-captured click frames; the tooltip and wishlist-badge checks run inside.
-    /// </summary>
-    private Task CheckUserItemFramesAsync(string directory, Action<bool, string> require)
-        => ReplayItemVisionFixturesAsync(directory, require);
 
     /// <summary>
     /// Runs the click-price checks, then checks that the item tools refuse the ammo shortcut and

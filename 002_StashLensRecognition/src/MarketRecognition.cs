@@ -194,7 +194,7 @@ public static class MarketRecognition
                 var confidentPurchases = offerRows.Where(s => s.text == "PURCHASE" && s.confident).Select(s => s.input)
                     .Where(s => !string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.Ordinal).Count();
                 // PURCHASE must be read confidently by two different inputs, and a single read
-                // leaves availability Unknown.
+                // leaves availability Unconfirmed.
                 availability = confidentPurchases >= 2
                     ? MarketAvailability.PurchaseVisible
                     : MarketAvailability.Unconfirmed;
@@ -236,8 +236,8 @@ public static class MarketRecognition
             foreach (var value in group)
             {
                 // Penetration values are deduplicated and sorted ascending, so equal values share
-                // a band. For example, 20, 30, 30, 45 give Worst, Middle, Middle, Best. A calibre
-                // with one distinct value gets Best because that test comes first.
+                // a band. For example, 20, 30, 30, 45 give Low, Middle, Middle, High. A calibre
+                // with one distinct value gets High because that test comes first.
                 int rank = Array.IndexOf(values, value.o.Item!.Penetration);
                 var band = rank == values.Length - 1 ? MarketBand.High : rank == 0 ? MarketBand.Low : MarketBand.Middle;
                 offers[value.i] = value.o with { Band = band, Best = rank == values.Length - 1 };

@@ -144,7 +144,7 @@ public sealed class AmmoScanner
             string.Join(" | ", result.Readings.Select(o => $"{o.Pass}:{o.Text}({o.Confidence:P0})")))
             .ToArray();
 
-        // Uncertain counts only plausible ammo left Incomplete, so empty cells and non-ammo never
+        // Uncertain counts only plausible ammo left Unknown, so empty cells and non-ammo never
         // inflate it.
         return new ScanSummary(hits, results.Count, results.Count(r => !r.Empty && r.PlausibleAmmo && r.Decision == AmmoDecision.Unknown),
             tiles, results.Count(r => r.Empty), samples, results, Keep: results.Count(r => r.Decision == AmmoDecision.Keep),

@@ -86,14 +86,15 @@ internal sealed class ItemVisionReader : IDisposable
     internal ItemVisionResult ReadItemCursor(ScreenCapture capture, Point cursor) => Read(capture.Image, capture.Bounds.Size, cursor, true, false, false, false, CancellationToken.None, tooltipOnly: true, diagnosticPixels: true);
 
     /// <summary>
-    /// The window's scan: cursor is capture-local. Mode 0 reads names and images, 1 names only,
-    /// 2 images only; cache keeps the loaded image templates in memory; detailed keeps the OCR
-    /// crops. It takes no token, so the caller checks cancellation afterwards.
+    /// The window's scan: cursor is capture-local. Mode 0 reads names and images, 1 (hover
+    /// tooltip only) names without images, 2 images only; cache keeps the loaded image templates
+    /// in memory; detailed keeps the OCR crops; tooltipOnly stops at the full-name tooltip. It
+    /// takes no token, so the caller checks cancellation afterwards.
     /// </summary>
-    internal ItemVisionResult Read(ScreenCapture capture, Point cursor, Rectangle monitor, bool rotated = true, bool inspection = false, int mode = 0, bool cache = true, IProgress<string>? progress = null, bool detailed = false)
+    internal ItemVisionResult Read(ScreenCapture capture, Point cursor, Rectangle monitor, bool rotated = true, bool inspection = false, int mode = 0, bool cache = true, IProgress<string>? progress = null, bool detailed = false, bool tooltipOnly = false)
     {
         if (_icons is { } state) state.Engine.Config.ProcessingConfig.UseCache = cache;
-        return Read(capture.Image, monitor.Size, cursor, mode != 2, mode != 1, inspection, rotated, CancellationToken.None, diagnosticPixels: detailed, progress: progress);
+        return Read(capture.Image, monitor.Size, cursor, mode != 2, mode != 1, inspection, rotated, CancellationToken.None, tooltipOnly: tooltipOnly, diagnosticPixels: detailed, progress: progress);
     }
     internal ItemVisionResult Read(Bitmap image, Size monitor, Point cursor, bool names, bool icons, bool inspectionOnly, bool rotatedIcons, CancellationToken token, bool allowInspectionFallback = true, bool tooltipOnly = false, bool diagnosticPixels = false, IProgress<string>? progress = null, bool allowVisibleTooltipFallback = false)
     {

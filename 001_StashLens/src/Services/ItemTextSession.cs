@@ -3,8 +3,6 @@ using StashLens.Recognition;
 using Tesseract;
 using Rectangle = System.Drawing.Rectangle;
 
-// In StashLens.Services, beside its callers: MarketScanner (namespace StashLens.Services) uses it
-// without importing StashLens.ItemVision.
 namespace StashLens.Services;
 
 /// <summary>
@@ -50,12 +48,7 @@ internal sealed class ItemTextSession : IDisposable
         return true;
     }
 
-    /// <summary>Keeps at most 512 results; the cache starts over when full.</summary>
-    internal void Store(string key, (ItemMatch, IReadOnlyList<MarketWord>) result)
-    {
-        if (_results.Count >= 512) _results.Clear();
-        _results[key] = result;
-    }
+    internal void Store(string key, (ItemMatch, IReadOnlyList<MarketWord>) result) => _results[key] = result;
 
     /// <summary>The English engine for this trained-data folder, created on first use.</summary>
     internal TesseractEngine Engine(string directory)
