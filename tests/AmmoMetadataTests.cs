@@ -6,7 +6,6 @@ public sealed class AmmoMetadataTests
 {
     const string RoundId = "56dff3afd2720bba668b4567";
     const string PackId = "5737292724597765e5728562";
-    const string OtherRoundId = "56dff3afd2720bba668b4568";
 
     static string Items => """
         {"data":{"items":{
@@ -17,14 +16,12 @@ public sealed class AmmoMetadataTests
             "types":["ammoBox"],"containsItems":[{"item":"ROUND","count":30}]}}}}
         """.Replace("ROUND", RoundId).Replace("PACK", PackId);
 
-    /// <summary>A second round under the same code and calibre with another penetration.</summary>
-    static string ConflictingItems => """
-        {"data":{"items":{
-          "ROUND":{"id":"ROUND","name":"ROUND Name","shortName":"ROUND ShortName","types":["ammo"],
-            "properties":{"propertiesType":"ItemPropertiesAmmo","caliber":"Caliber545x39","penetrationPower":40}},
-          "OTHER":{"id":"OTHER","name":"ROUND Name","shortName":"ROUND ShortName","types":["ammo"],
-            "properties":{"propertiesType":"ItemPropertiesAmmo","caliber":"Caliber545x39","penetrationPower":45}}}}}
-        """.Replace("ROUND", RoundId).Replace("OTHER", OtherRoundId);
+    /// <summary>The pack turned into a second round under the same code and calibre with another penetration.</summary>
+    static string ConflictingItems => Items.Replace($$"""
+        "types":["ammoBox"],"containsItems":[{"item":"{{RoundId}}","count":30}]
+        """, """
+        "types":["ammo"],"properties":{"propertiesType":"ItemPropertiesAmmo","caliber":"Caliber545x39","penetrationPower":45}
+        """);
 
     static string Names => """
         {"data":{"ROUND Name":"5.45x39mm BS gs","ROUND ShortName":"BS",
