@@ -83,9 +83,10 @@ public sealed class InventoryScanTests
         // A confident native title of a round above the cutoff vetoes the SELL; a dictionary match does not.
         Assert.Equal(AmmoDecision.Unknown, Apply("PRS", 40, readings: new OcrReading("M995", .95f, "mask-80")).Decision);
         Assert.Equal(AmmoDecision.Sell, Apply("PRS", 40, readings: new OcrReading("M995", .95f, "glyph-dictionary")).Decision);
-        // Disputed penetration: no threshold SELL, but an explicit blacklist stands with the penetration withheld.
+        // Disputed penetration: no threshold SELL, but an explicit preference decides with the penetration withheld.
         Assert.Equal(AmmoDecision.Unknown, Apply("BP", 50).Decision);
         Assert.Equal((AmmoDecision.Sell, null), (Apply("BP", 50, AmmoPreferenceMode.Blacklist).Decision, Apply("BP", 50, AmmoPreferenceMode.Blacklist).Penetration));
+        Assert.Equal(AmmoDecision.Keep, Apply("BP", 50, AmmoPreferenceMode.Whitelist).Decision);
         Assert.Equal((AmmoDecision.Unknown, null), (Apply("M995", 40).Decision, Apply("M995", 40).Code));
     }
 

@@ -67,6 +67,8 @@ public sealed class ItemValueTests
         Assert.Contains("Another distinct", one.Reason);
         Assert.Null(ItemTitleRecovery.Match([Word("Physical bltcoin", "a"), Word("Physical bltcoin", "a")], Items, true).Item);
         Assert.Null(ItemTitleRecovery.Match([Word("AI-3 medkit", "a"), Word("AI-3 medkit", "b")], Items, true).Item);
+        // A title missing its first letter is truncated, not a near match.
+        Assert.Null(ItemTitleRecovery.Match([Word("EDX Skin Transilluminator", "a"), Word("EDX Skin Transilluminator", "b")], Items, true).Item);
         // A short label needs the item's icon to confirm it.
         Assert.Null(ItemTitleRecovery.Match([Word("Salewa", "a"), Word("Salewa", "b")], Items, false).Item);
     }

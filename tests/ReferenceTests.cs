@@ -7,9 +7,10 @@ namespace StashLens.Tests;
 public sealed class ReferenceTests
 {
     const string Id = "56dff026d2720bb8668b4567";
-    static readonly VerifiedAmmoItem Round = new(Id, "BS", "5.45x39", 40, "5.45x39mm BS gs",
-        $"https://assets.tarkov.dev/{Id}-grid-image.png", 1, 1,
-        $"https://assets.tarkov.dev/{Id}-icon.webp", $"https://assets.tarkov.dev/{Id}-base-image.webp");
+    static readonly VerifiedAmmoItem Round = Ammo(Id);
+    static VerifiedAmmoItem Ammo(string id) => new(id, "BS", "5.45x39", 40, "5.45x39mm BS gs",
+        $"https://assets.tarkov.dev/{id}-grid-image.png", 1, 1,
+        $"https://assets.tarkov.dev/{id}-icon.webp", $"https://assets.tarkov.dev/{id}-base-image.webp");
     static readonly byte[] Grid = Encode(SKEncodedImageFormat.Png, 64, false), Body = Encode(SKEncodedImageFormat.Webp, 64, true);
 
     // A coloured bullet body on a dark ground; the ground is transparent for the alpha images.
@@ -81,6 +82,9 @@ public sealed class ReferenceTests
         var refreshedBodies = await badBody.BuildAsync([Round], cache.Body, CancellationToken.None, refresh: true);
         Assert.Equal((1, 1), (refreshedBodies.Failed, refreshedBodies.References.Count));
         Assert.Single(MaskedReferenceBootstrap.LoadCache(cache.Body, [Round]));
+        // A download that times out is one failure; the build still completes.
+        var timedOut = await Bootstraps(new ServeHandler(_ => throw new TaskCanceledException())).Grid.BuildAsync([Round], cache.Grid, CancellationToken.None, refresh: true);
+        Assert.Equal((1, 1), (timedOut.Failed, timedOut.References.Count));
 
         Assert.Empty(ReferenceBootstrap.LoadCache(cache.Grid, [Round with { Code = "BT" }]));
         Assert.Empty(MaskedReferenceBootstrap.LoadCache(cache.Body, [Round with { Calibre = "7.62x39" }]));
@@ -97,5 +101,16 @@ public sealed class ReferenceTests
 
         var masked = await body.BuildAsync([Round], cache.Body, CancellationToken.None);
         Assert.Contains("-icon.webp", Assert.Single(masked.References).Source);
+    }
+
+    [Fact]
+    public async Task ACacheFullOfNoLongerTrustedItemsMakesRoomForNewOnes()
+    {
+        var body = Bootstraps(Serve(Grid, Body)).Body;
+        var cache = Caches();
+        await body.BuildAsync(Enumerable.Range(1, 1024).Select(i => Ammo(i.ToString("x24"))), cache.Body, CancellationToken.None);
+        var built = await body.BuildAsync([Round], cache.Body, CancellationToken.None);
+        Assert.Equal(1, built.Downloaded);
+        Assert.Single(MaskedReferenceBootstrap.LoadCache(cache.Body, [Round]));
     }
 }

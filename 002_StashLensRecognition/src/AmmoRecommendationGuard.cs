@@ -35,12 +35,13 @@ public static class AmmoRecommendationGuard
                     && other.Penetration >= threshold && !NonBallisticItems.IsExcluded(other))))
             return Unknown("Native title conflicts with a high-penetration round; no SELL recommendation");
         AmmoPreferenceMode mode = AmmoPreferenceRules.Resolve(entry.Code, entry.Calibre, preferences);
-        // With disputed penetration, a preference or a non-SELL result keeps its decision, with
-        // penetration cleared. Only an unpreferenced SELL becomes Unknown.
+        // With disputed penetration, a preference decides and a non-SELL result keeps its
+        // decision, with penetration cleared. Only an unpreferenced SELL becomes Unknown.
         if (entry.PenetrationDisputed)
         {
             if (mode != default || result.Decision != AmmoDecision.Sell)
-                return result with { Penetration = null, Reason = result.Reason +
+                return result with { Decision = mode == AmmoPreferenceMode.Whitelist ? AmmoDecision.Keep
+                    : mode == AmmoPreferenceMode.Blacklist ? AmmoDecision.Sell : result.Decision, Penetration = null, Reason = result.Reason +
                     (mode == AmmoPreferenceMode.Blacklist ? "; explicit ammo preference: SELL" : "") };
             return Unknown("Penetration is unverified; no threshold-based SELL recommendation");
         }

@@ -273,8 +273,7 @@ public sealed class HybridRecognizer
             {
                 cancellation.ThrowIfCancellationRequested();
                 var label = PixelImage.PrepareLabel(tile, mask, 2);
-                if (label.Width <= 1) continue;
-                AddRead(label, $"mask-{mask}-retry");
+                if (label.Width <= 1 || !AddRead(label, $"mask-{mask}-retry")) continue;
                 readings.Add(ReadCandidate(label, $"mask-{mask}-retry"));
             }
             result = Fuse(

@@ -30,7 +30,7 @@ public static class ItemTitleRecovery
             var ranked = exact
                 .Where(c => Regex.Replace(c.Text,"[^0-9]","") == Regex.Replace(normalized, "[^0-9]", ""))
                 .Where(c => c.Text == normalized || (!normalized.StartsWith(c.Text) &&
-                    !c.Text.StartsWith(normalized) && !normalized.EndsWith(c.Text)))
+                    !c.Text.StartsWith(normalized) && !normalized.EndsWith(c.Text) && !c.Text.EndsWith(normalized)))
                 .Select(c => new { c.Item, c.Text, Score = Similarity(normalized, c.Text) })
                 .OrderByDescending(c => c.Score).Take(2).ToArray();
             if (ranked.Length == 0 || ranked[0].Score < (full ? .90 : .85)) continue;

@@ -31,7 +31,7 @@ public sealed record MarketOffer(
 {
     /// <summary>
     /// Order matters: a missing item drops the pen prefix, Locked outranks every other state, any
-    /// availability but PurchaseVisible asks for a check, an Unknown band outranks Best, Best
+    /// availability but PurchaseVisible asks for a check, a Check band outranks Best, Best
     /// outranks the band, and any other band reads LOWER PEN.
     /// </summary>
     public string Caption =>

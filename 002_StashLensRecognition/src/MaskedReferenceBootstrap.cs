@@ -119,6 +119,7 @@ public sealed class MaskedReferenceBootstrap
         }
         // Throwing before SaveAsync leaves the cache file on disk untouched.
         if (imported == 0) throw new InvalidDataException("No valid exact-ID bullet images were imported; existing references were preserved.");
+        if (records.Count > MaximumItems) foreach (var id in records.Keys.Where(id => !trusted.ContainsKey(id)).ToArray()) records.Remove(id);
         if (records.Count > MaximumItems) throw new InvalidDataException("Masked reference cache exceeds the item limit.");
         cancellation.ThrowIfCancellationRequested();
         await SaveAsync(cachePath, records.Values.OrderBy(r => r.Item.ItemId, StringComparer.Ordinal).ToArray(), cancellation);
@@ -131,7 +132,7 @@ public sealed class MaskedReferenceBootstrap
     /// <summary>
     /// Refreshes the cache from the asset host. Records matching current metadata and under seven
     /// days old are reused unless refresh is set. Records for items no longer trusted stay in the
-    /// file but are not returned.
+    /// file but are not returned, unless keeping them would pass the cache's item limit.
     /// </summary>
     public async Task<MaskedReferenceBootstrapResult> BuildAsync(IEnumerable<VerifiedAmmoItem> trustedItems, string cachePath, CancellationToken cancellation, bool refresh = false)
     {
@@ -177,6 +178,7 @@ public sealed class MaskedReferenceBootstrap
         cancellation.ThrowIfCancellationRequested();
         // Ordinal ordering keeps the saved file stable between runs.
         var saved = records.Values.OrderBy(record => record.Item.ItemId, StringComparer.Ordinal).ToArray();
+        if (saved.Length > MaximumItems) saved = [.. saved.Where(record => trusted.ContainsKey(record.Item.ItemId))];
         if (saved.Length > MaximumItems) throw new InvalidDataException("Masked reference cache exceeds the item limit");
         await SaveAsync(cachePath, saved, cancellation);
         return new MaskedReferenceBootstrapResult(saved.Where(record => trusted.TryGetValue(record.Item.ItemId, out var item) && SameIdentity(record, item)).Select(record => record.Reference).ToArray(),

@@ -82,7 +82,7 @@ namespace StashLens.Recognition
                         records[item.ItemId] = fresh;
                         if (changed) Interlocked.Increment(ref downloaded); else Interlocked.Increment(ref reused);
                     }
-                    catch (Exception exception) when (exception is not OperationCanceledException)
+                    catch (Exception exception) when (exception is not OperationCanceledException || !token.IsCancellationRequested)
                     {
                         Interlocked.Increment(ref failed);
                         diagnostics.Enqueue(item.Code + ": " + exception.Message);
@@ -99,8 +99,9 @@ namespace StashLens.Recognition
             // Ordinal ordering by ItemId keeps the written file the same for the same set of
             // entries.
             var saved = records.Values.OrderBy(record => record.Item.ItemId, StringComparer.Ordinal).ToArray();
-            // Records still holds entries read from disk whose items are no longer trusted.
-            // Together with the trusted items this can pass the limit, and then nothing is saved.
+            // Records still holds entries read from disk whose items are no longer trusted. When
+            // together with the trusted items they pass the limit, those stale entries are dropped.
+            if (saved.Length > MaximumItems) saved = [.. saved.Where(record => trusted.ContainsKey(record.Item.ItemId))];
             if (saved.Length > MaximumItems) throw new InvalidDataException("Verified reference cache exceeds the item limit");
             await SaveAsync(cachePath, saved, cancellation);
             return new ReferenceBootstrapResult(

@@ -194,7 +194,7 @@ public sealed class SparseInventoryDetector
                     {
                         int extent = interiorEdges[right] - interiorEdges[left];
                         // interiorEdges ascends, so no later right edge can fit.
-                        if (extent > pitch * 2.13) break;
+                        if (extent > pitch * 2 + Math.Max(6, pitch * .12)) break;
                         // At pitch 50, a single span is 45..55 and a double span is 94..106.
                         bool singleSpan = Math.Abs(extent - pitch) <= Math.Max(5, pitch * .10);
                         bool doubleSpan = Math.Abs(extent - pitch * 2) <= Math.Max(6, pitch * .12);

@@ -240,7 +240,7 @@ public static class TraderScreenSync
                 g.Select(c => c.Word).Where(w => IsNative(w) && w.Confidence >= 0.75))).ToArray();
             var twoNative = durations.Where(g => g.Any(c => c.Word.Scope == "page" && c.Word.Confidence >= 0.75)
                 && HasOverlappingReadings(g.Where(c => c.Word.Scope.StartsWith("trader-clock", StringComparison.Ordinal))
-                    .Select(c => c.Word).Where(TrustedReading))).ToArray();
+                    .Select(c => c.Word).Where(w => IsNative(w) && TrustedReading(w)))).ToArray();
             var symbolAgreement = durations.Where(g =>
                 HasOverlappingReadings(g.Select(c => c.Word).Where(w => IsNative(w) && w.Confidence >= 0.5))
                 && g.Any(c => IsNative(c.Word) && c.Word.Confidence >= 0.7)).ToArray();
