@@ -144,8 +144,6 @@ public partial class MainWindow
         }
         try
         {
-            _settings.ItemLookupHotkey=hotkey;
-            _settings.ItemInspectionMode=ItemInspectionBox.IsChecked==true;
             // NaN and infinity fail IsFinite; the accepted range is 0.5 to 30 seconds inclusive.
             if(!double.TryParse(ItemDurationBox.Text,out var seconds)||!double.IsFinite(seconds)||
                seconds is<0.5 or>30)
@@ -153,6 +151,8 @@ public partial class MainWindow
                 ItemLookupState.Text="Choose a display duration from 0.5 to 30 seconds.";
                 return;
             }
+            _settings.ItemLookupHotkey=hotkey;
+            _settings.ItemInspectionMode=ItemInspectionBox.IsChecked==true;
             _settings.AutoInspectionScan=AutoInspectBox.IsChecked==true;
             _settings.ScanRotatedItemIcons=RotatedIconsBox.IsChecked==true;
             _settings.CacheItemTemplates=CacheTemplatesBox.IsChecked==true;

@@ -283,6 +283,7 @@ public partial class MainWindow : System.Windows.Window
         // A ComboBoxItem must be selected. "F10" is used only when its content converts to null.
         string hotkey = ((ComboBoxItem)HotkeyBox.SelectedItem).Content.ToString() ?? "F10";
         bool hotkeyChanged = hotkey != _settings.Hotkey;
+        var previous = _settings.Snapshot();
 
         _settings.Hotkey = hotkey;
         _settings.MinimumPenetration = threshold;
@@ -292,7 +293,17 @@ public partial class MainWindow : System.Windows.Window
         _settings.ShowArmorRatings = ShowArmorRatingsBox.IsChecked == true;
         // Zero-based index to one-based class, so index 0 gives class 1.
         _settings.TargetArmorClass = ArmorClassBox.SelectedIndex + 1;
-        _settings.Save();
+        // A failed save restores the previous values, as the other save paths do.
+        try { _settings.Save(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            (_settings.Hotkey, _settings.MinimumPenetration, _settings.CellSize, _settings.ShowSellHighlights,
+                _settings.ShowPrices, _settings.ShowArmorRatings, _settings.TargetArmorClass) =
+                (previous.Hotkey, previous.MinimumPenetration, previous.CellSize, previous.ShowSellHighlights,
+                previous.ShowPrices, previous.ShowArmorRatings, previous.TargetArmorClass);
+            System.Windows.MessageBox.Show(this, ex.Message, "Could not save settings");
+            return false;
+        }
         RefreshHotkeyHelp();
         if (hotkeyChanged && _handle != IntPtr.Zero) TryRegisterHotkey();
         return true;

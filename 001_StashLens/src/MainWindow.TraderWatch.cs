@@ -84,7 +84,7 @@ public partial class MainWindow
                     var snapshot = new { capturedAt = lastFrame.CapturedAt,
                         timers = lastRead.Timers, words = lastRead.Words, states = lastRead.States,
                         detail = lastRead.Crops,
-                        merge = new { passCount = 3, passes = passes.Select(p => new { capturedAt = p.CapturedAt, states = p.States }), merged.States, merged.Timers } };
+                        merge = new { passCount = passes.Count, passes = passes.Select(p => new { capturedAt = p.CapturedAt, states = p.States }), merged.States, merged.Timers } };
                     try
                     {
                         // The frame image is saved only with detailed diagnostics. The JSON

@@ -87,11 +87,11 @@ public sealed class MarketScanner
                         printerColumn!.TakeWhile(char.IsAsciiLetter).Count())
                     : null;
                 (string, double, string) read;
-                // For such a code, a page word is reused only if everything after the letter
-                // prefix is digits.
+                // For such a code, a page word is reused only if it is as long as the letter prefix
+                // and everything after that prefix is digits.
                 if (pageValue is not null &&
-                    (!alphanumericPrinterBatch || pageValue.Text[printerColumn!.TakeWhile(char.IsAsciiLetter).Count()..]
-                        .All(char.IsAsciiDigit)))
+                    (!alphanumericPrinterBatch || pageValue.Text.Length >= printerColumn!.TakeWhile(char.IsAsciiLetter).Count()
+                        && pageValue.Text[printerColumn.TakeWhile(char.IsAsciiLetter).Count()..].All(char.IsAsciiDigit)))
                 {
                     read = (pageValue.Text, pageValue.Confidence, pageValue.InputIdentity);
                     pieces.Add(new(role, read.Item1, read.Item2, read.Item3, pageValue.Bounds));
