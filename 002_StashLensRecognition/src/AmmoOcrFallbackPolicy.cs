@@ -26,11 +26,11 @@ public static class AmmoOcrFallbackPolicy
         {
             // A confident known name is never replaced, whatever the retry says.
             if (known.Contains(original)) return false;
-            var ordinal = Regex.Replace(original, "[^0-9]", "");
-            var remainder = Regex.Replace(candidate, "[^0-9]", "");
+            var originalDigits = Regex.Replace(original, "[^0-9]", "");
+            var candidateDigits = Regex.Replace(candidate, "[^0-9]", "");
             // Never vary the digits of a confident ammo reading
             // (AKM 39 B/U must not become AKM 32 B/U).
-            if (ordinal.Length > 0 && ordinal != remainder) return false;
+            if (originalDigits.Length > 0 && originalDigits != candidateDigits) return false;
             // A confident longer reading must not be shortened to its own prefix.
             if (original.StartsWith(candidate, StringComparison.Ordinal) &&
                 original.Length > candidate.Length) return false;

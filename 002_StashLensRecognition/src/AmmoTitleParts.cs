@@ -15,15 +15,15 @@ public static class AmmoTitleParts
     {
         var match = Regex.Match(code, "^([A-Za-z]+)[ .-]?([0-9]+)$");
         if (!match.Success) return null;
-        int serial = match.Groups[1].Length;
-        int serialDigits = match.Groups[2].Length;
+        int letterCount = match.Groups[1].Length;
+        int digitCount = match.Groups[2].Length;
         // The band height scales with the tile: a 62-pixel tile gives 10 rows, and small tiles
         // never go below 5.
-        int text = Math.Max(5, (int)Math.Round(tile.Height * 10.0 / 62));
+        int bandHeight = Math.Max(5, (int)Math.Round(tile.Height * 10.0 / 62));
         // The text band starts at the first row with some ink; rows that are inked almost
         // across the full width belong to the plate, not the lettering.
         int top = -1;
-        for (int y = 1; y < Math.Min(tile.Height - text, tile.Height / 4); y++)
+        for (int y = 1; y < Math.Min(tile.Height - bandHeight, tile.Height / 4); y++)
         {
             int bright = Enumerable.Range(1, tile.Width - 1)
                 .Count(x => Ink(tile, x, y));
@@ -36,25 +36,25 @@ public static class AmmoTitleParts
         // is still closed and kept.
         for (int x = 1; x <= tile.Width; x++)
         {
-            bool on = x < tile.Width && Enumerable.Range(top, text).Any(y => Ink(tile, x, y));
+            bool on = x < tile.Width && Enumerable.Range(top, bandHeight).Any(y => Ink(tile, x, y));
             if (on && start < 0) start = x;
             if (!on && start >= 0)
             {
-                int[] rows = Enumerable.Range(top, text)
+                int[] rows = Enumerable.Range(top, bandHeight)
                     .Where(y => Enumerable.Range(start, x - start).Any(xx => Ink(tile, xx, y)))
                     .ToArray();
                 // Drops specks whose ink spans too few rows; with a 10-row band the span must be
                 // at least 4.
-                if (rows.Length > 0 && rows[^1] - rows[0] >= Math.Max(3, text * 4 / 10))
+                if (rows.Length > 0 && rows[^1] - rows[0] >= Math.Max(3, bandHeight * 4 / 10))
                     columns.Add((start, x));
                 start = -1;
             }
         }
         // Each glyph must form its own inked column, so touching or split glyphs change the count
         // and give null instead of misplaced boxes.
-        if (columns.Count != serial + serialDigits) return null;
-        return (new Rectangle(columns[0].Start, top, columns[serial - 1].End - columns[0].Start, text),
-            new Rectangle(columns[serial].Start, top, columns[^1].End - columns[serial].Start, text));
+        if (columns.Count != letterCount + digitCount) return null;
+        return (new Rectangle(columns[0].Start, top, columns[letterCount - 1].End - columns[0].Start, bandHeight),
+            new Rectangle(columns[letterCount].Start, top, columns[^1].End - columns[letterCount].Start, bandHeight));
     }
 
     public static PixelImage Prepare(PixelImage tile, Rectangle bounds, int scale)
