@@ -21,12 +21,12 @@ public sealed class AmmoLibrary
     {
         string manifestPath=Path.Combine(directory,"manifest.json");
         if(!File.Exists(manifestPath)||new FileInfo(manifestPath).Length>2097152)throw new InvalidDataException("Ammunition library manifest is missing or oversized");
-        var m=JsonSerializer.Deserialize<LibraryManifest>(File.ReadAllBytes(manifestPath),HybridRecognizer.JsonOptions)??throw new InvalidDataException("Invalid ammunition library manifest");
+        var manifest=JsonSerializer.Deserialize<LibraryManifest>(File.ReadAllBytes(manifestPath),HybridRecognizer.JsonOptions)??throw new InvalidDataException("Invalid ammunition library manifest");
         // Limits are a 2 MiB manifest, 1..5000 files, 256 MiB in total and a capture time at most
         // 5 minutes ahead of now. Negative sizes count as 0 here but are rejected per file below.
-        if(m.Schema!=1||m.Files==null||m.Files.Length<1||m.Files.Length>5000||m.CapturedAt>DateTimeOffset.UtcNow.AddMinutes(5)||m.Files.Sum(f=>Math.Max(0L,f.Bytes))>268435456)throw new InvalidDataException("Unsupported ammunition library size or version");
+        if(manifest.Schema!=1||manifest.Files==null||manifest.Files.Length<1||manifest.Files.Length>5000||manifest.CapturedAt>DateTimeOffset.UtcNow.AddMinutes(5)||manifest.Files.Sum(f=>Math.Max(0L,f.Bytes))>268435456)throw new InvalidDataException("Unsupported ammunition library size or version");
         var files=new HashSet<string>(StringComparer.Ordinal);
-        foreach(var f in m.Files)
+        foreach(var f in manifest.Files)
         {
             if(!files.Add(f.Path)||f.Bytes<0||f.Bytes>64*1024*1024||f.Sha256.Length!=64)throw new InvalidDataException("Invalid or duplicate ammunition library file");
             string path=SafePath(directory,f.Path);
@@ -40,7 +40,7 @@ public sealed class AmmoLibrary
         var snapshot=AmmoMetadataService.LoadCache(Path.Combine(directory,"snapshot.json"));
         // The manifest, catalog and snapshot must share one capture instant. There must be exactly
         // one round per snapshot item, with unique ids.
-        if(doc.Schema!=1||doc.Mode!="PvP"||doc.CapturedAt!=m.CapturedAt||snapshot.RetrievedAt!=doc.CapturedAt||doc.Rounds==null||doc.Rounds.Length!=snapshot.Items.Count||snapshot.Items.Count==0||doc.Rounds.Select(r=>r.ItemId).Distinct(StringComparer.Ordinal).Count()!=doc.Rounds.Length)throw new InvalidDataException("Ammunition library identity scope is inconsistent");
+        if(doc.Schema!=1||doc.Mode!="PvP"||doc.CapturedAt!=manifest.CapturedAt||snapshot.RetrievedAt!=doc.CapturedAt||doc.Rounds==null||doc.Rounds.Length!=snapshot.Items.Count||snapshot.Items.Count==0||doc.Rounds.Select(r=>r.ItemId).Distinct(StringComparer.Ordinal).Count()!=doc.Rounds.Length)throw new InvalidDataException("Ammunition library identity scope is inconsistent");
         foreach(var row in doc.Rounds)
         {
             var item=snapshot.Items.SingleOrDefault(i=>i.ItemId==row.ItemId);
@@ -95,7 +95,7 @@ public sealed class AmmoLibrary
         {
             // The class value may be a JSON string or a number. If any single match lacks it or
             // falls outside 0..6, there is no rating at all.
-            if(round.Eft==null||!round.Eft.Row.TryGetProperty("class"+armorClass,out var e)||!int.TryParse(e.ValueKind==JsonValueKind.String?e.GetString():e.GetRawText(),out int rating)||rating<0||rating>6)return null;
+            if(round.Eft==null||!round.Eft.Row.TryGetProperty("class"+armorClass,out var classValue)||!int.TryParse(classValue.ValueKind==JsonValueKind.String?classValue.GetString():classValue.GetRawText(),out int rating)||rating<0||rating>6)return null;
             values.Add(rating);
         }
         // The matching rounds must all agree. Conflicting grades give no badge rather than a
@@ -126,8 +126,8 @@ public sealed class AmmoLibrary
         if(string.IsNullOrWhiteSpace(relative)||relative.Contains(':')||Path.IsPathRooted(relative)||relative.Split('/','\\').Any(p=>p is "." or ".."or""))throw new InvalidDataException("Invalid library path");
         // The separator is appended so that a sibling such as "lib2" cannot pass as being under
         // "lib".
-        string full=Path.GetFullPath(Path.Combine(root,relative)),r=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar)+Path.DirectorySeparatorChar;
-        return full.StartsWith(r,StringComparison.OrdinalIgnoreCase)?full:throw new InvalidDataException("Library path escapes its root");
+        string full=Path.GetFullPath(Path.Combine(root,relative)),rootPrefix=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar)+Path.DirectorySeparatorChar;
+        return full.StartsWith(rootPrefix,StringComparison.OrdinalIgnoreCase)?full:throw new InvalidDataException("Library path escapes its root");
     }
     private sealed record LibraryManifest(int Schema,DateTimeOffset CapturedAt,ManifestFile[] Files);
     private sealed record ManifestFile(string Path,long Bytes,string Sha256);
