@@ -211,9 +211,9 @@ public sealed class AmmoPrices
         ValidateEnvelope(itemsDocument.RootElement);
         ValidateEnvelope(englishDocument.RootElement);
         // Unlike GraphQL, here "items" is an object keyed by item ID, not an array.
-        if (!itemsDocument.RootElement.TryGetProperty("data", out JsonElement global)
-            || global.ValueKind != JsonValueKind.Object
-            || !global.TryGetProperty("items", out JsonElement items)
+        if (!itemsDocument.RootElement.TryGetProperty("data", out JsonElement itemsData)
+            || itemsData.ValueKind != JsonValueKind.Object
+            || !itemsData.TryGetProperty("items", out JsonElement items)
             || items.ValueKind != JsonValueKind.Object
             || !englishDocument.RootElement.TryGetProperty("data", out JsonElement englishData)
             || englishData.ValueKind != JsonValueKind.Object)
@@ -253,9 +253,9 @@ public sealed class AmmoPrices
                 || !StringProperty(properties, "propertiesType", out string? schema)
                 || schema != "ItemPropertiesAmmo"
                 || !StringProperty(properties, "caliber", out string? raw)
-                || !StringProperty(property.Value, "shortName", out string? english)
-                || english != id + " ShortName"
-                || !names.TryGetValue(english, out string? name)
+                || !StringProperty(property.Value, "shortName", out string? shortNameKey)
+                || shortNameKey != id + " ShortName"
+                || !names.TryGetValue(shortNameKey, out string? name)
                 || AmmoCatalog.Normalize(name).Length == 0 || name.Length > 128
                 || name.EndsWith(" ShortName", StringComparison.Ordinal)
                 || !property.Value.TryGetProperty("avg24hPrice", out JsonElement priceElement)
