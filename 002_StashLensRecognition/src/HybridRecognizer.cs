@@ -175,13 +175,11 @@ public sealed class HybridRecognizer
         var nativeInputs = new HashSet<string>(StringComparer.Ordinal);
         bool AddRead(PixelImage label, string pass)
         {
-            var input = InputIdentity(label, pass);
-            return nativeInputs.Add(input);
+            return nativeInputs.Add(InputIdentity(label, pass));
         }
         OcrReading ReadCandidate(PixelImage label, string pass)
         {
-            var reading = reader.Read(label, pass, cancellation);
-            return reading with
+            return reader.Read(label, pass, cancellation) with
             {
                 InputIdentity = InputIdentity(label, pass)
             };
@@ -237,12 +235,12 @@ public sealed class HybridRecognizer
         var lowTextEvidence = noNativeText && IconFeatures(tile).Select(Math.Abs).Average() < .025;
         // The glyph margin is 0 with no glyph matches and 1 with a single match. Otherwise it is
         // the gap between the top two scores.
-        var secondGlyphMargin = glyphMatches.Length == 0
+        var glyphMargin = glyphMatches.Length == 0
             ? 0
             : glyphMatches.Length == 1 ? 1 : glyphMatches[0].Score - glyphMatches[1].Score;
         var result = Fuse(
             bounds, readings, IconFeatures(tile), threshold, minimumOcrConfidence,
-            lowTextEvidence, presentation, preferences, secondGlyphMargin);
+            lowTextEvidence, presentation, preferences, glyphMargin);
         if (result.Decision == AmmoDecision.Unknown && !lowTextEvidence
             && result.PlausibleAmmo)
         {
@@ -262,10 +260,10 @@ public sealed class HybridRecognizer
             }
             result = Fuse(
                 bounds, readings, IconFeatures(tile), threshold, minimumOcrConfidence,
-                lowTextEvidence, presentation, preferences, secondGlyphMargin);
+                lowTextEvidence, presentation, preferences, glyphMargin);
         }
         if (NeedsExactTitleRetry(result, readings, threshold, minimumOcrConfidence,
-                presentation, preferences, secondGlyphMargin))
+                presentation, preferences, glyphMargin))
         {
             // Retry only soft desaturation above the prior high-contrast
             // masks — never blind saturation or arbitrary search.
@@ -278,16 +276,15 @@ public sealed class HybridRecognizer
             }
             result = Fuse(
                 bounds, readings, IconFeatures(tile), threshold, minimumOcrConfidence,
-                lowTextEvidence, presentation, preferences, secondGlyphMargin);
+                lowTextEvidence, presentation, preferences, glyphMargin);
         }
         if (result.Decision == AmmoDecision.Unknown)
         {
             var title = SourceBackedTitleRetry(
                 tile, readings, threshold, minimumOcrConfidence, presentation,
                 preferences, cancellation);
-            if (title is { } exact)
+            if (title is { } retry)
             {
-                var retry = exact;
                 foreach (var scale in new[] { (Scale: 4, Mask: 30), (Scale: 8, Mask: 50) })
                 {
                     cancellation.ThrowIfCancellationRequested();
@@ -323,7 +320,7 @@ public sealed class HybridRecognizer
                 }
                 result = Fuse(
                     bounds, readings, IconFeatures(tile), threshold, minimumOcrConfidence,
-                    lowTextEvidence, presentation, preferences, secondGlyphMargin);
+                    lowTextEvidence, presentation, preferences, glyphMargin);
             }
         }
         // These titles are gathered before the soft-title retry, so that retry's own reads cannot
@@ -362,7 +359,7 @@ public sealed class HybridRecognizer
                 }
                 result = Fuse(
                     bounds, readings, IconFeatures(tile), threshold, minimumOcrConfidence,
-                    lowTextEvidence, presentation, preferences, secondGlyphMargin);
+                    lowTextEvidence, presentation, preferences, glyphMargin);
             }
         }
         if (result.Decision == AmmoDecision.Unknown
@@ -388,18 +385,18 @@ public sealed class HybridRecognizer
                 var bodyDigits = new List<OcrReading>();
                 // Once two exact readings from distinct inputs exist, further component passes add
                 // nothing.
-                foreach (var top in new[] { 3, 4, 6, 8 })
+                foreach (var scale in new[] { 3, 4, 6, 8 })
                 {
                     if (ExactNativeCount(
                             readings, AmmoCatalog.Normalize(best.Code),
                             minimumOcrConfidence, distinctInputs: true) >= 2)
                         break;
                     var letters = ReadCandidate(
-                        AmmoTitleParts.Prepare(tile, bodyParts.Value.Letters, top),
-                        $"component-letters-{top}-line");
+                        AmmoTitleParts.Prepare(tile, bodyParts.Value.Letters, scale),
+                        $"component-letters-{scale}-line");
                     var digits = ReadCandidate(
-                        AmmoTitleParts.Prepare(tile, bodyParts.Value.Digits, top),
-                        $"component-digits-{top}-line");
+                        AmmoTitleParts.Prepare(tile, bodyParts.Value.Digits, scale),
+                        $"component-digits-{scale}-line");
                     if (letters.Text.Length == best.Code.Count(char.IsAsciiLetter)
                         && digits.Text.Length == best.Code.Count(char.IsAsciiDigit)
                         && letters.Text.All(char.IsAsciiLetter)
@@ -430,7 +427,7 @@ public sealed class HybridRecognizer
                             Parts: [letters, digits]));
                 result = Fuse(
                     bounds, readings, IconFeatures(tile), threshold, minimumOcrConfidence,
-                    lowTextEvidence, presentation, preferences, secondGlyphMargin);
+                    lowTextEvidence, presentation, preferences, glyphMargin);
             }
         }
         // Packets are always reset to UNKNOWN here. They can then commit only through
@@ -456,7 +453,7 @@ public sealed class HybridRecognizer
         if (clippedCaption is not null) return clippedCaption;
         var maskedBodyResult = TryMaskedIdentity(
             tile, bounds, readings, result, threshold, minimumOcrConfidence,
-            presentation, preferences, secondGlyphMargin, cancellation,
+            presentation, preferences, glyphMargin, cancellation,
             fontReading, out var bodyEvidence);
         if (maskedBodyResult is not null) return maskedBodyResult;
         var lightingInvariant = TryLightingInvariantKeeper(
@@ -471,7 +468,7 @@ public sealed class HybridRecognizer
                 image, bounds, readings, IconFeatures(tile), result, threshold,
                 minimumOcrConfidence, presentation, cancellation,
                 preferences, glyphMatches.FirstOrDefault()?.Code, glyphMatches.FirstOrDefault()?.Score ?? 0,
-                secondGlyphMargin)
+                glyphMargin)
             with
             {
                 BodyEvidence = bodyEvidence
@@ -708,12 +705,12 @@ public sealed class HybridRecognizer
             // When the font path is not taken, exactPair guarantees at least two native readings,
             // so Max has input. Note that it takes the highest native confidence over all
             // readings.
-            var trigger = Math.Min(score, fontExact
+            var confidence = Math.Min(score, fontExact
                 ? fontReading!.Score
                 : readings.Where(IsNativeReading).Max(r => r.Confidence));
             return new SlotResult(
                 bounds, AmmoDecision.Keep, entry.Code, entry.Calibre,
-                entry.Penetration, trigger, false,
+                entry.Penetration, confidence, false,
                 "Corroborated specific title + calibre ammunition appearance; missing own sprite permits KEEP only",
                 readings, nominal.Candidates, true, null);
         }
@@ -1030,19 +1027,19 @@ public sealed class HybridRecognizer
         var allVerified = _trustedItems.Where(i => !i.IsPack).ToArray();
         // With no trusted loose items there is no scope to check, so every reference passes.
         if (allVerified.Length == 0) return true;
-        var same = allVerified.Where(i =>
+        var sameCode = allVerified.Where(i =>
                 AmmoCatalog.Normalize(i.Code) == code)
             .ToArray();
         // A code that has trusted loose items, none of them under this code, fails verification.
-        if (same.Length == 0) return false;
+        if (sameCode.Length == 0) return false;
         // Explicit equalities belong to the confirmed ammunition CLASS: a
         // reference confirmed on any one identity clears every listed id.
         // The strict every-id rule remains the fallback for references
         // without such a declared equality.
         if (reference.CalibreAlternativeIds is { Length: > 0 })
-            return same.All(item => reference.CalibreAlternativeIds.Contains(
+            return sameCode.All(item => reference.CalibreAlternativeIds.Contains(
                 item.ItemId, StringComparer.Ordinal));
-        return same.All(item => _references.Any(r => r.CalibreVerified
+        return sameCode.All(item => _references.Any(r => r.CalibreVerified
             && r.ItemId == item.ItemId && r.Calibre == item.Calibre
             && AmmoCatalog.Normalize(r.Code) == code));
     }
