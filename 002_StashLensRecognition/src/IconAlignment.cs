@@ -14,8 +14,8 @@ public static class IconAlignment
     {
         cancellation.ThrowIfCancellationRequested();
 
-        var knownScore = Score(nominalFeatures);
-        var best = new IconAlignmentMatch(nominalBounds, nominalFeatures, knownScore, knownScore);
+        var nominalScore = Score(nominalFeatures);
+        var best = new IconAlignmentMatch(nominalBounds, nominalFeatures, nominalScore, nominalScore);
 
         // Each edge moves by -1, 0 or +1 on its own: 81 combinations, 80 besides the nominal crop.
         for (var shiftLeft = -1; shiftLeft <= 1; shiftLeft++)
@@ -36,7 +36,7 @@ public static class IconAlignment
                         var score = Score(features);
                         // Strict comparison keeps the earliest crop on ties, so the nominal crop
                         // wins unless beaten.
-                        if (score > best.Score) best = new(candidateBounds, features, score, knownScore);
+                        if (score > best.Score) best = new(candidateBounds, features, score, nominalScore);
                         // Stop once a match is effectively perfect.
                         if (best.Score >= .999999999999) return best;
                     }

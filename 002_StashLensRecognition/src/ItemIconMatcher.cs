@@ -123,17 +123,17 @@ public sealed class ItemIconLibrary(IReadOnlyList<ItemIconTemplate> templates)
             // cursor before the origin. Left 101, pitch 64, cursor X 300 gives 100 + 3*64 = 292.
             var baseTop = c.Top - 1 + (int)Math.Floor((cursor.Y - (c.Top - 1)) / (double)pitch) * pitch;
             if (!seen.Add((baseLeft, baseTop))) continue;
-            foreach (var template in shapes)
+            foreach (var footprint in shapes)
             {
-                for (var wr = 0; wr < template.Key.Width; wr++)
-                for (var hr = 0; hr < template.Key.Height; hr++)
+                for (var wr = 0; wr < footprint.Key.Width; wr++)
+                for (var hr = 0; hr < footprint.Key.Height; hr++)
                 {
                     token.ThrowIfCancellationRequested();
                     // Every placement of the footprint covering the cursor's slot is tried; the +1
                     // spans the closing border.
-                    var r = new Rectangle(baseLeft - wr * pitch, baseTop - hr * pitch, template.Key.Width * pitch + 1, template.Key.Height * pitch + 1);
+                    var r = new Rectangle(baseLeft - wr * pitch, baseTop - hr * pitch, footprint.Key.Width * pitch + 1, footprint.Key.Height * pitch + 1);
                     if (r.Left < 0 || r.Top < 0 || r.Right > image.Width || r.Bottom > image.Height || !r.Contains(cursor)) continue;
-                    foreach (var entry in template)
+                    foreach (var entry in footprint)
                     {
                         var s = Score(entry.Template, image, r, entry.Rotated);
                         if (!candidates.TryGetValue(entry.Template.Id, out var previous) || s > previous.Score) candidates[entry.Template.Id] = (s, r);

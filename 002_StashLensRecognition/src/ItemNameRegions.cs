@@ -17,27 +17,27 @@ public static class ItemNameRegions
     {
         var rects = new List<Rectangle>();
         var seen = new HashSet<(int X, int Y)>();
-        foreach (MarketWord early in words.Where(w => w.Text.Length >= 3 && w.Bounds.Width >= 10 &&
+        foreach (MarketWord word in words.Where(w => w.Text.Length >= 3 && w.Bounds.Width >= 10 &&
             w.Bounds.Height is >= 7 and <= 55).OrderBy(w => w.Bounds.Top))
         {
             token.ThrowIfCancellationRequested();
             // Words starting in the same 12 by 8 pixel cell as an earlier word are skipped, so a
             // line read twice is searched only once.
-            if (!seen.Add((early.Bounds.Left / 12, early.Bounds.Top / 8))) continue;
+            if (!seen.Add((word.Bounds.Left / 12, word.Bounds.Top / 8))) continue;
             double best = 0;
             Rectangle icon = default;
             // Icon sizes follow the text height. A 20 px word gives a glyph height of 21, so
             // squares of 16 to 26 px are tried.
-            int glyphHeight = Math.Clamp((int)Math.Round(early.Bounds.Height * 1.05), 9, 40);
+            int glyphHeight = Math.Clamp((int)Math.Round(word.Bounds.Height * 1.05), 9, 40);
             foreach (int iconSize in Enumerable.Range(Math.Max(8, glyphHeight - 5), 11))
             {
-                for (int y = Math.Max(0, early.Bounds.Top - 8);
-                     y <= Math.Min(image.Height - iconSize, early.Bounds.Top + 5); y++)
+                for (int y = Math.Max(0, word.Bounds.Top - 8);
+                     y <= Math.Min(image.Height - iconSize, word.Bounds.Top + 5); y++)
                 {
                     // The icon may sit up to 14 px left of its own width before the word, or
                     // overlap the word's start by 4 px.
-                    for (int x = Math.Max(0, early.Bounds.Left - iconSize - 14);
-                         x <= Math.Min(image.Width - iconSize, early.Bounds.Left + 4); x++)
+                    for (int x = Math.Max(0, word.Bounds.Left - iconSize - 14);
+                         x <= Math.Min(image.Width - iconSize, word.Bounds.Left + 4); x++)
                     {
                         double score = Correlation(image, marker, new Rectangle(x, y, iconSize, iconSize));
                         if (score > best) { best = score; icon = new Rectangle(x, y, iconSize, iconSize); }
@@ -48,20 +48,20 @@ public static class ItemNameRegions
             // The name region ends at the first dark-red pixel on the icon's centre row.
             int textLeft = icon.Right + 2, top = Math.Max(0, icon.Top - 2);
             // This is the region's height, clipped so the rectangle stays inside the image.
-            int bottom = Math.Min(image.Height - top, icon.Height + 5);
-            int right = Math.Min(image.Width, textLeft + 1200), y2 = icon.Top + icon.Height / 2;
+            int height = Math.Min(image.Height - top, icon.Height + 5);
+            int right = Math.Min(image.Width, textLeft + 1200), middleY = icon.Top + icon.Height / 2;
             // Scanning starts 40 px in, so a red pixel cannot cut the region below 37 px. The
             // width check below still catches regions clipped by the image edge.
             for (int x = textLeft + 40; x < right; x++)
             {
                 // Pixels are packed as three bytes each, in rows of Width pixels.
-                int i = (y2 * image.Width + x) * 3;
+                int i = (middleY * image.Width + x) * 3;
                 byte r = image.Rgb[i];
                 if (r is >= 45 and <= 150 && image.Rgb[i + 1] < 45 && image.Rgb[i + 2] < 45 &&
                     image.Rgb[i] > image.Rgb[i + 1] * 1.8) { right = x - 3; break; }
             }
             if (right - textLeft < 30) continue;
-            var bounds = new Rectangle(textLeft, top, right - textLeft, bottom);
+            var bounds = new Rectangle(textLeft, top, right - textLeft, height);
             // Different words on one line can find the same icon. A region within 12 px
             // horizontally and 8 px vertically of a kept one is dropped.
             if (rects.Any(r => Math.Abs(r.Left - bounds.Left) < 12 && Math.Abs(r.Top - bounds.Top) < 8)) continue;

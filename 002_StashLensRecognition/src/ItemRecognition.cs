@@ -99,15 +99,15 @@ public static class ItemRecognition
                         if (end != row.Length - 1 &&
                             row[end + 1].Bounds.Left - row[end].Bounds.Right <= Math.Max(22, b.Height * 2.5)) continue;
                         if (row.Skip(start).Take(end - start + 1).All(w => w.Confidence >= .85) &&
-                            names.TryGetValue(key, out var path))
+                            names.TryGetValue(key, out var entry))
                         {
                             if (key.Length < 3 && !row.Skip(start).Take(end - start + 1)
                                 .All(w => w.Scope is "item-title" or "item-grid-title")) continue;
                             // Inspection mode accepts only full names. Common interface labels are
                             // excluded even when they exist in the catalogue.
-                            if ((!inspection || path.Full) && !new[] { "AMMO", "TASKS", "OVERALL", "SEARCH",
+                            if ((!inspection || entry.Full) && !new[] { "AMMO", "TASKS", "OVERALL", "SEARCH",
                                     "SKILLS", "BACK", "TOTAL", "FLEA" }.Contains(key))
-                                candidates.Add((path.Item, path.Full, b, group.Key));
+                                candidates.Add((entry.Item, entry.Full, b, group.Key));
                         }
                     }
                 }

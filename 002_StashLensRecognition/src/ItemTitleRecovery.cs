@@ -43,16 +43,16 @@ public static class ItemTitleRecovery
                 if (icons is null || image is null || itemBounds.IsEmpty) continue;
                 var template = icons.Templates.FirstOrDefault(t => t.Id == ranked[0].Item.Id);
                 if (template is null) continue;
-                var icon = 0.0;
+                var iconScore = 0.0;
                 // Tries 16 offsets from -2 to +1 on a box grown by 2 pixels and skips positions
                 // outside the image.
                 for (var dx = -2; dx <= 1; dx++) for (var dy = -2; dy <= 1; dy++)
                 {
                     var candidate = new Rectangle(itemBounds.X+dx, itemBounds.Y+dy, itemBounds.Width+2, itemBounds.Height+2);
                     if (candidate.Left>=0 && candidate.Top>=0 && candidate.Right<=image.Width && candidate.Bottom<=image.Height)
-                        icon = Math.Max(icon, ItemIconLibrary.Score(template, image, candidate, false));
+                        iconScore = Math.Max(iconScore, ItemIconLibrary.Score(template, image, candidate, false));
                 }
-                if (icon < .90) continue;
+                if (iconScore < .90) continue;
             }
             hits.Add((ranked[0].Item, reading));
         }

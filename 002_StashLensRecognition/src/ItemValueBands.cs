@@ -36,18 +36,18 @@ public static class ItemValueBands
         ItemQuote item,
         ItemValueThresholds? thresholds = null)
     {
-        var classifier = thresholds?.IsValid == true ? thresholds : ItemValueThresholds.Default;
+        var limits = thresholds?.IsValid == true ? thresholds : ItemValueThresholds.Default;
         var price = DisplayedPrice(item);
         // A high total wins regardless of size. A null price fails this comparison.
-        if (price >= classifier.PurpleTotal) return ItemValueBand.VeryHigh;
+        if (price >= limits.PurpleTotal) return ItemValueBand.VeryHigh;
 
         var perSlot = PricePerSlot(item);
         if (perSlot is null) return ItemValueBand.Unavailable;
         var value = perSlot.Value;
         // With the default red limit of 0, Neutral needs a negative price.
-        return value >= classifier.GreenPerSlot ? ItemValueBand.High :
-            value >= classifier.OrangePerSlot ? ItemValueBand.Medium :
-            value >= classifier.RedPerSlot ? ItemValueBand.Low :
+        return value >= limits.GreenPerSlot ? ItemValueBand.High :
+            value >= limits.OrangePerSlot ? ItemValueBand.Medium :
+            value >= limits.RedPerSlot ? ItemValueBand.Low :
             ItemValueBand.Neutral;
     }
 }
