@@ -146,9 +146,9 @@ public sealed record MarketTitleParts(Rectangle Band, Rectangle Calibre, IReadOn
         // When every verified code of the calibre is free of digits, the reader
         // is restricted to letters.
         var calibre = MarketRecognition.Normalize(calibreText);
-        VerifiedAmmoItem[] codes = items.Where(i => !i.IsPack
+        VerifiedAmmoItem[] calibreItems = items.Where(i => !i.IsPack
             && MarketRecognition.Normalize(i.FullName.Split(' ')[0]) == calibre).ToArray();
-        return codes.Length > 0 && codes.All(
+        return calibreItems.Length > 0 && calibreItems.All(
             i => !i.FullName[(i.FullName.IndexOf(' ') + 1)..].Any(char.IsAsciiDigit))
             ? "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz" : null;
     }

@@ -43,7 +43,7 @@ public static class MarketRecognition
 
     private static List<List<Title>> Titles(IEnumerable<MarketWord> words, IReadOnlyList<VerifiedAmmoItem> items, Size size, double minimumConfidence)
     {
-        var groups = items.SelectMany(i => Names(i).Select(n => (name: n, item: i)))
+        var itemsByName = items.SelectMany(i => Names(i).Select(n => (name: n, item: i)))
             .GroupBy(x => x.name).ToDictionary(g => g.Key, g => g.Select(x => x.item).DistinctBy(i => i.ItemId).ToArray());
         var prefixes = items.Select(i => Normalize(i.FullName.Split(' ')[0])).ToHashSet(StringComparer.Ordinal);
         var bodies = items.Select(i => Normalize(string.Join(" ", i.FullName.Split(' ').Skip(1)))).Where(s => s.Length > 0)
@@ -63,10 +63,10 @@ public static class MarketRecognition
             if (start < 0) start = Array.FindIndex(line, w => LooksLikeCalibre(w.Text));
             // Leading words are trimmed only when the whole line is not already a known name. A
             // start of -1 or 0 keeps the full line.
-            MarketWord[] segment = start > 0 && !groups.ContainsKey(Normalize(string.Join(" ", line.Select(w => w.Text)))) ? line[start..] : line;
+            MarketWord[] segment = start > 0 && !itemsByName.ContainsKey(Normalize(string.Join(" ", line.Select(w => w.Text)))) ? line[start..] : line;
             string text = string.Join(" ", segment.Select(w => w.Text));
             string normalized = Normalize(text);
-            groups.TryGetValue(normalized, out var candidates);
+            itemsByName.TryGetValue(normalized, out var candidates);
             // Lines whose every match is non-ballistic are dropped instead of kept as unmatched
             // titles.
             if (candidates is { Length: > 0 } && candidates.All(i => !Ballistic(i))) continue;
@@ -233,14 +233,14 @@ public static class MarketRecognition
                      x.o.Availability == MarketAvailability.PurchaseVisible).GroupBy(x => x.o.Item!.Calibre, StringComparer.Ordinal))
         {
             var values = group.Select(x => x.o.Item!.Penetration).Distinct().Order().ToArray();
-            foreach (var value in group)
+            foreach (var entry in group)
             {
                 // Penetration values are deduplicated and sorted ascending, so equal values share
                 // a band. For example, 20, 30, 30, 45 give Low, Middle, Middle, High. A calibre
                 // with one distinct value gets High because that test comes first.
-                int rank = Array.IndexOf(values, value.o.Item!.Penetration);
+                int rank = Array.IndexOf(values, entry.o.Item!.Penetration);
                 var band = rank == values.Length - 1 ? MarketBand.High : rank == 0 ? MarketBand.Low : MarketBand.Middle;
-                offers[value.i] = value.o with { Band = band, Best = rank == values.Length - 1 };
+                offers[entry.i] = entry.o with { Band = band, Best = rank == values.Length - 1 };
             }
         }
         return offers;
@@ -258,12 +258,12 @@ public static class MarketRecognition
     private static IEnumerable<MarketWord[]> Lines(IEnumerable<MarketWord> words, Size size)
     {
         // Grouping by input and scope keeps reads from different passes out of the same line.
-        foreach (var band in words.Where(w => w.Bounds is { Width: > 0, Height: > 0 } && w.Bounds.Left >= 0 &&
+        foreach (var group in words.Where(w => w.Bounds is { Width: > 0, Height: > 0 } && w.Bounds.Left >= 0 &&
                  w.Bounds.Top >= 0 && w.Bounds.Right <= size.Width && w.Bounds.Bottom <= size.Height &&
                  !string.IsNullOrWhiteSpace(w.Text)).GroupBy(w => (w.InputIdentity, w.Scope)))
         {
             var rows = new List<List<MarketWord>>();
-            foreach (var word in band.OrderBy(w => w.Bounds.Top + w.Bounds.Height / 2.0))
+            foreach (var word in group.OrderBy(w => w.Bounds.Top + w.Bounds.Height / 2.0))
             {
                 // A word joins the first row whose mean centre lies within half the larger of the
                 // word's height and the row's mean height.
