@@ -88,11 +88,11 @@ public sealed class MaskedIconMatcher
         {
             // Drops the one-pixel border: source (x + 1, y + 1) maps to target (x, y), turning 64
             // by 64 into 62 by 62.
-            int source4 = ((y + 1) * SourceDimension + x + 1) * 4;
+            int sourceIndex = ((y + 1) * SourceDimension + x + 1) * 4;
             int target = y * TileDimension + x;
-            for (int channel = 0; channel < 3; channel++) rgb[target * 3 + channel] = image.Rgba[source4 + channel];
+            for (int channel = 0; channel < 3; channel++) rgb[target * 3 + channel] = image.Rgba[sourceIndex + channel];
             // Only near-full alpha counts as body, so anti-aliased edges are excluded.
-            mask[target] = image.Rgba[source4 + 3] >= 250 ? (byte)1 : (byte)0;
+            mask[target] = image.Rgba[sourceIndex + 3] >= 250 ? (byte)1 : (byte)0;
         }
         var reference = new MaskedIconReference(item.ItemId, item.Code, item.Calibre, source, rgb, mask, ReferenceVersion);
         if (!IsValid(reference)) throw new InvalidDataException("Masked source has insufficient body evidence.");
@@ -150,11 +150,11 @@ public sealed class MaskedIconMatcher
         {
             cancellation.ThrowIfCancellationRequested();
             double best = 0, bestColour = 0;
-            foreach (var candidate in candidates) for (int dx = -MaximumTranslation; dx <= MaximumTranslation; dx++)
-            for (int dy = -MaximumTranslation; dy <= MaximumTranslation; dy++)
+            foreach (var candidate in candidates) for (int dy = -MaximumTranslation; dy <= MaximumTranslation; dy++)
+            for (int dx = -MaximumTranslation; dx <= MaximumTranslation; dx++)
             {
                 cancellation.ThrowIfCancellationRequested();
-                double s = Correlation(reference, candidate, dy, dx, out double c);
+                double s = Correlation(reference, candidate, dx, dy, out double c);
                 // Score and colour are maximised independently and may come from different shifts
                 // or candidates.
                 best = Math.Max(best, s);

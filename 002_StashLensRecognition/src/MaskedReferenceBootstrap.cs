@@ -256,11 +256,11 @@ public sealed class MaskedReferenceBootstrap
         ArgumentNullException.ThrowIfNull(items);
         // Takes at most one item past the limit, so an unbounded sequence is never fully
         // enumerated. 1025 items is enough to detect overflow.
-        var array = items.Take(MaximumItems + 1).ToArray();
-        if (array.Length > MaximumItems) throw new InvalidDataException("Too many ammunition metadata items");
+        var bounded = items.Take(MaximumItems + 1).ToArray();
+        if (bounded.Length > MaximumItems) throw new InvalidDataException("Too many ammunition metadata items");
         var result = new Dictionary<string, VerifiedAmmoItem>(StringComparer.Ordinal);
         // Identical (id,url,slots) replicas are duplicate data, not alternative identities.
-        foreach (var group in array.Where(item => item is not null).GroupBy(item => item!.ItemId))
+        foreach (var group in bounded.Where(item => item is not null).GroupBy(item => item!.ItemId))
         {
             // Replicas equal under the item's equality collapse to one. Differing replicas reject
             // the whole id.
