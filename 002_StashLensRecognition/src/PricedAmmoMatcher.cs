@@ -66,9 +66,9 @@ internal sealed class PricedAmmoMatcher
     /// <summary>
     /// Without a readable price only a near-exact body match over every calibre of its code decides.
     /// </summary>
-    public SlotResult Recognize(TraderPriceLabel tooltip, Rectangle bounds, IReadOnlyList<AmmoEntry> entries, int threshold,
+    public SlotResult Recognize(TraderPriceLabel label, Rectangle bounds, IReadOnlyList<AmmoEntry> entries, int threshold,
         CancellationToken cancellation)
-        => Identify(tooltip.Tile, _items, MaskedIconMatcher.NearExactMinimumScore, MaskedIconMatcher.NearExactMinimumMargin, cancellation) is { } match
+        => Identify(label.Tile, _items, MaskedIconMatcher.NearExactMinimumScore, MaskedIconMatcher.NearExactMinimumMargin, cancellation) is { } match
             ? Decide(bounds, match.Item, match.Match, entries, threshold, null, "Trader price label + near-exact masked body")
             : Unknown(bounds, "Trader price: no near-exact verified image");
 

@@ -50,24 +50,24 @@ internal sealed partial class TraderPriceDigits
     }
 
     /// <summary>Reads the amount and quantity lines of a detected trader price label.</summary>
-    public TraderStackPrice? Read(TraderPriceLabel price, ILabelReader? retry = null, CancellationToken token = default)
+    public TraderStackPrice? Read(TraderPriceLabel label, ILabelReader? retry = null, CancellationToken token = default)
     {
-        var image = price.Tile;
+        var image = label.Tile;
         // Find stores the offset three pixels up and left of the currency sign, so adding 3 gives
         // the sign's top-left. The 11x15 crop matches the Rouble stencil size.
-        var start = price.BodyOffset.X + 3;
-        var top = price.BodyOffset.Y + 3;
-        var component = image.Crop(new Rectangle(start, top, 11, 15));
+        var start = label.BodyOffset.X + 3;
+        var top = label.BodyOffset.Y + 3;
+        var sign = image.Crop(new Rectangle(start, top, 11, 15));
         // The brightest value per channel in the sign, never below 128, is passed on as the
         // reference ink colour.
         var red = 128;
         var green = 128;
         var blue = 128;
-        for (var i = 0; i < component.Rgb.Length; i += 3)
+        for (var i = 0; i < sign.Rgb.Length; i += 3)
         {
-            red = Math.Max(red, component.Rgb[i]);
-            green = Math.Max(green, component.Rgb[i + 1]);
-            blue = Math.Max(blue, component.Rgb[i + 2]);
+            red = Math.Max(red, sign.Rgb[i]);
+            green = Math.Max(green, sign.Rgb[i + 1]);
+            blue = Math.Max(blue, sign.Rgb[i + 2]);
         }
 
         var offerRight = Math.Min(start + 57, image.Width);
@@ -313,12 +313,12 @@ internal sealed record TraderPriceLabel(PixelImage Tile, Point BodyOffset, bool 
     /// <summary>Requires at least nine ink pixels in the amount area to the right of the currency sign.</summary>
     private static bool HasAmount(PixelImage image, int x, int y)
     {
-        var columns = 0;
+        var inkPixels = 0;
         // Counts ink pixels, not columns, in 9 rows by 11 columns starting 13 pixels right of the
         // sign.
-        for (var target = y; target < y + 9; target++)
-            for (var source = x + 13; source < x + 24; source++)
-                if (Ink(image, source, target) && ++columns is >= 9)
+        for (var row = y; row < y + 9; row++)
+            for (var column = x + 13; column < x + 24; column++)
+                if (Ink(image, column, row) && ++inkPixels is >= 9)
                     return true;
         return false;
     }

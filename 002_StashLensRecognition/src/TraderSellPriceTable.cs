@@ -25,7 +25,7 @@ internal sealed class TraderSellPriceTable
       foreach(var quote in quotes.EnumerateArray())
       {
         // Quotes in other currencies are skipped, not rejected.
-        if(quote.ValueKind!=System.Text.Json.JsonValueKind.Object || !quote.TryGetProperty("currency",out var code) || code.ValueKind!=System.Text.Json.JsonValueKind.String || code.GetString()!="RUB")continue;
+        if(quote.ValueKind!=System.Text.Json.JsonValueKind.Object || !quote.TryGetProperty("currency",out var currency) || currency.ValueKind!=System.Text.Json.JsonValueKind.String || currency.GetString()!="RUB")continue;
         // Each 24-character trader may quote an item only once. A malformed or negative quote ends
         // the constructor with Rates still empty.
         if(!quote.TryGetProperty("trader",out var trader) || trader.ValueKind!=System.Text.Json.JsonValueKind.String || trader.GetString() is not {Length:24} seller || !sellers.Add(seller) || !ReadInt(quote,"price",out var rubles) || rubles<0)return;
