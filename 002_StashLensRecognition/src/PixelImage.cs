@@ -83,7 +83,7 @@ namespace StashLens.Recognition
             if (scale < 1 || scale > 12 || background < 0 || background >= 220) throw new ArgumentOutOfRangeException(nameof(scale));
             if (nativeHeight < 8 || nativeHeight > 10) throw new ArgumentOutOfRangeException(nameof(nativeHeight));
             // True for a pixel with luma over 80 and a channel spread of at most 45.
-            bool Maroon(int x, int y) => tile.Luma(x,y)>80 && Math.Max(tile.Rgb[(y*tile.Width+x)*3],Math.Max(tile.Rgb[(y*tile.Width+x)*3+1],tile.Rgb[(y*tile.Width+x)*3+2]))
+            bool Ink(int x, int y) => tile.Luma(x,y)>80 && Math.Max(tile.Rgb[(y*tile.Width+x)*3],Math.Max(tile.Rgb[(y*tile.Width+x)*3+1],tile.Rgb[(y*tile.Width+x)*3+2]))
                 - Math.Min(tile.Rgb[(y*tile.Width+x)*3],Math.Min(tile.Rgb[(y*tile.Width+x)*3+1],tile.Rgb[(y*tile.Width+x)*3+2])) <= 45;
             // Band height scales nativeHeight per 62 px of tile. Example: tile 124, nativeHeight 8
             // gives 16; tile 30 gives 4, raised to 5.
@@ -93,7 +93,7 @@ namespace StashLens.Recognition
             // text.
             for(int y=1;y<Math.Min(tile.Height/4,h+4);y++)
             {
-                int count=Enumerable.Range(1,tile.Width-1).Count(x=>Maroon(x,y));
+                int count=Enumerable.Range(1,tile.Width-1).Count(x=>Ink(x,y));
                 if(count>=3&&count<tile.Width*0.85) { top=y; break; }
             }
             // A blank 1x1 white image is returned instead of throwing.
@@ -103,12 +103,12 @@ namespace StashLens.Recognition
             // x runs up to Width so that a run touching the right edge still gets closed.
             for(int x=1;x<=tile.Width;x++)
             {
-                bool column=x<tile.Width&&Enumerable.Range(top,h).Any(y=>Maroon(x,y));
+                bool column=x<tile.Width&&Enumerable.Range(top,h).Any(y=>Ink(x,y));
                 if(column&&left<0) left=x;
                 if(!column&&left>=0)
                 {
                     // A run is kept only if it has matches in at least max(3, h/2) rows.
-                    if (Enumerable.Range(top,h).Where(y=>Enumerable.Range(left,x-left).Any(xx=>Maroon(xx,y))).ToArray().Length>=Math.Max(3,h/2)) runs.Add((left,x));
+                    if (Enumerable.Range(top,h).Where(y=>Enumerable.Range(left,x-left).Any(xx=>Ink(xx,y))).ToArray().Length>=Math.Max(3,h/2)) runs.Add((left,x));
                     left=-1;
                 }
             }

@@ -100,13 +100,13 @@ public sealed class SparseInventoryDetector
                     int vg = muted[p] != 0 && x >= 2 && x + 2 < width
                         ? Math.Max(0, gray[p] - Math.Min(gray[p - 2], gray[p + 2])) : 0;
                     edge = hg >= 6;
-                    bool hv = vg >= 6;
+                    bool verticalEdge = vg >= 6;
                     horizontalContrast[p] = edge ? (byte)hg : (byte)0;
-                    verticalContrast[p] = hv ? (byte)vg : (byte)0;
+                    verticalContrast[p] = verticalEdge ? (byte)vg : (byte)0;
                     // Prefix sums are filled in this same pass. The support helpers are valid only
                     // after every row is processed.
                     horizontal[y * (width + 1) + x + 1] = horizontal[y * (width + 1) + x] + (edge ? 1 : 0);
-                    vertical[(y + 1) * width + x] = vertical[y * width + x] + (hv ? 1 : 0);
+                    vertical[(y + 1) * width + x] = vertical[y * width + x] + (verticalEdge ? 1 : 0);
                 }
 
                 if (edge)
@@ -161,7 +161,7 @@ public sealed class SparseInventoryDetector
                 // Running a gap-tolerant 1-D trail inside the common parallel
                 // borders recovers cell edges through inventory text without
                 // scoring the same rectangle on every noisy vertical segment.
-                double requiredHorizontalSupport = existingPitches.Any(p => Math.Abs(p - pitch) <= Math.Max(3, pitch * .06))
+                double requiredSupport = existingPitches.Any(p => Math.Abs(p - pitch) <= Math.Max(3, pitch * .06))
                     ? .72 : .82;
                 var interiorEdges = new List<int>();
                 var interiorStrengths = new List<double>();
@@ -169,7 +169,7 @@ public sealed class SparseInventoryDetector
                 // The column range matches vg, which is zero within two pixels of either side.
                 for (int x = Math.Max(2, commonStart); x <= Math.Min(width - 3, commonEnd); x++)
                 {
-                    if (VerticalSupport(x, top.Y, bottom.Y) < requiredHorizontalSupport) continue;
+                    if (VerticalSupport(x, top.Y, bottom.Y) < requiredSupport) continue;
                     double strength = VerticalStrength(x, top.Y, bottom.Y);
                     // Qualifying columns at most 2 apart merge into one edge, keeping the
                     // strongest. Ties go to the later column.
@@ -201,7 +201,7 @@ public sealed class SparseInventoryDetector
                         if (!singleSpan && !doubleSpan) continue;
                         double topH = HorizontalSupport(top.Y, interiorEdges[left], interiorEdges[right]);
                         double bottomH = HorizontalSupport(bottom.Y, interiorEdges[left], interiorEdges[right]);
-                        if (topH < requiredHorizontalSupport || bottomH < requiredHorizontalSupport) continue;
+                        if (topH < requiredSupport || bottomH < requiredSupport) continue;
 
                         // Frames repeated at 2x contain an internal cell border at
                         // the midpoint of the outer borders. Count independent
@@ -237,13 +237,13 @@ public sealed class SparseInventoryDetector
                         // Frames reaching the image edge are dropped.
                         if (bounds.Right >= width || bounds.Bottom >= height) continue;
                         // Support is that of the weakest of the four sides.
-                        double verticalSupport = Math.Min(Math.Min(topH, bottomH),
+                        double support = Math.Min(Math.Min(topH, bottomH),
                             Math.Min(VerticalSupport(interiorEdges[left], top.Y, bottom.Y),
                                 VerticalSupport(interiorEdges[right], top.Y, bottom.Y)));
                         double contrast = (HorizontalStrength(top.Y, interiorEdges[left], interiorEdges[right])
                             + HorizontalStrength(bottom.Y, interiorEdges[left], interiorEdges[right])
                             + interiorStrengths[left] + interiorStrengths[right]) / 4;
-                        proposals.Add(new Proposal(bounds, verticalSupport, contrast));
+                        proposals.Add(new Proposal(bounds, support, contrast));
                         if (proposals.Count >= 24_000) return Finish(proposals);
                     }
             }
