@@ -22,7 +22,7 @@ namespace StashLens.Recognition
         private static readonly TimeSpan DownloadTimeout = TimeSpan.FromSeconds(20);
         private const long MaximumCacheBytes = 32L * 1024 * 1024;
         private const int MaximumItems = 1024;
-        private const int DescriptorLength = 2304;
+        private const int DescriptorLength = HybridRecognizer.FeatureLength;
         private static readonly TimeSpan CacheLifetime = TimeSpan.FromDays(7);
         private static readonly JsonSerializerOptions CacheJsonOptions = new(HybridRecognizer.JsonOptions)
         { WriteIndented = false };

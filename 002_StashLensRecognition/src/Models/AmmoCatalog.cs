@@ -23,8 +23,7 @@ public sealed class AmmoCatalog
 
     public AmmoCatalog(string file, string? identityLedgerFile = null)
     {
-        var source = File.ReadAllText(file);
-        var entries = JsonSerializer.Deserialize<List<AmmoEntry>>(source, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
+        var entries = JsonSerializer.Deserialize<List<AmmoEntry>>(File.ReadAllText(file), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
             ?? throw new InvalidDataException("Empty ammo catalog");
         // Existing catalogs cannot become current without an independent item-id join.
         entries = entries.Select(e => e with { CanonicalCalibreVerified = false, ItemId = null, IdentitySource = null, RequiresCalibreVerification = false }).ToList();
@@ -67,12 +66,12 @@ public sealed class AmmoCatalog
         // Registry rows are grouped by normalized code and calibre. The flag named keep is set
         // only when the code is longer than two characters and maps to one calibre and one item
         // id. The item id is kept only if its group has exactly one.
-        var byName=items.GroupBy(i=>Normalize(i.Code)).ToDictionary(g=>g.Key,g=>g.ToArray());var current=items.GroupBy(i=>(Normalize(i.Code),i.Calibre)).Select(g=>{var a=g.First();var all=byName[Normalize(a.Code)];var conflict=all.Select(i=>i.Calibre).Distinct(StringComparer.Ordinal).Count()>1;bool keep=Normalize(a.Code).Length>2&&!conflict&&all.Select(i=>i.ItemId).Distinct(StringComparer.Ordinal).Count()==1;return new AmmoEntry(a.Code,a.Calibre,a.Penetration,false,keep,g.Select(i=>i.ItemId).Distinct().Count()==1?a.ItemId:null,"https://json.tarkov.dev/regular/items + items_en",conflict,a.PenetrationApplicable);}).ToArray();
+        var byCode=items.GroupBy(i=>Normalize(i.Code)).ToDictionary(g=>g.Key,g=>g.ToArray());var current=items.GroupBy(i=>(Normalize(i.Code),i.Calibre)).Select(g=>{var a=g.First();var all=byCode[Normalize(a.Code)];var conflict=all.Select(i=>i.Calibre).Distinct(StringComparer.Ordinal).Count()>1;bool keep=Normalize(a.Code).Length>2&&!conflict&&all.Select(i=>i.ItemId).Distinct(StringComparer.Ordinal).Count()==1;return new AmmoEntry(a.Code,a.Calibre,a.Penetration,false,keep,g.Select(i=>i.ItemId).Distinct().Count()==1?a.ItemId:null,"https://json.tarkov.dev/regular/items + items_en",conflict,a.PenetrationApplicable);}).ToArray();
         var keys=current.Select(e=>(Normalize(e.Code),e.Calibre)).ToHashSet();
         // Registry entries replace catalog entries with the same code and calibre. A remaining
         // entry whose code also has another calibre in the registry loses verification and is
         // flagged.
-        return new AmmoCatalog(Entries.Where(e=>!keys.Contains((Normalize(e.Code),e.Calibre))).Select(e=>byName.TryGetValue(Normalize(e.Code),out var cur)&&cur.Any(i=>i.Calibre!=e.Calibre)?e with{CanonicalCalibreVerified=false,RequiresCalibreVerification=true}:e).Concat(current));
+        return new AmmoCatalog(Entries.Where(e=>!keys.Contains((Normalize(e.Code),e.Calibre))).Select(e=>byCode.TryGetValue(Normalize(e.Code),out var cur)&&cur.Any(i=>i.Calibre!=e.Calibre)?e with{CanonicalCalibreVerified=false,RequiresCalibreVerification=true}:e).Concat(current));
     }
 
     /// <summary>
