@@ -107,8 +107,7 @@ public static class MarketRecognition
         {
             var controls = Lines(observations, size).Where(l =>
             {
-                string key = Normalize(string.Join(" ", l.Select(w => w.Text)));
-                return key is "PURCHASE" or "LOCKED";
+                return Normalize(string.Join(" ", l.Select(w => w.Text))) is "PURCHASE" or "LOCKED";
             }).Select(l => Union(l.Select(w => w.Bounds))).ToArray();
             // With an even count this takes the upper of the two middle heights.
             int[] heights = [.. anchors.Select(a => a.Height).Order()];
