@@ -242,7 +242,7 @@ public sealed class MaskedReferenceBootstrap
         var payload = bytes.ToArray();
         var image = _decode(payload);
         // Single-slot item images must decode to exactly 64 by 64.
-        if (image is null || image.Width != 64 || image.Height != 64) throw new InvalidDataException("Alpha-image dimensions do not match the one-slot item canvas");
+        if (image is null || image.Width != MaskedIconMatcher.SourceDimension || image.Height != MaskedIconMatcher.SourceDimension) throw new InvalidDataException("Alpha-image dimensions do not match the one-slot item canvas");
         var hash = Convert.ToHexString(SHA256.HashData(payload));
         var retrieved = DateTimeOffset.UtcNow;
         var source = Source(item.ItemId, url.AbsoluteUri, hash, retrieved);
