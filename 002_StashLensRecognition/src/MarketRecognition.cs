@@ -211,13 +211,13 @@ public static class MarketRecognition
                 bottom = MarketRowGeometry.FindDivider(image, priceLeft, priceRight, bottom, (int)(step * .14));
             }
             var source = Rectangle.FromLTRB(priceLeft, Math.Min(top, bounds.Top), priceRight, Math.Max(bounds.Bottom, bottom));
-            string issue = corroborated ? "Complete calibre/name confirmed by two distinct native OCR inputs; availability is screenshot-only"
+            string reason = corroborated ? "Complete calibre/name confirmed by two distinct native OCR inputs; availability is screenshot-only"
                 : proposed.Length > 1 ? "CHECK: competing canonical full names were read in this row"
                 : conflict ? "CHECK: unresolved title suffix conflicts with the proposed identity"
                 : $"CHECK: {exact.Length} confident exact native title reads; two are required";
             // The item is withheld unless corroborated, which also keeps the offer out of ranking.
             offers.Add(new MarketOffer(source, title[0].Text, corroborated ? item : null, availability,
-                MarketBand.Check, false, issue,
+                MarketBand.Check, false, reason,
                 [.. title.Select(c => new MarketObservation(c.Text, c.Confidence, c.Input, c.Scope, c.Item?.ItemId, c.Parts))], bounds));
         }
         return Rank(offers);
