@@ -43,27 +43,27 @@ public sealed class MarketScanner
         try
         {
             // Ordinal sorting keeps the mapping from variant to pass independent of word order.
-            var pageCode = pageWords.Where(w => w.Scope == "page").Select(w => w.InputIdentity).Distinct()
+            var pagePasses = pageWords.Where(w => w.Scope == "page").Select(w => w.InputIdentity).Distinct()
                 .Order(StringComparer.Ordinal).ToArray();
             // The variant picks one page pass by its sorted identity. With the two page passes
             // from Read, only variants 0 and 1 find one. Variants 2 and 3 get none and always
             // re-read the crops.
-            var preferred = pageCode.ElementAtOrDefault(variant);
+            var preferred = pagePasses.ElementAtOrDefault(variant);
             // A page word replaces a crop read only if it comes from the chosen pass and has
             // confidence 0.8 or more. Its left and top must lie within 3 px, and its width within
             // max(4, half the height). A box 20 px tall allows 10 px of width difference.
-            MarketWord? pageToken(Rectangle bounds) => preferred is null ? null : pageWords.FirstOrDefault(w =>
+            MarketWord? PageWordAt(Rectangle bounds) => preferred is null ? null : pageWords.FirstOrDefault(w =>
                 w.Scope == "page" && w.InputIdentity == preferred && w.Confidence >= 0.8 &&
                 Math.Abs(w.Bounds.Left - bounds.Left) <= 3 && Math.Abs(w.Bounds.Top - bounds.Top) <= 3 &&
                 Math.Abs(w.Bounds.Width - bounds.Width) <= Math.Max(4, bounds.Height * .5));
             // Known calibre codes are the normalized first space-separated token of each registry
             // name. A page word is reused as the calibre only if it is one of them.
-            var playerCodes = registry.Select(i => MarketRecognition.Normalize(i.FullName.Split(' ')[0])).ToHashSet(StringComparer.Ordinal);
-            var calibreRead = pageToken(parts.Calibre);
+            var calibreCodes = registry.Select(i => MarketRecognition.Normalize(i.FullName.Split(' ')[0])).ToHashSet(StringComparer.Ordinal);
+            var calibreRead = PageWordAt(parts.Calibre);
             // Otherwise the calibre is re-read. A box narrower than three times its height gets
             // the full alphabet; a wider one gets only digits and calibre marks. A 30×20 box
             // counts as narrow (30 < 60).
-            var calibre = calibreRead is not null && playerCodes.Contains(MarketRecognition.Normalize(calibreRead.Text))
+            var calibre = calibreRead is not null && calibreCodes.Contains(MarketRecognition.Normalize(calibreRead.Text))
                 ? (calibreRead.Text, calibreRead.Confidence, calibreRead.InputIdentity)
                 : ReadOne(parts.Calibre, parts.Calibre.Width < parts.Calibre.Height * 3 ? FullAlphabet : "0123456789xX.,/mMrR×");
             // A blank calibre rejects the whole title, since each word's code alphabet is chosen
@@ -77,53 +77,53 @@ public sealed class MarketScanner
             foreach (var word in parts.Words)
             {
                 var role = $"word-{nextPiece++}";
-                var printerColumn = MarketTitleParts.CodeAlphabet(word.Text, calibre.Item1, registry);
+                var codeAlphabet = MarketTitleParts.CodeAlphabet(word.Text, calibre.Item1, registry);
                 // An alphabet containing '0' marks a letter prefix followed by digits. Its leading
                 // letters give the prefix length used below.
-                var alphanumericPrinterBatch = printerColumn?.Contains('0') == true;
-                var pageValue = pageToken(word.Bounds);
-                var split = alphanumericPrinterBatch
+                var letterPrefixCode = codeAlphabet?.Contains('0') == true;
+                var pageWord = PageWordAt(word.Bounds);
+                var split = letterPrefixCode
                     ? MarketGlyphRuns.SplitNumeric(image, word.Bounds, word.Text.Count(c => char.IsAsciiLetterOrDigit(c) || c == '@'),
-                        printerColumn!.TakeWhile(char.IsAsciiLetter).Count())
+                        codeAlphabet!.TakeWhile(char.IsAsciiLetter).Count())
                     : null;
                 (string, double, string) read;
                 // For such a code, a page word is reused only if it is as long as the letter prefix
                 // and everything after that prefix is digits.
-                if (pageValue is not null &&
-                    (!alphanumericPrinterBatch || pageValue.Text.Length >= printerColumn!.TakeWhile(char.IsAsciiLetter).Count()
-                        && pageValue.Text[printerColumn.TakeWhile(char.IsAsciiLetter).Count()..].All(char.IsAsciiDigit)))
+                if (pageWord is not null &&
+                    (!letterPrefixCode || pageWord.Text.Length >= codeAlphabet!.TakeWhile(char.IsAsciiLetter).Count()
+                        && pageWord.Text[codeAlphabet.TakeWhile(char.IsAsciiLetter).Count()..].All(char.IsAsciiDigit)))
                 {
-                    read = (pageValue.Text, pageValue.Confidence, pageValue.InputIdentity);
-                    pieces.Add(new(role, read.Item1, read.Item2, read.Item3, pageValue.Bounds));
+                    read = (pageWord.Text, pageWord.Confidence, pageWord.InputIdentity);
+                    pieces.Add(new(role, read.Item1, read.Item2, read.Item3, pageWord.Bounds));
                 }
                 else if (split is not null)
                 {
-                    var prefixLength = printerColumn!.TakeWhile(char.IsAsciiLetter).Count();
-                    var whole = pageValue ?? word;
+                    var prefixLength = codeAlphabet!.TakeWhile(char.IsAsciiLetter).Count();
+                    var whole = pageWord ?? word;
                     // The prefix comes from the whole word when that word has confidence 0.8 or
                     // more and is long enough. Otherwise the prefix rectangle is re-read with
                     // letters only.
-                    var cleanedPrefix = whole.Confidence >= .8 && whole.Text.Length >= prefixLength
+                    var prefix = whole.Confidence >= .8 && whole.Text.Length >= prefixLength
                         ? (whole.Text[..prefixLength], whole.Confidence, whole.InputIdentity)
                         : ReadOne(split.Value.Item1, "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz");
                     var digits = ReadOne(split.Value.Item2, "0123456789");
                     // Confidence is the weaker half. Both crop identities are kept, joined by '|',
                     // so the title identity covers both reads.
-                    read = (cleanedPrefix.Item1 + digits.Item1, Math.Min(cleanedPrefix.Item2, digits.Item2),
-                        cleanedPrefix.Item3 + "|" + digits.Item3);
-                    pieces.Add(new(role + "-prefix", cleanedPrefix.Item1, cleanedPrefix.Item2, cleanedPrefix.Item3, split.Value.Item1));
+                    read = (prefix.Item1 + digits.Item1, Math.Min(prefix.Item2, digits.Item2),
+                        prefix.Item3 + "|" + digits.Item3);
+                    pieces.Add(new(role + "-prefix", prefix.Item1, prefix.Item2, prefix.Item3, split.Value.Item1));
                     pieces.Add(new(role + "-digits", digits.Item1, digits.Item2, digits.Item3, split.Value.Item2));
                 }
                 else
                 {
-                    read = ReadOne(word.Bounds, alphanumericPrinterBatch
+                    read = ReadOne(word.Bounds, letterPrefixCode
                         ? FullAlphabet
-                        : printerColumn ?? FullAlphabet);
+                        : codeAlphabet ?? FullAlphabet);
                     pieces.Add(new(role, read.Item1, read.Item2, read.Item3, word.Bounds));
                 }
                 // Under a code alphabet, the read must keep the page word's count of letters,
                 // digits and '@'. Reading "AB1" for "AB12" (3 against 4) discards the whole title.
-                if (printerColumn is not null &&
+                if (codeAlphabet is not null &&
                     Compact(read.Item1) != Compact(word.Text))
                     return null;
                 if (string.IsNullOrWhiteSpace(read.Item1)) return null;
@@ -280,12 +280,12 @@ public sealed class MarketScanner
             Add(engine, crop, region, "title");
             // Each check reruns full recognition over every read so far and asks whether a matched
             // title centre now falls in this region.
-            bool npcResolved() => MarketRecognition.Recognize(result, registry, size, minimumConfidence, cancellation)
+            bool RegionResolved() => MarketRecognition.Recognize(result, registry, size, minimumConfidence, cancellation)
                 .Any(o => o.Item is not null && o.TitleBounds is { } title &&
                     region.Contains(title.Left + title.Width / 2, title.Top + title.Height / 2));
             // When the first six title passes resolve the region, the remaining 4 + 6 + 4 steps
             // are dropped.
-            if (npcResolved()) { Done(14); continue; }
+            if (RegionResolved()) { Done(14); continue; }
             if (parts is not null)
                 for (var variant = 0; variant < 4; variant++)
                 {
@@ -295,13 +295,13 @@ public sealed class MarketScanner
                 }
             else Done(4);
             // 10 is the six best-data title passes plus the four best-data variants.
-            if (npcResolved()) { Done(10); continue; }
+            if (RegionResolved()) { Done(10); continue; }
             cancellation.ThrowIfCancellationRequested();
             // The best recognizer is created only after the ordinary reader
             // leaves a product unresolved.
             componentEngine ??= new TesseractEngine(Path.Combine(AppContext.BaseDirectory, "tessdata", "market"), "eng", EngineMode.Default);
             Add(componentEngine, crop, region, "title-best");
-            if (npcResolved() || parts is null) Done(4);
+            if (RegionResolved() || parts is null) Done(4);
             else for (var variant = 0; variant < 4; variant++)
                 {
                     if (ReadComponents(componentEngine, image, parts, pageWords, registry, variant, cancellation, "components-best") is { } word)
@@ -583,9 +583,9 @@ public sealed class MarketScanner
             (int)(1_800 * scale), (int)(350 * scale)), new(0, 0, image.Width, image.Height));
         if (search.Width < 10 || search.Height < 10) return [];
         using var crop = image.Clone(search, PixelFormat.Format24bppRgb);
-        using var top = OpenCvSharp.Extensions.BitmapConverter.ToMat(crop);
+        using var cropMat = OpenCvSharp.Extensions.BitmapConverter.ToMat(crop);
         // InRange compares three channels, so 4-channel captures are reduced to BGR first.
-        using var source = top.Channels() == 4 ? top.CvtColor(ColorConversionCodes.BGRA2BGR) : top.Clone();
+        using var source = cropMat.Channels() == 4 ? cropMat.CvtColor(ColorConversionCodes.BGRA2BGR) : cropMat.Clone();
         // Near-black pixels, with every channel at most 40, mark panel backgrounds.
         using var rawMask = source.InRange(new Scalar(0, 0, 0), new Scalar(40, 40, 40));
         using var element = Cv2.GetStructuringElement(MorphShapes.Rect, new(3, 3));
@@ -642,21 +642,21 @@ public sealed class MarketScanner
             // bottom.
             var textRegion = region; textRegion.Inflate(-(int)(5 * scale), -(int)(3 * scale));
             if (textRegion.Width < 2 || textRegion.Height < 2) continue;
-            using var text = image.Clone(textRegion, PixelFormat.Format24bppRgb);
-            var pixels = BitmapPixels.Read(text);
-            // Names run inverted here: right and bottom start at the far edges and shrink to the
-            // smallest bright x and y, while left and top grow to the largest. After the scan,
-            // right..left and bottom..top span the bright pixels.
-            var right = textRegion.Right; var bottom = textRegion.Bottom; var left = textRegion.Left; var top = textRegion.Top;
+            using var crop = image.Clone(textRegion, PixelFormat.Format24bppRgb);
+            var pixels = BitmapPixels.Read(crop);
+            // minX and minY start at the far edges and shrink to the smallest bright x and y,
+            // while maxX and maxY grow to the largest. After the scan, minX..maxX and minY..maxY
+            // span the bright pixels.
+            var minX = textRegion.Right; var minY = textRegion.Bottom; var maxX = textRegion.Left; var maxY = textRegion.Top;
             for (var y = textRegion.Top; y < textRegion.Bottom; y++)
                 for (var x = textRegion.Left; x < textRegion.Right; x++)
                     if (pixels.Luma(x - textRegion.X, y - textRegion.Y) >= 60)
-                    { right = Math.Min(right, x); bottom = Math.Min(bottom, y); left = Math.Max(left, x); top = Math.Max(top, y); }
-            // When no pixel reaches luma 60, left stays below right and the whole inset region is
+                    { minX = Math.Min(minX, x); minY = Math.Min(minY, y); maxX = Math.Max(maxX, x); maxY = Math.Max(maxY, y); }
+            // When no pixel reaches luma 60, maxX stays below minX and the whole inset region is
             // used. Otherwise one is added to make the bright span exclusive, so a single bright
             // pixel gives a 1×1 box.
-            var details = left >= right && top >= bottom ? Rectangle.FromLTRB(right, bottom, left + 1, top + 1) : textRegion;
-            var localReads = ReadItemTextRegions(image, new[] { textRegion, details }, items, true, token, session);
+            var brightSpan = maxX >= minX && maxY >= minY ? Rectangle.FromLTRB(minX, minY, maxX + 1, maxY + 1) : textRegion;
+            var localReads = ReadItemTextRegions(image, new[] { textRegion, brightSpan }, items, true, token, session);
             readings.AddRange(localReads.Item2);
             // The first confirmed tooltip wins. On failure, readings from all regions are still
             // returned.
