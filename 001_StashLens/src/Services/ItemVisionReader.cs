@@ -326,16 +326,16 @@ internal sealed class ItemVisionReader : IDisposable
                 if (item is null) { attempts.Add(new("inspection title", "No canonical identity returned", bounds, null, null, read)); continue; }
                 // '@' is read as '0' before normalising.
                 string normalizedRead = ItemRecognition.Normalize(read.Replace('@', '0')), normalizedName = ItemRecognition.Normalize(item.Name);
-                double read_confidence = Similarity(normalizedRead, normalizedName);
+                double similarity = Similarity(normalizedRead, normalizedName);
                 // The title must normalise to at least 5 characters and score at least 0.8 against
                 // the identity's full name.
-                if (normalizedRead.Length < 5 || read_confidence < .8) { attempts.Add(new("inspection title", "Title too short or similarity below threshold", bounds, item.Id, read_confidence, read)); continue; }
-                double read_next = _items.Where(i => i.Id != item.Id).Select(i => Similarity(normalizedRead, ItemRecognition.Normalize(i.Name))).DefaultIfEmpty().Max();
+                if (normalizedRead.Length < 5 || similarity < .8) { attempts.Add(new("inspection title", "Title too short or similarity below threshold", bounds, item.Id, similarity, read)); continue; }
+                double runnerUp = _items.Where(i => i.Id != item.Id).Select(i => Similarity(normalizedRead, ItemRecognition.Normalize(i.Name))).DefaultIfEmpty().Max();
                 // The title must also beat the best other item name by at least 0.04. With no
                 // other items, the runner-up scores 0.
-                if (read_confidence - read_next < .04) { attempts.Add(new("inspection title", "Several names have similar scores", bounds, item.Id, read_confidence, read)); continue; }
-                attempts.Add(new("inspection title", "Unique title confirmed", bounds, item.Id, read_confidence, read));
-                inspectionMatches.Add(new(new(item, "Inspection title recognition", new(markerPosition.X, markerPosition.Y, Math.Min(image.Width - markerPosition.X, 600), Math.Max(1, (int)(24 * scale)))), "Inspection title", read, read_confidence, scale));
+                if (similarity - runnerUp < .04) { attempts.Add(new("inspection title", "Several names have similar scores", bounds, item.Id, similarity, read)); continue; }
+                attempts.Add(new("inspection title", "Unique title confirmed", bounds, item.Id, similarity, read));
+                inspectionMatches.Add(new(new(item, "Inspection title recognition", new(markerPosition.X, markerPosition.Y, Math.Min(image.Width - markerPosition.X, 600), Math.Max(1, (int)(24 * scale)))), "Inspection title", read, similarity, scale));
             }
             // Matches are deduplicated by item id, keeping the first one.
             var distinct = inspectionMatches.GroupBy(m => m.Match.Item.Id).Select(g => g.First()).ToArray();
