@@ -31,11 +31,11 @@ internal static class TraderScreenReader
         {
             token.ThrowIfCancellationRequested();
             int h = Math.Max(9, name.Bounds.Height);
-            var galleryTimer = new Rectangle(name.Bounds.Left - 4, name.Bounds.Top - 2, name.Bounds.Width + 8, h + 4);
+            var nameArea = new Rectangle(name.Bounds.Left - 4, name.Bounds.Top - 2, name.Bounds.Width + 8, h + 4);
             // Recover appends to words, so the timer regions for later names are computed with the
             // reads already added for earlier ones.
             var tradingTimers = TraderScreenSync.TimerRegions(name, words, names);
-            Recover(galleryTimer, false);
+            Recover(nameArea, false);
             foreach (var timer in tradingTimers) Recover(timer, true);
         }
         return new TraderScreenRead(TraderScreenSync.Recognize(words, capturedAt), words, TraderScreenSync.ReadStates(words), crops);
@@ -79,7 +79,7 @@ internal static class TraderScreenReader
                 // attempts passing true.
                 if (clock) pgm = ClockTextPixels.Prepare(source, scale, attempt % 2 == 1).Pgm();
                 // The key ties each read to the exact image bytes and the page mode used.
-                string version = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pgm)) + ":" + (int)mode;
+                string identity = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pgm)) + ":" + (int)mode;
                 using var pix = Pix.LoadFromMemory(pgm);
                 using var page = engine.Process(pix, mode);
                 var confidences = new List<double>(); string observed = "";
@@ -102,11 +102,11 @@ internal static class TraderScreenReader
                     // the scale, and round right and bottom up. At scale 4 with pad 16, X1 56 and
                     // X2 97 give offsets 10 and 21.
                     var proposedBounds = Rectangle.FromLTRB(area.Left + (r.X1 - pad) / scale, area.Top + (r.Y1 - pad) / scale, area.Left + (r.X2 - pad + scale - 1) / scale, area.Top + (r.Y2 - pad + scale - 1) / scale);
-                    words.Add(new(proposedBounds, text.Trim(), it.GetConfidence(PageIteratorLevel.TextLine) / 100.0, version, clock ? "trader-clock" : "trader-sync", null));
+                    words.Add(new(proposedBounds, text.Trim(), it.GetConfidence(PageIteratorLevel.TextLine) / 100.0, identity, clock ? "trader-clock" : "trader-sync", null));
                     // A second entry is added only when exactly six digit glyphs were read and
                     // they match this line's digits. Its confidence is the average capped at the
                     // lowest plus .2, so five at .9 and one at .5 give .7.
-                    if (clock && confidences.Count == 6 && new string(observed.Where(char.IsDigit).ToArray()) == new string(text.Where(char.IsDigit).ToArray())) words.Add(new(proposedBounds, text.Trim(), Math.Min(confidences.Average(), confidences.Min() + .2), version, "trader-clock-glyphs", null));
+                    if (clock && confidences.Count == 6 && new string(observed.Where(char.IsDigit).ToArray()) == new string(text.Where(char.IsDigit).ToArray())) words.Add(new(proposedBounds, text.Trim(), Math.Min(confidences.Average(), confidences.Min() + .2), identity, "trader-clock-glyphs", null));
                 }
                 while (it.Next(PageIteratorLevel.TextLine));
             }
