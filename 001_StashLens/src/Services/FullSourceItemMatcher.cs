@@ -53,8 +53,8 @@ internal sealed class FullSourceItemMatcher
             return null;
         }
 
-        using var item = image.Clone(area, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-        using var full = item.ToMat();
+        using var crop = image.Clone(area, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+        using var full = crop.ToMat();
         using var source = new Mat();
         // Shrinking to reference scale lets templates match at their stored size.
         Cv2.Resize(full, source, new(
@@ -115,16 +115,16 @@ internal sealed class FullSourceItemMatcher
                 return;
             }
 
-            using var semantic = mask.Clone();
+            using var scoredMask = mask.Clone();
             // Blanking the bottom-left badge area from the mask keeps it from affecting the score.
             var badge = ItemBadgeRegion.BottomLeft(template.Width, template.Height);
             Cv2.Rectangle(
-                semantic,
+                scoredMask,
                 new(badge.X, badge.Y, badge.Width, badge.Height),
                 Scalar.All(0),
                 -1);
             using var score = new Mat();
-            Cv2.MatchTemplate(source, template, score, TemplateMatchModes.SqDiffNormed, semantic);
+            Cv2.MatchTemplate(source, template, score, TemplateMatchModes.SqDiffNormed, scoredMask);
             // Keep only template positions whose box covers the focus. For focus.X 50 and width
             // 20, that is columns 31 through 50.
             int left = Math.Max(0, focus.X - template.Width + 1);
@@ -202,27 +202,27 @@ internal sealed class FullSourceItemMatcher
             return null;
         }
 
-        using var argb = Cv2.ImRead(path, ImreadModes.Unchanged);
+        using var bgra = Cv2.ImRead(path, ImreadModes.Unchanged);
         // A reference must have alpha and measure cells*63+1 pixels per side. Two cells need 127.
-        if (argb.Channels() != 4 || argb.Width != item.Width * 63 + 1
-            || argb.Height != item.Height * 63 + 1)
+        if (bgra.Channels() != 4 || bgra.Width != item.Width * 63 + 1
+            || bgra.Height != item.Height * 63 + 1)
         {
             return null;
         }
 
         using var alpha = new Mat();
-        Cv2.ExtractChannel(argb, alpha, 3);
-        var semantic = new Mat();
+        Cv2.ExtractChannel(bgra, alpha, 3);
+        var mask = new Mat();
         // Pixels with alpha above 230 form the mask. Fewer than 64 of them rejects the image.
-        Cv2.Threshold(alpha, semantic, 230, 255, ThresholdTypes.Binary);
-        if (Cv2.CountNonZero(semantic) < 64)
+        Cv2.Threshold(alpha, mask, 230, 255, ThresholdTypes.Binary);
+        if (Cv2.CountNonZero(mask) < 64)
         {
-            semantic.Dispose();
+            mask.Dispose();
             return null;
         }
         var pixels = new Mat();
-        Cv2.CvtColor(argb, pixels, ColorConversionCodes.BGRA2BGR);
-        var loadedReference = new Reference(pixels, semantic);
+        Cv2.CvtColor(bgra, pixels, ColorConversionCodes.BGRA2BGR);
+        var loadedReference = new Reference(pixels, mask);
         // At most 768 references are cached. Later ones go into temporary and are disposed when
         // the call ends.
         if (_loaded.Count < 768)
