@@ -183,10 +183,9 @@ public partial class App : Application
             {
                 details = details[..(64 * 1024)] + "\n[truncated]";
             }
-            string version = AppBranding.InformationalVersion;
             // Overwrites the file, so only the latest failure is kept.
             File.WriteAllText(ErrorLogPath,
-                "UTC: " + DateTimeOffset.UtcNow.ToString("O") + "\nVersion: " + version + "\n" +
+                "UTC: " + DateTimeOffset.UtcNow.ToString("O") + "\nVersion: " + AppBranding.InformationalVersion + "\n" +
                 "Operation: " + operation + "\nRuntime: " + System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription +
                 "\nOS: " + System.Runtime.InteropServices.RuntimeInformation.OSDescription + "\n" +
                 "Application folder: " + AppContext.BaseDirectory + "\nWorking directory: " + Environment.CurrentDirectory + "\n\n" +

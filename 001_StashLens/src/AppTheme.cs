@@ -13,7 +13,7 @@ internal static class AppTheme
     internal static void Apply(Window window)
     {
         // Resource references stay live, so later changes to these resources apply.
-        window.SetResourceReference(ControlFontFamilyProperty, "CondensedFont");
+        window.SetResourceReference(Control.FontFamilyProperty, "CondensedFont");
         window.SetResourceReference(Control.BackgroundProperty, "WindowBackground");
         window.SetResourceReference(Control.ForegroundProperty, "Mist");
         window.FontSize = 17;
@@ -28,6 +28,4 @@ internal static class AppTheme
             window.Height = Math.Max(window.MinHeight, Math.Min(window.Height, work.Height - 24));
         };
     }
-
-    static DependencyProperty ControlFontFamilyProperty => Control.FontFamilyProperty;
 }

@@ -53,8 +53,7 @@ public static class Capture
 {
     public static ScreenCapture ForegroundMonitor()
     {
-        var window = Native.GetForegroundWindow();
-        return WindowMonitor(window);
+        return WindowMonitor(Native.GetForegroundWindow());
     }
 
     /// <summary>
