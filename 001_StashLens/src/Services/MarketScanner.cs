@@ -526,18 +526,18 @@ public sealed class MarketScanner
         if (inspection) { progress?.Report(new(completed, completed)); return (inspectionMatch, words); }
         // The smallest cell containing the cursor is taken. When no cell contains it, the result
         // is the empty default rectangle.
-        var grid = new GridDetector().Detect(image, token)
+        var cell = new GridDetector().Detect(image, token)
             .Where(c => c.Contains(cursor))
             .OrderBy(c => c.Width * c.Height).FirstOrDefault();
-        if (grid.IsEmpty)
+        if (cell.IsEmpty)
         {
             progress?.Report(new(completed, completed));
             return (new(null, "No item confirmed. Open Inspect or use Item prices search.", Rectangle.Empty), words);
         }
         // The band widens the cell by 3 px on each side and starts 2 px above it. Its height is a
         // third of the cell height, clamped to 14–24: 60 → 20, 90 → 24, 30 → 14.
-        var title = Rectangle.Intersect(new(grid.Left - 3, grid.Top - 2,
-            Math.Max(1, grid.Width + 6), Math.Min(24, Math.Max(14, grid.Height / 3))),
+        var title = Rectangle.Intersect(new(cell.Left - 3, cell.Top - 2,
+            Math.Max(1, cell.Width + 6), Math.Min(24, Math.Max(14, cell.Height / 3))),
             new(0, 0, image.Width, image.Height));
         ReadRegion(title, "item-grid-title");
         // Page words lying fully inside the band also count.
@@ -546,7 +546,7 @@ public sealed class MarketScanner
         var localMatch = ItemRecognition.Match(gridTitleWords, items,
             new(title.Left + title.Width / 2, title.Top + title.Height / 2), false);
         if (localMatch.Item is null)
-            localMatch = ItemTitleRecovery.Match(gridTitleWords, items, false, icons, image, grid);
+            localMatch = ItemTitleRecovery.Match(gridTitleWords, items, false, icons, image, cell);
         progress?.Report(new(completed, completed));
         return (localMatch, words);
         void ReadRegion(Rectangle rectangle, string scope)
