@@ -34,14 +34,14 @@ internal static class ItemScanHistory
             $"item-{DateTimeOffset.UtcNow:yyyyMMdd'T'HHmmssfff'Z'}-{Guid.NewGuid().ToString("N")[..8]}"));
         image.Save(Path.Combine(folder.FullName, "captured-screen.png"), ImageFormat.Png);
         File.WriteAllText(Path.Combine(folder.FullName, "recognition.json"), json);
-        long images = 0;
+        long imageBytes = 0;
         foreach (var (old, index) in Folders().Select((f, i) => (f, i)).ToArray())
         {
             if (index >= Limit) { old.Delete(true); continue; }
             var png = new FileInfo(Path.Combine(old.FullName, "captured-screen.png"));
             if (!png.Exists) continue;
-            if (images + png.Length > ImageBudget) png.Delete();
-            else images += png.Length;
+            if (imageBytes + png.Length > ImageBudget) png.Delete();
+            else imageBytes += png.Length;
         }
     }
 }
