@@ -8,7 +8,7 @@ namespace StashLens.Services;
 public readonly record struct ScanProgress(int Completed, int Total);
 
 /// <summary>
-/// The hybrid scanning pipeline from the design document:
+/// The hybrid scanning pipeline:
 /// grid detection → icon recognition → OCR fallback → penetration filter.
 /// </summary>
 public sealed class AmmoScanner
