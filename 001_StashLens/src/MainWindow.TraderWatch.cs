@@ -26,16 +26,16 @@ public partial class MainWindow
         TraderSyncProgress.Visibility = Visibility.Visible;
         var token = _dataLifetime.Token;
         bool detailed = _settings.DetailedItemDiagnostics;
-        var passes = new List<(DateTimeOffset CapturedAt, IReadOnlyList<TraderSyncState> States)>(3);
+        var passes = new List<(DateTimeOffset CapturedAt, IReadOnlyList<TraderSyncState> States)>(TraderSyncPassCount);
         ScreenCapture? latestCapture = null;
         TraderScreenRead? latestRead = null;
         try
         {
-            for (int pass = 1; pass <= 3; pass++)
+            for (int pass = 1; pass <= TraderSyncPassCount; pass++)
             {
                 token.ThrowIfCancellationRequested();
                 TraderSyncStatus.Foreground = AppTheme.Muted;
-                TraderSyncStatus.Text = $"Reading trader countdowns · pass {pass} of {3}…";
+                TraderSyncStatus.Text = $"Reading trader countdowns · pass {pass} of {TraderSyncPassCount}…";
                 await Dispatcher.Yield(DispatcherPriority.Render);
                 token.ThrowIfCancellationRequested();
                 var hwnd = ItemCapture.FindVisibleTarkovWindow();
@@ -146,7 +146,7 @@ public partial class MainWindow
 
     private void UpdateTraderSyncLabel()
     {
-        if (TraderSyncedTime is null || ((ComboBox)TraderChoiceBox).SelectedItem is not TraderIdentity trader) return;
+        if (TraderSyncedTime is null || TraderChoiceBox.SelectedItem is not TraderIdentity trader) return;
         var screen = _screenClockStates.FirstOrDefault(s => s.TraderId == trader.Id);
         var now = DateTimeOffset.UtcNow;
         // A confirmed zero countdown wins over a stored deadline from an earlier sync.
@@ -203,13 +203,13 @@ public partial class MainWindow
 
     private void InitializeTraderWatch()
     {
-        ((ItemsControl)TraderChoiceBox).ItemsSource = TraderWatch.Traders;
-        ((ComboBox)TraderChoiceBox).SelectedIndex = 0;
-        ((ToggleButton)TraderPopupBox).IsChecked = _settings.TraderWatchPopups;
-        ((ToggleButton)TraderSoundBox).IsChecked = _settings.TraderWatchSound;
-        ((ToggleButton)TraderGameOnlyBox).IsChecked = _settings.TraderWatchGameOnly;
+        TraderChoiceBox.ItemsSource = TraderWatch.Traders;
+        TraderChoiceBox.SelectedIndex = 0;
+        TraderPopupBox.IsChecked = _settings.TraderWatchPopups;
+        TraderSoundBox.IsChecked = _settings.TraderWatchSound;
+        TraderGameOnlyBox.IsChecked = _settings.TraderWatchGameOnly;
         TraderPopupSecondsBox.Text = _settings.TraderPopupSeconds.ToString(System.Globalization.CultureInfo.CurrentCulture);
-        ((RangeBase)TraderVolumeSlider).Value = _settings.TraderWatchVolume;
+        TraderVolumeSlider.Value = _settings.TraderWatchVolume;
         var now = DateTimeOffset.UtcNow;
         foreach (var timer in TraderWatch.Copy(_settings.TraderWatches))
         {
@@ -251,7 +251,7 @@ public partial class MainWindow
 
     private void StartTraderWatch_Click(object? sender, RoutedEventArgs e)
     {
-        if (((ComboBox)TraderChoiceBox).SelectedItem is not TraderIdentity trader) return;
+        if (TraderChoiceBox.SelectedItem is not TraderIdentity trader) return;
         var now = DateTimeOffset.UtcNow;
         DateTimeOffset resetsAt;
         string source;
@@ -314,9 +314,9 @@ public partial class MainWindow
         // Initialization sets these toggles before the form is ready. This guard keeps that from
         // triggering a save.
         if (!_formReady) return;
-        _settings.TraderWatchPopups = ((ToggleButton)TraderPopupBox).IsChecked == true;
-        _settings.TraderWatchSound = ((ToggleButton)TraderSoundBox).IsChecked == true;
-        _settings.TraderWatchGameOnly = ((ToggleButton)TraderGameOnlyBox).IsChecked == true;
+        _settings.TraderWatchPopups = TraderPopupBox.IsChecked == true;
+        _settings.TraderWatchSound = TraderSoundBox.IsChecked == true;
+        _settings.TraderWatchGameOnly = TraderGameOnlyBox.IsChecked == true;
         // SaveTraderWatches saves the whole settings object, including these options.
         SaveTraderWatches();
     }

@@ -43,7 +43,7 @@ public partial class MainWindow
         var originalStates = _screenClockStates;
         var popup = _settings.TraderWatchPopups;
         var sound = _settings.TraderWatchSound;
-        var game = _settings.TraderWatchGameOnly;
+        var gameOnly = _settings.TraderWatchGameOnly;
         var popupSeconds = _settings.TraderPopupSeconds;
         var volume = _settings.TraderWatchVolume;
         try
@@ -127,7 +127,7 @@ public partial class MainWindow
             // Every read shares one capture time, so ResetsAt minus it reproduces the drawn text
             // exactly, e.g. 02:24:08 for Prapor.
             var captureTime = DateTimeOffset.UtcNow;
-            var cases = new[] { ("Prapor", "02:24:08"), ("Therapist", "00:42:26"), ("Peacekeeper", "00:05:37") };
+            var cases = new (string Trader, string Clock)[] { ("Prapor", "02:24:08"), ("Therapist", "00:42:26"), ("Peacekeeper", "00:05:37") };
             using var generated = new Bitmap(1500, 900);
             using (var g = Graphics.FromImage(generated))
             using (var font = new Font("Segoe UI", 18, GraphicsUnit.Pixel))
@@ -141,9 +141,9 @@ public partial class MainWindow
                     int x = 65 + i * 180;
                     if (i == 0)
                         g.FillRectangle(Brushes.Khaki, x - 10, 80, 160, 140);
-                    var dark = i == 0 ? Brushes.Black : Brushes.White;
-                    g.DrawString(cases[i].Item1, font, dark, x, 115);
-                    g.DrawString(cases[i].Item2, font, dark, x, 160);
+                    var textBrush = i == 0 ? Brushes.Black : Brushes.White;
+                    g.DrawString(cases[i].Trader, font, textBrush, x, 115);
+                    g.DrawString(cases[i].Clock, font, textBrush, x, 160);
                 }
             }
             generated.Save(Path.Combine(directory, "trader-sync-generated.png"), System.Drawing.Imaging.ImageFormat.Png);
@@ -152,7 +152,7 @@ public partial class MainWindow
             File.WriteAllText(Path.Combine(directory, "trader-sync-generated.json"),
                 JsonSerializer.Serialize(generatedRead, new JsonSerializerOptions { WriteIndented = true }));
             require(generatedRead.Timers.Count == 3 && cases.All(c => generatedRead.Timers.Any(t =>
-                    t.TraderName == c.Item1 && TraderWatch.Format(t.ResetsAt - captureTime) == c.Item2)),
+                    t.TraderName == c.Trader && TraderWatch.Format(t.ResetsAt - captureTime) == c.Clock)),
                 "Native trader OCR binds generated selected/dark trader names to their exact countdowns");
             // Convert.ToHexString gives uppercase hex and the string comparison is ordinal, so
             // each crop's Sha256 must be the uppercase hex hash of its decoded PNG bytes.
@@ -185,12 +185,12 @@ public partial class MainWindow
                         // Each countdown here sits beside a 4.37 rating and a small clock symbol
                         // (a circle with two hand strokes) that the reader must skip.
                         int x = 58 + i * 180;
-                        g.DrawString(cases[i].Item1, font, Brushes.White, x - 12, 147);
+                        g.DrawString(cases[i].Trader, font, Brushes.White, x - 12, 147);
                         g.DrawString("4.37", clockFont, Brushes.White, x, 176);
                         g.DrawEllipse(Pens.White, x - 21, 200, 12, 12);
                         g.DrawLine(Pens.White, x - 15, 201, x - 15, 206);
                         g.DrawLine(Pens.White, x - 15, 206, x - 12, 208);
-                        g.DrawString(cases[i].Item2, clockFont, Brushes.White, x, 198);
+                        g.DrawString(cases[i].Clock, clockFont, Brushes.White, x, 198);
                     }
                 }
                 var small = await Task.Run(() => TraderScreenReader.Read(
@@ -199,11 +199,11 @@ public partial class MainWindow
                 File.WriteAllText(Path.Combine(directory, "trader-sync-small-generated.json"),
                     JsonSerializer.Serialize(small, new JsonSerializerOptions { WriteIndented = true }));
                 require(small.Timers.Count == 3 && cases.All(c => small.Timers.Any(t =>
-                        t.TraderName == c.Item1 && TraderWatch.Format(t.ResetsAt - captureTime) == c.Item2)),
+                        t.TraderName == c.Trader && TraderWatch.Format(t.ResetsAt - captureTime) == c.Clock)),
                     "Small native clocks remain readable beside restock symbols and ratings");
             }
 
-            var nine = new[]
+            var nine = new (string Trader, string Clock)[]
             {
                 ("Prapor", "00:34:08"), ("Therapist", "01:12:45"), ("Fence", "00:00:00"),
                 ("Skier", "02:00:56"), ("Peacekeeper", "01:34:21"), ("Mechanic", "00:14:53"),
@@ -222,11 +222,11 @@ public partial class MainWindow
                         // px frame.
                         int x = 58 + i * 125;
                         if (i == 0) g.FillRectangle(Brushes.Khaki, x - 48, 135, 120, 90);
-                        var dark = i == 0 ? Brushes.Black : Brushes.White;
-                        g.DrawString(nine[i].Item1, font, dark, x - 12, 147);
+                        var textBrush = i == 0 ? Brushes.Black : Brushes.White;
+                        g.DrawString(nine[i].Trader, font, textBrush, x - 12, 147);
                         g.DrawString("4.37", small, Brushes.White, x, 176);
                         g.DrawEllipse(Pens.White, x - 21, 200, 12, 12);
-                        g.DrawString(nine[i].Item2, small, dark, x, 198);
+                        g.DrawString(nine[i].Clock, small, textBrush, x, 198);
                     }
                 }
                 var read = await Task.Run(() => TraderScreenReader.Read(
@@ -235,8 +235,8 @@ public partial class MainWindow
                 File.WriteAllText(Path.Combine(directory, "trader-sync-nine-generated.json"),
                     JsonSerializer.Serialize(read, new JsonSerializerOptions { WriteIndented = true }));
                 // Fence's zero clock must not become a timer, so nine columns yield eight timers.
-                require(read.Timers.Count == 8 && nine.Where(c => c.Item1 != "Fence").All(c =>
-                        read.Timers.Any(t => t.TraderName == c.Item1 && TraderWatch.Format(t.ResetsAt - captureTime) == c.Item2)),
+                require(read.Timers.Count == 8 && nine.Where(c => c.Trader != "Fence").All(c =>
+                        read.Timers.Any(t => t.TraderName == c.Trader && TraderWatch.Format(t.ResetsAt - captureTime) == c.Clock)),
                     "Nine-column generated scene confirms every nonzero trader clock without inventing a Fence restock");
                 require(read.States?.Any(s => s.TraderName == "Fence" && s.Confirmed && s.Countdown == TimeSpan.Zero) == true,
                     "Fence zero is visibly read as no active countdown");
@@ -296,10 +296,10 @@ public partial class MainWindow
                         require(Math.Abs(position.X - expected) <= 2 && position.Y is >= 18 and <= 22,
                             "Trader reset reminder is placed at the top-right of the target game monitor at the active Windows DPI");
                         long extended = Native.GetExtendedStyle(new WindowInteropHelper(toast).Handle).ToInt64();
-                        // 0x20 is WS_EX_TRANSPARENT, so clicks pass through, and 0x08000000 is
-                        // WS_EX_NOACTIVATE, so showing the popup does not move focus. The window
-                        // that was in front before Show must still be in front.
-                        require((extended & 0x20) != 0 && (extended & 0x08000000) != 0
+                        // WS_EX_TRANSPARENT lets clicks pass through, and WS_EX_NOACTIVATE keeps
+                        // showing the popup from moving focus. The window that was in front before
+                        // Show must still be in front.
+                        require((extended & Native.WS_EX_TRANSPARENT) != 0 && (extended & Native.WS_EX_NOACTIVATE) != 0
                             && Native.GetForegroundWindow() == foreground,
                             "Trader popup is click-through and does not take game focus");
                         RenderWindow(toast, directory, "trader-reset-toast.png", ShortHeight, 140);
@@ -331,7 +331,7 @@ public partial class MainWindow
             _traderPending.Clear();
             _settings.TraderWatchPopups = popup;
             _settings.TraderWatchSound = sound;
-            _settings.TraderWatchGameOnly = game;
+            _settings.TraderWatchGameOnly = gameOnly;
             // Popup seconds go back through the box and the commit so both the text and the
             // setting hold the original value.
             TraderPopupSecondsBox.Text = popupSeconds.ToString();
@@ -339,7 +339,7 @@ public partial class MainWindow
             TraderVolumeSlider.Value = volume;
             TraderPopupBox.IsChecked = popup;
             TraderSoundBox.IsChecked = sound;
-            TraderGameOnlyBox.IsChecked = game;
+            TraderGameOnlyBox.IsChecked = gameOnly;
             // The restored list is saved so the stored watches match what the user had before the
             // check.
             SaveTraderWatches();
