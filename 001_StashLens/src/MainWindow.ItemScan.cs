@@ -39,7 +39,7 @@ public partial class MainWindow : Window
 
         // Each entry is the fixture file, cursor X, cursor Y, and expected item id. One capture
         // may be tested at several points.
-        var replays = new[]
+        var replays = new (string File, int X, int Y, string ExpectedId)[]
         {
             ("user-cord.png", 1229, 321, "59e36c6f86f774176c10a2a7"),
             ("user-broken-lcd.png", 1070, 434, "5d1b309586f77425227d1676"),
@@ -50,17 +50,17 @@ public partial class MainWindow : Window
         var rows = new List<object>();
         foreach (var test in replays)
         {
-            ScreenCapture image = Capture.FromFile(Path.Combine(Environment.CurrentDirectory, "tests/fixtures/item-vision", test.Item1));
+            ScreenCapture image = Capture.FromFile(Path.Combine(Environment.CurrentDirectory, "tests/fixtures/item-vision", test.File));
             try
             {
                 var stopwatch = Stopwatch.StartNew();
                 // The screen rect covers the whole image, so the fixture coordinates are
                 // image-local.
-                var result = await Task.Run(() => reader.Read(image, new System.Drawing.Point(test.Item2, test.Item3), image.Bounds));
+                var result = await Task.Run(() => reader.Read(image, new System.Drawing.Point(test.X, test.Y), image.Bounds));
                 rows.Add(new
                 {
-                    File = test.Item1,
-                    Expected = test.Item4,
+                    File = test.File,
+                    Expected = test.ExpectedId,
                     Milliseconds = stopwatch.ElapsedMilliseconds,
                     Result = result
                 });

@@ -112,26 +112,26 @@ public partial class MainWindow : Window
             .Select(c => items.Single(i => i.Code == c && i.Calibre == "5.56x45")).ToArray();
         using (var dc = drawing.RenderOpen())
         {
-            void T(string text, int left, int top, double size, bool bold) =>
+            void DrawSegoeText(string text, int left, int top, double size, bool bold) =>
                 dc.DrawText(new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
                     new Typeface(new System.Windows.Media.FontFamily("Segoe UI"), FontStyles.Normal, bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal),
                     size, System.Windows.Media.Brushes.White, 1), new System.Windows.Point(left, top));
             dc.DrawRectangle(new SolidColorBrush(System.Windows.Media.Color.FromRgb(24, 30, 29)), null, new Rect(0, 0, 1400, 720));
-            T("SYNTHETIC OCR TEST — NOT A GAME SCREENSHOT", 25, 10, 15, false);
+            DrawSegoeText("SYNTHETIC OCR TEST — NOT A GAME SCREENSHOT", 25, 10, 15, false);
             for (var i = 0; i < chosen.Length; i++)
             {
                 // Rows sit 85 px apart, so the seventh row starts at 575 and its band ends at 647,
                 // inside the 720 px image.
                 var y = 65 + i * 85;
                 dc.DrawRectangle(new SolidColorBrush(System.Windows.Media.Color.FromRgb(35, 41, 39)), new System.Windows.Media.Pen(System.Windows.Media.Brushes.Black, 1), new Rect(0, y - 8, 1400, 80));
-                T(i == 0 ? "Jaeger" : "Peacekeeper", 55, y + 15, 19, false);
-                T(chosen[i].FullName, 260, y, 19, true);
-                T("Total 230000 (limit 360)", 260, y + 27, 16, false);
-                T("Ammo > Rounds", 260, y + 47, 12, false);
-                T((i + 1) + " $", 930, y + 17, 23, false);
+                DrawSegoeText(i == 0 ? "Jaeger" : "Peacekeeper", 55, y + 15, 19, false);
+                DrawSegoeText(chosen[i].FullName, 260, y, 19, true);
+                DrawSegoeText("Total 230000 (limit 360)", 260, y + 27, 16, false);
+                DrawSegoeText("Ammo > Rounds", 260, y + 47, 12, false);
+                DrawSegoeText((i + 1) + " $", 930, y + 17, 23, false);
                 // Only the seventh row, M855A1, is locked. That leaves six purchasable offers to
                 // rank.
-                T(i == 6 ? "LOCKED" : "PURCHASE", 1150, y + 15, 19, false);
+                DrawSegoeText(i == 6 ? "LOCKED" : "PURCHASE", 1150, y + 15, 19, false);
             }
         }
         // At 96 DPI the drawing units equal pixels, so the 1400x720 layout maps one-to-one onto

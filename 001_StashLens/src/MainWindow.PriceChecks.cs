@@ -229,14 +229,14 @@ public partial class MainWindow : System.Windows.Window
                 "Movable price panel is topmost and accepts dragging while unlocked");
 
             panel.SetLocked(true);
-            // 0x20 is WS_EX_TRANSPARENT (click-through) and 0x08000000 is WS_EX_NOACTIVATE. Both
-            // must be set on the native handle once the panel is locked.
+            // WS_EX_TRANSPARENT (click-through) and WS_EX_NOACTIVATE must both be set on the
+            // native handle once the panel is locked.
             var styles = Native.GetExtendedStyle(new WindowInteropHelper(panel).Handle)
                 .ToInt64();
             require(
                 !panel.IsHitTestVisible &&
-                    (styles & 0x20L) != 0 &&
-                    (styles & 0x08000000L) != 0,
+                    (styles & Native.WS_EX_TRANSPARENT) != 0 &&
+                    (styles & Native.WS_EX_NOACTIVATE) != 0,
                 "Locked panel enables native click-through and nonactivation");
             panel.SetLocked(false);
             require(

@@ -109,10 +109,10 @@ public partial class MainWindow
         // The previous registration is released first, so changing the key never leaves the old
         // one bound.
         if(_itemRegistered)Native.UnregisterHotKey(_handle,ItemHotkeyId);
-        // A key equal to the ammo hotkey is never registered. 0x4000 is MOD_NOREPEAT, so holding
-        // the key fires once.
+        // A key equal to the ammo hotkey is never registered. MOD_NOREPEAT makes holding the key
+        // fire once.
         _itemRegistered=_settings.ItemLookupHotkey!=_settings.Hotkey&&
-            Native.RegisterHotKey(_handle,ItemHotkeyId,0x4000,Native.KeyCode(_settings.ItemLookupHotkey));
+            Native.RegisterHotKey(_handle,ItemHotkeyId,Native.MOD_NOREPEAT,Native.KeyCode(_settings.ItemLookupHotkey));
         ItemLookupState.Text=_itemRegistered
             ?$"Left-click lookup {(_settings.AutoItemLookup?"on":"off")} · {_settings.ItemLookupHotkey} rescans · {_items.Items.Count:N0} cached identities"
             :"Item shortcut "+_settings.ItemLookupHotkey+" unavailable. Choose a different key from the ammo shortcut and other apps.";
@@ -293,13 +293,12 @@ public partial class MainWindow
             require(repeated.Match.Item?.Id==item.Id&&reader.TextCacheHits>hits&&repeated.RawTitle==result.RawTitle,
                 "Exact unchanged tooltip pixels reuse the native observations for "+label+"; the prior item at this cursor is not reused");
         }
-        var engines=reader.TextEnginesLoaded;
         // Between one and two engines, no matter how many regions were read.
-        require(engines is>0 and<=2,"Item OCR keeps at most the two lazily loaded original models rather than rebuilding engines per region");
+        require(reader.TextEnginesLoaded is>0 and<=2,"Item OCR keeps at most the two lazily loaded original models rather than rebuilding engines per region");
         await CheckDimTooltipNamesAsync(directory,reader,require);
         using(var blankImage=new Bitmap(900,400))
         {
-            using(var blank=Graphics.FromImage(blankImage))blank.Clear(DColor.FromArgb(17,20,22));
+            using(var graphics=Graphics.FromImage(blankImage))graphics.Clear(DColor.FromArgb(17,20,22));
             var missed=await Task.Run(()=>reader.ReadItemCursor(Capture.FromImage(blankImage),new DPoint(700,500)));
             var attempt=missed.Attempts.FirstOrDefault(attempt=>attempt.CropPngBase64 is not null);
             // The checksum is recomputed from the stored crop and compared with the recorded one.
