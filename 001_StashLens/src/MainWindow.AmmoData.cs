@@ -52,14 +52,14 @@ public partial class MainWindow : Window
                         ReferenceCacheFile, cachedSnapshot.VisualItems);
                     var cachedBodies = MaskedReferenceBootstrap.LoadCache(
                         MaskedReferenceCacheFile, cachedSnapshot.Items);
-                    return (snapshot: cachedSnapshot, BuildRecognitionModel(
+                    return (snapshot: cachedSnapshot, model: BuildRecognitionModel(
                         cachedSnapshot, cachedGrids, cachedBodies));
                 }, cancellation);
                 if (cached.snapshot.Items.Count > 0)
                 {
-                    await ApplyRecognitionModelAsync(cached.Item2, cancellation);
+                    await ApplyRecognitionModelAsync(cached.model, cancellation);
                     AmmoDataState.Text = AmmoDataDescription(
-                        cached.snapshot, cached.Item2) + " · refreshing…";
+                        cached.snapshot, cached.model) + " · refreshing…";
                 }
             }
 
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
 
     private void ShowOverlayMode(OverlayMode mode)
     {
-        // A market result takes precedence over an inventory scan. Any mode other than None
+        // A market result takes precedence over an inventory scan. Any mode other than Off
         // redraws the market overlay.
         if (_lastMarket is not null)
         {

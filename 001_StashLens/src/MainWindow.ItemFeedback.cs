@@ -306,8 +306,7 @@ public partial class MainWindow : Window
             // The diagnostic write must finish before _lastItemScanJson is read. The
             // null-forgiving operators assume the lookup set both.
             await _itemDiagnosticWrite!;
-            string clickLog = _lastItemScanJson!;
-            using (JsonDocument saved = JsonDocument.Parse(clickLog))
+            using (JsonDocument saved = JsonDocument.Parse(_lastItemScanJson!))
             {
                 require(saved.RootElement.GetProperty("CapturedAt").GetDateTimeOffset() ==
                     frozen.CapturedAt, "Click diagnostics retain the original frame timestamp across delayed processing");
@@ -329,9 +328,9 @@ public partial class MainWindow : Window
                 using var image = new Bitmap(capture);
                 // Source and exported image are compared byte for byte in RGB. Any resize or lossy
                 // step in the ZIP would fail this.
-                byte[] exportedPixels = BitmapPixels.Read(frozen.Image).Rgb;
-                byte[] savedPixels = BitmapPixels.Read(image).Rgb;
-                require(exportedPixels.AsSpan().SequenceEqual(savedPixels),
+                byte[] sourcePixels = BitmapPixels.Read(frozen.Image).Rgb;
+                byte[] exportedPixels = BitmapPixels.Read(image).Rgb;
+                require(sourcePixels.AsSpan().SequenceEqual(exportedPixels),
                     "Support ZIP preserves every captured RGB pixel without resizing or lossy compression");
                 using var json = new StreamReader(archive.GetEntry("recognition.json")!.Open());
                 require(json.ReadToEnd() == _lastItemScanJson &&
@@ -450,10 +449,9 @@ public partial class MainWindow : Window
     /// </summary>
     private static List<AmmoHit> MarketHits(MarketScan scan) => scan.Offers.Select(o =>
     {
-        Rectangle r = o.Bounds;
         // The matched full name is used when an item was identified, otherwise the OCR text.
         string name = o.Item?.FullName ?? o.VisibleName;
-        return new AmmoHit(r, name, o.Reason, o.Band switch
+        return new AmmoHit(o.Bounds, name, o.Reason, o.Band switch
             {
                 MarketBand.High => AmmoDecision.Keep,
                 MarketBand.Middle => AmmoDecision.Unknown,
@@ -471,8 +469,8 @@ public partial class MainWindow : Window
         _overlayMode = OverlayMode.RedGreenOrange;
         _overlay = new OverlayWindow(_lastBounds, MarketHits(_lastMarket));
         _overlay.Show();
-        int i = _lastMarket.Offers.Count(o => o.Best);
-        CurrentState.Text = $"Market · {i} best visible · green highest / orange middle / red lowest per calibre · " +
+        int bestCount = _lastMarket.Offers.Count(o => o.Best);
+        CurrentState.Text = $"Market · {bestCount} best visible · green highest / orange middle / red lowest per calibre · " +
             $"{_lastMarket.DataDescription} · {_settings.Hotkey} hides";
         SetActivity("Market highlights ready", 100);
         UpdateScanAction();

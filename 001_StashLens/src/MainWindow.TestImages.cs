@@ -41,13 +41,13 @@ public partial class MainWindow : Window
         try
         {
             using ScreenCapture capture = Capture.ForegroundMonitor();
-            var w = new CalibrationWindow(capture, _settings.CellSize, _settings.Regions) { Owner = this };
-            if (w.ShowDialog() == true)
+            var calibration = new CalibrationWindow(capture, _settings.CellSize, _settings.Regions) { Owner = this };
+            if (calibration.ShowDialog() == true)
             {
                 // Regions for the captured monitor are replaced as a set, while regions saved for
                 // other monitors are kept.
                 _settings.Regions.RemoveAll(x => x.MonitorDevice == capture.MonitorDevice);
-                _settings.Regions.AddRange(w.Regions);
+                _settings.Regions.AddRange(calibration.Regions);
                 _settings.Save();
                 RefreshRegions();
             }
@@ -234,7 +234,7 @@ public partial class MainWindow : Window
         // continuation can run and return control to the installer; it stops at the next cancellation check.
         if (!_refreshingAmmoData) _dataLifetime.Dispose();
         HideOverlay();
-        if (_registered) Native.UnregisterHotKey(_handle, 0x51A5);
+        if (_registered) Native.UnregisterHotKey(_handle, Native.HOTKEY_ID);
         // The tray icon is made invisible before disposal so it leaves the notification area
         // straight away.
         if (_tray is not null) { _tray.Visible = false; _tray.Dispose(); }
