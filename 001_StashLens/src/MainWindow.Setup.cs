@@ -370,9 +370,9 @@ public partial class MainWindow : Window
         if (page is not null && page.ExtentHeight > 0 && ActualHeight > 0 &&
             _windowPages.All(p => p.ViewportHeight > 0))
         {
-            // Chrome is whatever the window adds around the tallest page's viewport. The cap at
-            // 330 is that page's full content plus this frame, so the window never grows past the
-            // point where it would stop scrolling.
+            // Chrome is whatever the window adds around the tallest page's viewport. The cap is
+            // that page's full content plus this frame, so the window never grows past the point
+            // where it would stop scrolling.
             double chrome = Math.Max(0, ActualHeight - page.ViewportHeight);
             available = Math.Min(available, Math.Ceiling(page.ExtentHeight + chrome));
         }
